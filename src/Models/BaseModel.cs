@@ -1,0 +1,8 @@
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    public class BaseModel
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+    }
+}
