@@ -8,7 +8,6 @@
  * folded into one Result. Capacity flags are computed from counters, and an enrolment row from the
  * data layer is turned into a history entry with a text state.
  */
-using galnevex.Services.Models.Biblioteca;
 using galnevex.Services.Responses;
 using System;
 using System.Collections.Generic;

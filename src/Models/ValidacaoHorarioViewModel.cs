@@ -2,17 +2,6 @@ using System;
 
 namespace galnevex.Services.AtividadesExtra.Models
 {
-    public class EscalaAvaliacaoItem
-    {
-        public int Id { get; set; }
-        public string Valor { get; set; }
-        public string Descricao { get; set; }
-    }
-    public class AtividadeExtraHorarioEscolha
-    {
-        public int IdAtividade { get; set; }
-        public int IdHorario { get; set; }
-    }
     public class AtividadeExtraLogItem
     {
         public int Id { get; set; }
