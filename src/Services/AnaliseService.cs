@@ -10,7 +10,7 @@
  */
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.Responses;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Collections;

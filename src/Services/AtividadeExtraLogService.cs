@@ -7,13 +7,14 @@
  */
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.Responses;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarServices.EnsinoBasico;
 using ServiceStack.OrmLite;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

@@ -10,7 +10,7 @@ using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.Responses;
 using InovarDal;
 using InovarDal.DALENSINOBASICO;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarServices;
 using InovarServices.EnsinoBasico;

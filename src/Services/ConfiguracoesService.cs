@@ -10,7 +10,7 @@
  */
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.Responses;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +25,8 @@ using AtividadeExtraConfigTipo = InovarDal.IdentOrmModel.AtividadeExtraConfigTip
 using AtividadeExtraConfigPeriodo = InovarDal.IdentOrmModel.AtividadeExtraConfigPeriodo;
 using AtividadeExtraConfigHorario = InovarDal.IdentOrmModel.AtividadeExtraConfigHorario;
 using AtividadeExtraAnoEscolar = InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraAluno = InovarDal.IdentOrmModel.AtividadeExtraAluno;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

@@ -12,7 +12,7 @@ using System.Net;
 using System.Text;
 using System.Linq;
 using galnevex.Services.AtividadesExtra.Models;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Shared;

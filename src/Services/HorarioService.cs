@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using InovarDal;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Extensions.Enumerables;
 using InovarServices;

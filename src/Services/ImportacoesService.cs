@@ -14,7 +14,7 @@ using System.Data;
 using System.Linq;
 
 using InovarDal;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 
 using galnevex.Services.AtividadesExtra.Models;

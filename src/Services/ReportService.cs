@@ -33,7 +33,7 @@ using InovarOracleHelper;
 using System.Linq;
 using InovarGlobal.GLOBAL_.BOL;
 using InovarDal.DALENSINOBASICO;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarServices.EnsinoBasico;
 using InovarServices.API.Processos;
 using InovarServices.API.Turmas;

@@ -1,0 +1,144 @@
+-- Schema of the extracurricular-activities module (PostgreSQL standing in for SQL Server).
+-- Tables live in schema dbo, so both dbo.X and X resolve. Applied to an empty database by
+-- InovarDal.IdentDataConnection.
+CREATE SCHEMA IF NOT EXISTS dbo;
+SET search_path = dbo;
+
+-- The given T-SQL compares bit columns with 1 and 0.
+CREATE FUNCTION dbo.bool_eq_int(boolean, integer) RETURNS boolean AS 'SELECT $1 = ($2 <> 0)' LANGUAGE sql IMMUTABLE;
+CREATE OPERATOR dbo.= (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = dbo.bool_eq_int);
+
+-- School data the module reads.
+CREATE TABLE Aluno (
+    Id serial PRIMARY KEY,
+    Processo integer NOT NULL,
+    Nome varchar(250) NOT NULL
+);
+
+CREATE TABLE ConfigInovarAlunos (
+    Id serial PRIMARY KEY,
+    App integer NOT NULL,
+    Chave varchar(100) NOT NULL,
+    Valor varchar(250)
+);
+
+CREATE TABLE TipoAvaliacao (
+    PK_TipoAvaliacao integer PRIMARY KEY,
+    Valor varchar(100),
+    Descricao varchar(250)
+);
+
+-- The module's own tables; each has the audit columns.
+CREATE TABLE AtividadeExtra (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Nome varchar(250) NOT NULL,
+    Descricao text,
+    Tipo integer NOT NULL,
+    MinInscricoes integer NOT NULL DEFAULT 0,
+    MaxInscricoes integer NOT NULL DEFAULT 0,
+    Propina numeric(10,2) NOT NULL DEFAULT 0,
+    EscolhaUnicaHorario boolean NOT NULL DEFAULT false,
+    LimitesPorHorario boolean NOT NULL DEFAULT false,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraAluno (
+    Id serial PRIMARY KEY,
+    IdAtividade integer NOT NULL REFERENCES AtividadeExtra(Id),
+    IdAluno integer NOT NULL,
+    IdPercurso integer,
+    IdHorario integer,
+    DataInscricao timestamp NOT NULL,
+    DataInicio timestamp,
+    DataFim timestamp,
+    Cancelada boolean NOT NULL DEFAULT false,
+    ListaEspera boolean NOT NULL DEFAULT false,
+    Observacoes text,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraLog (
+    Id serial PRIMARY KEY,
+    Descricao text,
+    IdAluno integer,
+    IdAtividade integer,
+    IdPercurso integer,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraConfigGeral (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Faturacao boolean NOT NULL DEFAULT false,
+    NumMinutosEscritaSumario integer NOT NULL DEFAULT 0,
+    NumMinutosEditaSumario integer NOT NULL DEFAULT 0,
+    NumMinutosEscritaAntecipadaSumario integer NOT NULL DEFAULT 0,
+    NumMinutosMarcacaoFaltas integer NOT NULL DEFAULT 0,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraConfigTipo (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Nome varchar(250) NOT NULL,
+    MinAtividades integer NOT NULL DEFAULT 0,
+    MaxAtividades integer NOT NULL DEFAULT 0,
+    ApenasPercursos boolean NOT NULL DEFAULT false,
+    ListaEspera boolean NOT NULL DEFAULT false,
+    Ativo boolean NOT NULL DEFAULT false,
+    Tipo integer NOT NULL,
+    OcultaTecnicos boolean NOT NULL DEFAULT false,
+    OcultaPropina boolean NOT NULL DEFAULT false,
+    OcultaNumInscricoes boolean NOT NULL DEFAULT false,
+    OcultaDescricao boolean NOT NULL DEFAULT false,
+    OcultaListaEspera boolean NOT NULL DEFAULT false,
+    IdTipoAvaliacao integer NOT NULL DEFAULT 0,
+    RegistoAvaliacao boolean NOT NULL DEFAULT false,
+    NaoPermiteCancelar boolean NOT NULL DEFAULT false,
+    EscolhaUnicaDiaHora boolean NOT NULL DEFAULT false,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraConfigPeriodo (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Inicio timestamp NOT NULL,
+    Fim timestamp NOT NULL,
+    DisponivelPercursos boolean NOT NULL DEFAULT false,
+    MinAtividades integer NOT NULL DEFAULT 0,
+    MaxAtividades integer NOT NULL DEFAULT 0,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraPeriodoTipo (
+    Id serial PRIMARY KEY,
+    IdPeriodo integer NOT NULL,
+    Tipo integer NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraPeriodoExcecao (
+    Id serial PRIMARY KEY,
+    IdPeriodo integer NOT NULL,
+    IdAtividade integer NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraConfigHorario (
+    Id serial PRIMARY KEY,
+    IdAtividade integer NOT NULL,
+    DiaSemana integer NOT NULL,
+    HoraInicio timestamp,
+    HoraFim timestamp,
+    MinInscricoes integer NOT NULL DEFAULT 0,
+    MaxInscricoes integer NOT NULL DEFAULT 0,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraAnoEscolar (
+    Id serial PRIMARY KEY,
+    IdAtividade integer NOT NULL,
+    IdAno integer NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
