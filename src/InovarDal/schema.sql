@@ -15,6 +15,73 @@ CREATE TABLE Aluno (
     Nome varchar(250) NOT NULL
 );
 
+CREATE TABLE Professor (
+    PK_Professor serial PRIMARY KEY,
+    Nome varchar(250) NOT NULL,
+    NomeReduzido varchar(100) NOT NULL,
+    Grupo integer NOT NULL DEFAULT 1,
+    EmServico boolean NOT NULL DEFAULT true
+);
+
+CREATE TABLE AnoEscolar (
+    IdAno integer PRIMARY KEY,
+    Nome varchar(100) NOT NULL,
+    NomeAbreviadoParaTurma varchar(20),
+    IdNivel integer NOT NULL
+);
+
+CREATE TABLE Turma (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    IdAno integer NOT NULL,
+    Nome varchar(50) NOT NULL,
+    IdEscola integer NOT NULL DEFAULT 1
+);
+
+CREATE TABLE AlunoTurma (
+    Id serial PRIMARY KEY,
+    IdAluno integer NOT NULL,
+    IdTurma integer NOT NULL
+);
+
+CREATE TABLE EncarregadoEducacao (
+    Id serial PRIMARY KEY,
+    Nome varchar(250),
+    Email varchar(250),
+    EmailInstitucional varchar(250)
+);
+
+CREATE TABLE Matricula (
+    PK_Matricula serial PRIMARY KEY,
+    IdAluno integer NOT NULL,
+    AnoLetivo integer NOT NULL,
+    IdEncarregadoEducacao integer
+);
+
+CREATE TABLE ConfigEmail (
+    App integer PRIMARY KEY,
+    SMTP varchar(250),
+    LoginSMTP varchar(250),
+    PasswSMTP varchar(250),
+    EnableSSL boolean NOT NULL DEFAULT false,
+    PortaSMTP integer NOT NULL DEFAULT 25,
+    NomeAmigavel varchar(250),
+    EmailRespondPara varchar(250),
+    EmailEscola varchar(250)
+);
+
+CREATE TABLE EmailLog (
+    Id serial PRIMARY KEY,
+    EmailDe varchar(250),
+    Para text,
+    Assunto varchar(500),
+    Mensagem text,
+    Resultado text,
+    EnviadoDe varchar(100),
+    Aplicacao varchar(100),
+    Data timestamp NOT NULL
+);
+
 CREATE TABLE ConfigInovarAlunos (
     Id serial PRIMARY KEY,
     App integer NOT NULL,
@@ -54,7 +121,10 @@ CREATE TABLE AtividadeExtraAluno (
     DataFim timestamp,
     Cancelada boolean NOT NULL DEFAULT false,
     ListaEspera boolean NOT NULL DEFAULT false,
+    InscricaoManual boolean NOT NULL DEFAULT false,
     Observacoes text,
+    MatriculaBy varchar(250),
+    MatriculaOn timestamp,
     CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
 );
 
@@ -140,5 +210,38 @@ CREATE TABLE AtividadeExtraAnoEscolar (
     Id serial PRIMARY KEY,
     IdAtividade integer NOT NULL,
     IdAno integer NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraTecnico (
+    Id serial PRIMARY KEY,
+    IdAtividade integer NOT NULL,
+    IdProfessor integer NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraPercurso (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Nome varchar(250) NOT NULL,
+    IdAno integer NOT NULL,
+    MinInscricoes integer,
+    MaxInscricoes integer,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraPercursoAtividade (
+    Id serial PRIMARY KEY,
+    IdPercurso integer NOT NULL,
+    IdAtividade integer NOT NULL,
+    Obrigatoria boolean NOT NULL DEFAULT false,
+    IdPeriodo integer NOT NULL DEFAULT 0,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraPercursoInscricao (
+    Id serial PRIMARY KEY,
+    IdAtividadePercurso integer NOT NULL,
+    IdAluno integer NOT NULL,
     CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
 );

@@ -10,14 +10,14 @@
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.Responses;
 using InovarDal;
-using InovarDal.AtividadesExtra;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions.Collections;
-using InovarMais.Core.Extensions.Translate;
 using InovarServices;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using ServiceStack.OrmLite;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
+using AtividadeExtraAluno = galnevex.Services.AtividadesExtra.Models.AtividadeExtraAluno;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -24,6 +24,8 @@ using ServiceStack.OrmLite;
 
 using static ServiceStack.OrmLite.Sql;
 using System.Net.Mail;
+using AtividadeExtraConfigHorario = InovarDal.IdentOrmModel.AtividadeExtraConfigHorario;
+using AtividadeExtraPercurso = InovarDal.IdentOrmModel.AtividadeExtraPercurso;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

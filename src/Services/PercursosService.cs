@@ -13,6 +13,7 @@ using InovarDal.DALIDENT;
 using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using Orm = InovarDal.IdentOrmModel;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
 using galnevex.Services.AtividadesExtra.Models;
 using InovarMais.Core.Extensions.Collections;
 using ServiceStack.OrmLite;
@@ -20,7 +21,6 @@ using System;
 using InovarDal;
 using InovarServices.EnsinoBasico;
 using galnevex.Services.Responses;
-using galnevex.Services.Infra;
 using ServiceStack.Text;
 
 namespace galnevex.Services.AtividadesExtra.Services

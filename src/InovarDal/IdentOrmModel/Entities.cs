@@ -39,7 +39,10 @@ namespace InovarDal.IdentOrmModel
         public DateTime? DataFim { get; set; }
         public bool Cancelada { get; set; }
         public bool ListaEspera { get; set; }
+        public bool InscricaoManual { get; set; }
         public string Observacoes { get; set; }
+        public string MatriculaBy { get; set; }
+        public DateTime? MatriculaOn { get; set; }
     }
 
     public class AtividadeExtraLog : IdentEntity
@@ -122,5 +125,38 @@ namespace InovarDal.IdentOrmModel
     {
         public int IdAtividade { get; set; }
         public int IdAno { get; set; }
+    }
+
+    /// <summary>A teacher (técnico) who runs an activity.</summary>
+    public class AtividadeExtraTecnico : IdentEntity
+    {
+        public int IdAtividade { get; set; }
+        public int IdProfessor { get; set; }
+    }
+
+    /// <summary>A pathway (percurso): a set of activities a school year's students enrol in together.</summary>
+    public class AtividadeExtraPercurso : IdentEntity
+    {
+        public int AnoLetivo { get; set; }
+        public string Nome { get; set; }
+        public int IdAno { get; set; }
+        public int? MinInscricoes { get; set; }
+        public int? MaxInscricoes { get; set; }
+    }
+
+    /// <summary>An activity of a pathway, in an enrolment period.</summary>
+    public class AtividadeExtraPercursoAtividade : IdentEntity
+    {
+        public int IdPercurso { get; set; }
+        public int IdAtividade { get; set; }
+        public bool Obrigatoria { get; set; }
+        public int IdPeriodo { get; set; }
+    }
+
+    /// <summary>A student's enrolment in an activity of a pathway.</summary>
+    public class AtividadeExtraPercursoInscricao : IdentEntity
+    {
+        public int IdAtividadePercurso { get; set; }
+        public int IdAluno { get; set; }
     }
 }
