@@ -112,7 +112,7 @@ CREATE TABLE AtividadeExtra (
 
 CREATE TABLE AtividadeExtraAluno (
     Id serial PRIMARY KEY,
-    IdAtividade integer NOT NULL REFERENCES AtividadeExtra(Id),
+    IdAtividade integer NOT NULL,
     IdAluno integer NOT NULL,
     IdPercurso integer,
     IdHorario integer,
