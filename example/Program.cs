@@ -75,7 +75,7 @@ var nova = new AtividadeExtra
     Tecnicos = new() { new AtividadeExtraTecnico { IdProfessor = 1 } }
 };
 Console.WriteLine($"Save (new): {AtividadeService.Save(nova, user, ip).Ok}");
-var natacao = AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Natação");
+var natacao = AtividadeService.GetById(AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Natação").Id).Value;
 natacao.Descricao = "Piscina municipal";
 natacao.Tecnicos.Add(new AtividadeExtraTecnico { IdProfessor = 2 });
 Console.WriteLine($"Save (existing): {AtividadeService.Save(natacao, user, ip).Ok}");
