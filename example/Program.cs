@@ -131,3 +131,88 @@ Console.WriteLine("GetInscricoes: " + string.Join(", ", PercursosService.GetInsc
 Console.WriteLine($"GetPercursoAtividadeTotal {PercursosService.GetPercursoAtividadeTotal(obrig.IdAtividadePercurso)}, GetAtividadeTotalMatriculados {PercursosService.GetAtividadeTotalMatriculados(p.IdPercurso, n.Id)}, VerificarAlunoPercurso(2) {PercursosService.VerificarAlunoPercurso(2, p.IdPercurso)}, GetUser {PercursosService.GetUser(user, ip)}");
 Console.WriteLine($"DeleteInscricao: {PercursosService.DeleteInscricao(new() { IdAluno = 2, IdPercurso = p.IdPercurso }, user, ip).Ok}, Delete: {PercursosService.Delete(p.IdPercurso, user, ip).Ok}");
 Console.WriteLine($"Delete activity: {AtividadeService.Delete(n.Id).Ok}, left: {AtividadeService.GetById(n.Id).Message}");
+
+// Schedules
+using (var db = DBFactory.OpenDbConnection())
+    db.Execute("INSERT INTO Sala (Abreviatura) VALUES ('S1'), ('Aud')");
+var seg = DateTime.Today.AddDays(((int)DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 7) % 7 + 7);
+using (var db = DBFactory.OpenDbConnection())
+    db.Execute("INSERT INTO Feriado (AnoLetivo, Data, Descricao) VALUES (@ano, @d, 'Feriado municipal')", new { ano, d = seg.AddDays(8) });
+AtividadeService.Save(new AtividadeExtra
+{
+    AnoLetivo = ano, Nome = "Teatro", Tipo = 1, MaxInscricoes = 10,
+    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 2, HoraInicio = DateTime.Today.AddHours(14.5), HoraFim = DateTime.Today.AddHours(15.5) } },
+    Tecnicos = new() { new AtividadeExtraTecnico { IdProfessor = 1 }, new AtividadeExtraTecnico { IdProfessor = 2 } }
+}, user, ip);
+var teatro = AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Teatro").Id;
+AlunosService.InscreverAlunosAtividade(new AtividadeExtraInscreverAtividadeObj { IdAtividade = teatro, IdsAlunos = new() { 1, 3 } }, user, ip);
+AlunosService.Matricular(teatro, DateTime.Today, user, ip);
+var salas = HorarioService.GetSalasAtivas().Value;
+Console.WriteLine("GetSalasAtivas: " + string.Join(", ", salas.Select(s => $"{s.Id}={s.Nome}")));
+var cfg = HorarioService.GetConfigAtividades(ano).Value.Where(c => c.IdAtividade == teatro).ToList();
+Console.WriteLine("GetConfigAtividades: " + string.Join("; ", cfg.Select(c => $"{c.NomeAtividade} day {c.Horario.DiaSemana} {c.Horario.HoraInicio:HH:mm} teachers {string.Join(",", c.Professores.Select(t => t.Nome))}")));
+cfg.ForEach(c => { c.IdSala = salas[0].Id; c.IdsProfessores = c.Professores.Select(t => t.IdProfessor).ToList(); });
+var fim3 = seg.AddDays(20);
+Console.WriteLine($"GerarHorario {seg:d}-{fim3:d} (holiday on {seg.AddDays(8):d}): {HorarioService.GerarHorario(new AtividadeExtraGerarHorario { AnoLetivo = ano, Inicio = seg, Fim = fim3, Dados = cfg }, user, ip).Ok}, GetHorarioCountByAtividade {HorarioService.GetHorarioCountByAtividade(teatro, seg, fim3.AddDays(1))}");
+var horario = HorarioService.GetHorarioAtividade(ano, teatro, seg, fim3).Value;
+Console.WriteLine("GetHorarioAtividade: " + string.Join(", ", horario.Select(h => $"{h.Inicio:ddd dd/MM HH:mm} {h.Descricao} teachers [{string.Join(",", h.IdProfessores)}]")));
+Console.WriteLine($"GetHorario: {HorarioService.GetHorario(ano, teatro, null, seg, fim3).Value.Count} rows, GetById: {HorarioService.GetById(horario[0].Id).Value.Inicio:g}");
+Console.WriteLine("GetHorarioTecnico(1): " + string.Join(", ", HorarioService.GetHorarioTecnico(ano, 1, seg, fim3, false).Value.Select(h => $"{h.Inicio:dd/MM} summary {h.PodeEscreverSumario.Ok} absences {h.PodeEditarFaltas}")));
+Console.WriteLine("GetHorarioAluno(1): " + string.Join(", ", HorarioService.GetHorarioAluno(ano, 1, seg, seg.AddDays(6)).Value.Select(h => $"{h.NomeAtividade} {h.Inicio:g}")));
+Console.WriteLine("GetHorarioAlunoConsulta(1): " + string.Join(", ", HorarioService.GetHorarioAlunoConsulta(ano, 1, seg, seg.AddDays(6)).Value.Select(e => $"{e.Dia:d} {e.Acontecimento} {e.Titulo} ({e.Responsavel})")));
+Console.WriteLine("GetSalasDisponiveis at the lesson: " + string.Join(", ", HorarioService.GetSalasDisponiveis(horario[0].Inicio, horario[0].Fim, true).Value.Select(s => $"{s.Nome} {(s.Disponivel ? "free" : "busy")}")));
+var extra = new AtividadeExtraHorario { AnoLetivo = ano, IdAtividade = teatro, IdSala = salas[1].Id, Inicio = seg.AddDays(4).AddHours(10), Fim = seg.AddDays(4).AddHours(11), IdProfessores = new() { 1 } };
+Console.WriteLine($"Save (new event): {HorarioService.Save(extra, user, ip).Message}");
+extra = HorarioService.GetHorario(ano, teatro, null, extra.Inicio, extra.Inicio).Value.Single();
+extra.IdProfessores = new() { 2 };
+Console.WriteLine($"Save (other teacher): {HorarioService.Save(extra, user, ip).Ok}, now teacher {HorarioService.GetHorario(ano, teatro, null, extra.Inicio, extra.Inicio).Value.Single().IdProfessor}");
+extra = HorarioService.GetHorario(ano, teatro, null, extra.Inicio, extra.Inicio).Value.Single();
+extra.IdProfessores = new() { 2 };
+Console.WriteLine($"DeleteEvento: {HorarioService.DeleteEvento(extra, user, ip).Message}");
+Console.WriteLine($"CopiarHorario (first week onto {seg.AddDays(28):d}-{seg.AddDays(34):d}): {HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = ano, IdAtividade = teatro, InicioSemana = seg, FimSemana = seg.AddDays(7), Inicio = seg.AddDays(28), Fim = seg.AddDays(34) }, user, ip).Ok}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}");
+Console.WriteLine($"DeleteHorarioEntreDatas (Tuesdays of the copy): {HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = ano, IdAtividade = teatro, Inicio = seg.AddDays(28), Fim = seg.AddDays(34), DiaSemana = 2 }, user, ip).Message}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}, GetUser {HorarioService.GetUser(user, ip)}");
+
+// Absences (the summaries are written by the school's summaries module)
+var aulas = horario.Take(2).ToList();
+using (var db = DBFactory.OpenDbConnection())
+{
+    db.Execute("INSERT INTO OrganizacaoPeriodo (AnoLetivo, DesignacaoCurta, Inicio, Fim) VALUES (@ano, '1.º P', @i, @f)", new { ano, i = DateTime.Today.AddDays(-30), f = seg.AddDays(60) });
+    foreach (var aula in aulas)
+    {
+        var s = new Orm.AtividadeExtraSumario { IdAtividade = teatro, Data = aula.Inicio.Date, HoraInicio = aula.Inicio.ToString("HH:mm"), HoraFim = aula.Fim.ToString("HH:mm"), Texto = "Improvisação" };
+        db.Insert(s, user);
+        db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 1, Presente = true }, user);
+        var faltas = new List<AlunoFaltas> { new() { IdAluno = 1, Faltas = new() { new Falta { IdTipoFalta = 1 } } } };
+        if (aula == aulas[0]) faltas.Add(new() { IdAluno = 3, Faltas = new() { new Falta { IdTipoFalta = 2 } } });
+        SumariosService.SaveSumarioFaltas(db, s.Id, faltas, user);
+    }
+    SumariosService.GravaNumeracaoSumarios(db, teatro, user, ip);
+}
+string Menu() => string.Join("; ", FaltasService.GetFaltasMenuInicial(ano, 1).Select(f => $"{f.NomeAtividade} FI={f.FI} FJ={f.FJ} FM={f.FM}"));
+Console.WriteLine("GetFaltasMenuInicial(1): " + Menu());
+Console.WriteLine("GetDetalhesFaltas(1): " + string.Join(", ", FaltasService.GetDetalhesFaltas(1, teatro).Select(f => $"{f.Data:d} {f.Tempo} type {f.IdTipoFalta}")));
+var justificar = FaltasService.GetFaltasJustificar(1, ano);
+Console.WriteLine("GetFaltasJustificar(1): " + string.Join(", ", justificar.Select(j => $"{j.Data:d} {j.NomeAtividade} {j.Tempo} [{string.Join(",", j.Faltas.Select(f => f.IdTipoFalta))}]")));
+Console.WriteLine($"JustificaFalta ({aulas[0].Inicio:d}): {FaltasService.JustificaFalta(1, teatro, aulas[0].Inicio.Date, aulas[0].Inicio.ToString("HH:mm"), aulas[0].Fim.ToString("HH:mm"), 2, user, ip).Ok} -> {Menu()}");
+var j2 = justificar.Last();
+j2.Faltas.ForEach(f => f.IdTipoFalta = 4);
+j2.SetMotiveID(3);
+Console.WriteLine($"SaveFaltasJustificar ({j2.Data:d}): {FaltasService.SaveFaltasJustificar(j2, user).Ok} -> {Menu()}");
+Console.WriteLine("GetFaltas(1): " + string.Join(", ", ConsultaFaltasService.GetFaltas(ano, 1).Select(f => $"{f.DiaSemana} {f.Data:d} {f.Atividade} {f.Tipo}")));
+var tot = ConsultaFaltasService.GetTotaisFaltas(ano, 3);
+Console.WriteLine($"GetTotaisFaltas(3): total {tot.Total}, FI {tot.TotalFI}");
+Console.WriteLine("GetAssiduidade(3): " + string.Join(", ", ConsultaFaltasService.GetAssiduidade(ano, 3).Select(a => $"{a.NomeAtividade} FI={a.FI} FM={a.FM} [{string.Join(",", a.Faltas.Select(f => f.Hora))}]")));
+Console.WriteLine($"GetFaltasRelatorio(1): {ConsultaFaltasService.GetFaltasRelatorio(ano, 1, seg, fim3).Count} unjustified");
+using (var db = DBFactory.OpenDbConnection())
+{
+    var registo = db.Select<Orm.AtividadeExtraAluno>(x => x.IdAtividade == teatro && x.IdAluno == 3).Single();
+    var periodoAval = InovarServices.Semestres.MomentosAvaliacaoHelper.GetMomentosOuPeriodosByAnoLetivo(ano).Single();
+    string Pda(PDAsFaltasAlunoMomento x) => $"period {x.Periodo}: planned {x.Previstas}, given {x.Dadas}, attended {x.Assistidas}, FI {x.FI} FJ {x.FJ} FD {x.FD}";
+    Console.WriteLine("PDAs GetByAluno (year): " + string.Join("; ", PDAsService.GetByAluno(db, ano, registo, teatro).Select(Pda)));
+    Console.WriteLine("PDAs GetByAluno (period): " + Pda(PDAsService.GetByAluno(db, periodoAval, ano, registo, teatro)));
+    Console.WriteLine("PDAs GetByAluno (dates): " + Pda(PDAsService.GetByAluno(db, ano, 1, seg, fim3, 1, teatro, 0, null, null)));
+    var t = PDAsService.GetFaltasAlunoAtividade(db, 1, teatro, seg, fim3);
+    Console.WriteLine($"GetFaltasAlunoAtividade(1): FI {t.FI} FJ {t.FJ} FD {t.FD}");
+}
+FaltasService.DeleteFaltas(FaltasService.GetFaltasJustificar(3, ano).SelectMany(j => j.Faltas).ToList(), DateTime.Today, user, ip);
+Console.WriteLine($"DeleteFaltas(3): left {ConsultaFaltasService.GetTotaisFaltas(ano, 3).Total}");

@@ -49,6 +49,13 @@ namespace InovarDal
             }
         }
 
+        public static List<T> Select<T>(Expression<Func<T, bool>> predicate) => DBFactory.SelectParam(predicate);
+
+        public static List<T> SqlList<T>(string sql)
+        {
+            using (var db = DBFactory.OpenDbConnection()) return db.SqlList<T>(sql);
+        }
+
         /// <summary>One value of the first row of T that matches the predicate.</summary>
         public static TResult GetScalar<T, TResult>(Expression<Func<T, object>> field, Expression<Func<T, bool>> predicate)
         {

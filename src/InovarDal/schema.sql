@@ -245,3 +245,65 @@ CREATE TABLE AtividadeExtraPercursoInscricao (
     IdAluno integer NOT NULL,
     CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
 );
+
+CREATE TABLE AtividadeExtraHorario (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    IdAtividade integer NOT NULL,
+    IdProfessor integer NOT NULL,
+    IdSala integer,
+    Inicio timestamp NOT NULL,
+    Fim timestamp NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraSumario (
+    Id serial PRIMARY KEY,
+    IdAtividade integer NOT NULL,
+    Numero integer NOT NULL DEFAULT 0,
+    Data timestamp NOT NULL,
+    HoraInicio varchar(5),
+    HoraFim varchar(5),
+    Texto text,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraSumarioProfessor (
+    Id serial PRIMARY KEY,
+    IdSumario integer NOT NULL,
+    IdProfessor integer NOT NULL,
+    Presente boolean NOT NULL DEFAULT true,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE AtividadeExtraAlunoFalta (
+    Id serial PRIMARY KEY,
+    IdSumario integer NOT NULL,
+    IdAluno integer NOT NULL,
+    IdTipoFalta integer NOT NULL,
+    IdMotivoJustificacao integer,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+-- School calendar: assessment periods, stored holidays and rooms.
+CREATE TABLE OrganizacaoPeriodo (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    DesignacaoCurta varchar(50),
+    Inicio timestamp NOT NULL,
+    Fim timestamp NOT NULL,
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
+);
+
+CREATE TABLE Feriado (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Data date NOT NULL,
+    Descricao varchar(250)
+);
+
+CREATE TABLE Sala (
+    Pk_Sala serial PRIMARY KEY,
+    Abreviatura varchar(50) NOT NULL,
+    Activa boolean NOT NULL DEFAULT true
+);

@@ -27,7 +27,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new List<FaltaAtivExtra>();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 
@@ -72,7 +72,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new TotalFaltas();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 
@@ -148,7 +148,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new List<FaltaAtivExtraRelatorio>();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo, data_inicio: inicio, data_fim: fim).Where(x => x.IdTipoFalta == 1).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo, inicio: inicio, fim: fim).Where(x => x.IdTipoFalta == 1).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 

@@ -17,6 +17,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using static InovarDal.IdentDataConnection;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraSumario = InovarDal.IdentOrmModel.AtividadeExtraSumario;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {
@@ -84,7 +86,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             return GetDetalhesFaltas(idAluno, null, idAtividade, null, null);
         }
 
-        internal static List<AtividadeExtraFaltaDetalhe> GetDetalhesFaltas(int idAluno, int? anoLetivo, int? idAtividade, DateTime? inicio, DateTime? fim)
+        internal static List<AtividadeExtraFaltaDetalhe> GetDetalhesFaltas(int idAluno, int? anoLetivo, int? idAtividade = null, DateTime? inicio = null, DateTime? fim = null)
         {
             var query =
                 new JoinSqlBuilder<AtividadeExtraAlunoFalta, AtividadeExtraSumario>()

@@ -16,7 +16,6 @@ using System.Linq;
 using InovarDal;
 using static InovarDal.IdentDataConnection;
 using InovarMais.Core.Extensions.Collections;
-using InovarMais.Core.Extensions.Enumerables;
 using InovarServices;
 using InovarServices.DALDTOs;
 using galnevex.Services.AtividadesExtra.Models;

@@ -55,6 +55,8 @@ namespace ServiceStack.OrmLite
             return db.Query<T>("SELECT * FROM " + def.Table + " WHERE Id = @id", new { id }).FirstOrDefault();
         }
 
+        public static T GetByIdOrNew<T>(this IDbConnection db, object id) where T : new() => db.GetById<T>(id) ?? new T();
+
         public static T GetByIdParam<T>(this IDbConnection db, object id) => db.GetById<T>(id);
 
         public static List<T> GetByIds<T>(this IDbConnection db, System.Collections.IEnumerable ids)

@@ -159,4 +159,52 @@ namespace InovarDal.IdentOrmModel
         public int IdAtividadePercurso { get; set; }
         public int IdAluno { get; set; }
     }
+
+    /// <summary>One occurrence of an activity for one teacher (one row per teacher per event).</summary>
+    public class AtividadeExtraHorario : IdentEntity
+    {
+        public int AnoLetivo { get; set; }
+        public int IdAtividade { get; set; }
+        public int IdProfessor { get; set; }
+        public int? IdSala { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+    }
+
+    /// <summary>A lesson summary of an activity; the times are "HH:mm" text.</summary>
+    public class AtividadeExtraSumario : IdentEntity
+    {
+        public int IdAtividade { get; set; }
+        public int Numero { get; set; }
+        public DateTime Data { get; set; }
+        public string HoraInicio { get; set; }
+        public string HoraFim { get; set; }
+        public string Texto { get; set; }
+    }
+
+    /// <summary>A teacher who signed a summary.</summary>
+    public class AtividadeExtraSumarioProfessor : IdentEntity
+    {
+        public int IdSumario { get; set; }
+        public int IdProfessor { get; set; }
+        public bool Presente { get; set; }
+    }
+
+    /// <summary>A student's absence in a summary; IdTipoFalta 99 marks a deleted one.</summary>
+    public class AtividadeExtraAlunoFalta : IdentEntity
+    {
+        public int IdSumario { get; set; }
+        public int IdAluno { get; set; }
+        public int IdTipoFalta { get; set; }
+        public int? IdMotivoJustificacao { get; set; }
+    }
+
+    /// <summary>An assessment period (momento) of a school year.</summary>
+    public class OrganizacaoPeriodo : IdentEntity
+    {
+        public int AnoLetivo { get; set; }
+        public string DesignacaoCurta { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+    }
 }

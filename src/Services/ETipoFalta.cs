@@ -1,0 +1,13 @@
+namespace galnevex.Services.AtividadesExtra.Services
+{
+    /// <summary>The absence types by their IdTipoFalta, as FaltasService writes them.</summary>
+    public enum ETipoFalta
+    {
+        Injustificada = 1,
+        Material = 2,
+        Disciplinar = 3,
+        Justificada = 4,
+        Pontualidade = 5,
+        TPC = 6
+    }
+}
