@@ -216,3 +216,56 @@ using (var db = DBFactory.OpenDbConnection())
 }
 FaltasService.DeleteFaltas(FaltasService.GetFaltasJustificar(3, ano).SelectMany(j => j.Faltas).ToList(), DateTime.Today, user, ip);
 Console.WriteLine($"DeleteFaltas(3): left {ConsultaFaltasService.GetTotaisFaltas(ano, 3).Total}");
+
+// Evaluations (the scale is offered where the school's switch is on)
+using (var db = DBFactory.OpenDbConnection())
+{
+    db.Execute("INSERT INTO ConfigInovarAlunos (App, Chave, Valor) VALUES (@app, 'NorvoVex31Maio', '1')", new { app = (int)InovarMais.Core.Shared.AppItem.Alunos });
+    db.Execute("UPDATE AtividadeExtraConfigTipo SET IdTipoAvaliacao = 3 WHERE AnoLetivo = @ano AND Tipo = 1", new { ano });
+    db.Execute("INSERT INTO TabelaAvaliacaoQuantitativaQualitativa (Fk_TipoAvaliacao, Ordem, Valor, Descricao) VALUES (3, 1, 'A', 'Muito Bom'), (3, 2, 'B', 'Bom'), (3, 3, 'B ', 'Bom (repetido)'), (3, 4, ' ', 'vazio')");
+}
+int matricula;
+using (var db = DBFactory.OpenDbConnection())
+    matricula = db.Select<Orm.AtividadeExtraAluno>(x => x.IdAtividade == teatro && x.IdAluno == 3).Single().Id;
+string Escala() => string.Join(", ", AvaliacaoService.GetEscalaAvaliacao(matricula).Value.Select(e => $"{e.Valor.Trim()}={e.Descricao}"));
+Console.WriteLine("GetEscalaAvaliacao: " + Escala());
+var aval = AvaliacaoService.GetAvaliacaoPorMatricula(matricula).Value;
+Console.WriteLine("GetAvaliacaoPorMatricula: " + string.Join(", ", aval.Select(a => $"period {a.IdMomento} enabled {a.IsEnabled} grade '{a.Nota}' FJ {a.PDAsFaltas.FJ}")));
+aval[0].Nota = "C"; aval[0].NotaDescricao = "Suficiente"; aval[0].Sintese = "Participativa";
+Console.WriteLine($"SaveAvaliacao (grade C, outside the scale): {AvaliacaoService.SaveAvaliacao(aval[0], user, ip).Ok}, now '{AvaliacaoService.GetAvaliacaoPorMatricula(matricula).Value[0].Nota}', GetUser {AvaliacaoService.GetUser(user, ip)}");
+Console.WriteLine("GetEscalaAvaliacao: " + Escala());
+
+// Analysis
+Console.WriteLine("GetMatriculas: " + string.Join(", ", AnaliseService.GetMatriculas(ano).Value.Select(a => $"{a.Nome} {a.Processo} {a.NomeAluno} {a.Turma} state {a.Estado} teachers {a.Tecnicos.Count} slots {a.Horario.Count}")));
+Console.WriteLine("GetAnaliseSumarios(all, 1st week): " + string.Join(", ", AnaliseService.GetAnaliseSumarios(ano, 0, seg, seg.AddDays(6)).Value.Select(s => $"{s.Data:d} {s.Tempo} {s.Tecnico}: {s.Estado}")));
+
+// Billing
+using (var db = DBFactory.OpenDbConnection())
+{
+    db.Execute("UPDATE AtividadeExtraConfigGeral SET Faturacao = true WHERE AnoLetivo = @ano", new { ano });
+    db.Execute("INSERT INTO PlanoFaturacao (AnoLetivo, Descricao) VALUES (@ano, 'Mensalidade'), (@ano, 'Trimestral'), (@anterior, 'Antigo')", new { ano, anterior = ano - 1 });
+}
+Console.WriteLine($"EstaLigadoFaturacao: {FaturacaoService.EstaLigadoFaturacao(ano)}, next year {FaturacaoService.EstaLigadoFaturacao(ano + 1)}");
+Console.WriteLine("GetPlanosFaturacao: " + string.Join(", ", FaturacaoService.GetPlanosFaturacao(ano).Value.Select(pl => $"{pl.Id}={pl.Nome}")));
+Console.WriteLine("ListaAlunosPorAtividade: " + string.Join(", ", FaturacaoService.ListaAlunosPorAtividade(ano).Select(f => $"{f.NomeAtividade}: {f.Processo} {f.NomeAluno} from {f.DataInicio:d}")));
+
+// Imports into the next school year
+AtividadeService.Save(new AtividadeExtra
+{
+    AnoLetivo = ano, Nome = "Música", Tipo = 1, MaxInscricoes = 10,
+    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 4, HoraInicio = DateTime.Today.AddHours(16), HoraFim = DateTime.Today.AddHours(17) } },
+    Anos = new() { new AtividadeExtraAnoEscolar { IdAno = 5 } },
+}, user, ip);
+var musica = AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Música").Id;
+PercursosService.Save(new AtividadeExtraPercurso { AnoLetivo = ano, Nome = "Artes", IdAno = 5, MaxInscricoes = 5, Atividades = new() { new AtividadesPercurso { Id = musica, Obrigatoria = true }, new AtividadesPercurso { Id = xadrez.Id } } }, user, ip);
+string Importar() => string.Join(", ", ImportacoesService.GetPercursosImportar(ano + 1).Value.Select(pi => $"{pi.Nome} valid {pi.Valido} missing [{string.Join(",", pi.AtividadesemFalta)}]"));
+Console.WriteLine("GetPercursosImportar: " + Importar());
+Console.WriteLine($"ImportarAtividadesAnoAnterior (Música): {ImportacoesService.ImportarAtividadesAnoAnterior(new() { new AtividadeToImport { AnoLetivo = ano + 1, IdAtividade = musica, Tecnicos = new() { new AtividadeExtraTecnico { IdProfessor = 2 } } } }, user, ip).Message}");
+var musicaNova = AtividadeService.GetById(AtividadeService.GetAtividades(ano + 1, false).Value.Single().Id).Value;
+Console.WriteLine($"  next year: {musicaNova.Nome}, slots {string.Join(";", musicaNova.Horario.Select(h => $"{h.DiaSemana} {h.HoraInicio:HH:mm}"))}, years {string.Join(",", musicaNova.Anos.Select(a => a.Nome))}, teachers {string.Join(",", musicaNova.Tecnicos.Select(t => t.Nome))}");
+var aImportar = ImportacoesService.GetPercursosImportar(ano + 1).Value;
+Console.WriteLine("GetPercursosImportar: " + Importar());
+aImportar.ForEach(pi => pi.AnoLetivo = ano + 1);
+Console.WriteLine($"ImportarPercursosAnoAnterior: {ImportacoesService.ImportarPercursosAnoAnterior(aImportar, user, ip).Message}, GetUser {ImportacoesService.GetUser(user, ip)}");
+var novo = PercursosService.GetById(PercursosService.GetPercursos(ano + 1).Value.Single().IdPercurso).Value;
+Console.WriteLine($"  next year: {novo.Nome} (year {novo.IdAno}) activities [{string.Join(",", novo.Atividades.Select(a => $"{a.Nome}{(a.Obrigatoria ? " obrigatória" : "")}"))}]; left to import: [{Importar()}]");

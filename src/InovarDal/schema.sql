@@ -91,6 +91,8 @@ CREATE TABLE ConfigInovarAlunos (
 
 CREATE TABLE TipoAvaliacao (
     PK_TipoAvaliacao integer PRIMARY KEY,
+    Tipo integer,
+    IdNivel integer,
     Valor varchar(100),
     Descricao varchar(250)
 );
@@ -306,4 +308,31 @@ CREATE TABLE Sala (
     Pk_Sala serial PRIMARY KEY,
     Abreviatura varchar(50) NOT NULL,
     Activa boolean NOT NULL DEFAULT true
+);
+
+CREATE TABLE PlanoFaturacao (
+    Id serial PRIMARY KEY,
+    AnoLetivo integer NOT NULL,
+    Descricao varchar(250) NOT NULL
+);
+
+CREATE TABLE TabelaAvaliacaoQuantitativaQualitativa (
+    Pk_TabelaAvaliacaoQuantitativaQualitativa serial PRIMARY KEY,
+    Fk_TipoAvaliacao integer NOT NULL,
+    Fk_Escola integer NOT NULL DEFAULT 1,
+    Activo boolean NOT NULL DEFAULT true,
+    Ordem integer NOT NULL DEFAULT 0,
+    Valor varchar(50),
+    Descricao varchar(250)
+);
+
+CREATE TABLE AtividadeExtraAvaliacao (
+    Id serial PRIMARY KEY,
+    IdMomento integer NOT NULL,
+    IdAtividade integer NOT NULL,
+    IdAtividadeAluno integer NOT NULL,
+    Sintese text,
+    Nota varchar(50),
+    NotaDescricao varchar(250),
+    CreatedBy varchar(250), CreatedOn timestamp, ModifiedBy varchar(250), ModifiedOn timestamp
 );

@@ -14,11 +14,8 @@ using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Collections;
-using InovarMais.Core.Extensions.Language;
-using InovarMais.Core.Models;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
-using Relatorios.Alunos.ListagemDeAlunos;
 using ServiceStack.OrmLite;
 using System;
 using System.Collections.Generic;
@@ -26,6 +23,9 @@ using System.Linq;
 using static InovarServices.GLOBAL_.AlunoService;
 using AtividadeExtraTecnico = galnevex.Services.AtividadesExtra.Models.AtividadeExtraTecnico;
 using AtividadeExtraConfigHorario = galnevex.Services.AtividadesExtra.Models.AtividadeExtraConfigHorario;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraAluno = InovarDal.IdentOrmModel.AtividadeExtraAluno;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
 
 namespace galnevex.Services.AtividadesExtra.Services {
     public class AnaliseService {
@@ -195,7 +195,7 @@ namespace galnevex.Services.AtividadesExtra.Services {
             // schedule lookup.
             int? profId = idProf <= 0 ? (int?)null : idProf;
 
-            var horario = HorarioService.GetHorario(anoLetivo, null, profId, inicio, fim, checkFaltas: true).Value;
+            var horario = HorarioService.GetHorario(anoLetivo, null, profId, inicio, fim, comSumario: true).Value;
             // A null or empty schedule gives an empty successful list instead of an error.
             if (horario == null || horario.Count == 0)
                 return Result<List<AtividadeExtraAnaliseSumario>>.FromOk(sumarios);

@@ -22,6 +22,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraAluno = InovarDal.IdentOrmModel.AtividadeExtraAluno;
+using AtividadeExtraConfigTipo = InovarDal.IdentOrmModel.AtividadeExtraConfigTipo;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

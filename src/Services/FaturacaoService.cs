@@ -17,6 +17,8 @@ using galnevex.Services.Responses;
 using Faturacao.Services;
 using ServiceStack.OrmLite;
 using InovarMais.Core.Extensions.Collections;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraAluno = InovarDal.IdentOrmModel.AtividadeExtraAluno;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

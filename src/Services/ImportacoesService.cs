@@ -24,6 +24,12 @@ using ServiceStack.OrmLite;
 using InovarServices.EnsinoBasico;
 
 using galnevex.Services.Responses;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraConfigHorario = InovarDal.IdentOrmModel.AtividadeExtraConfigHorario;
+using AtividadeExtraAnoEscolar = InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar;
+using AtividadeExtraPercurso = InovarDal.IdentOrmModel.AtividadeExtraPercurso;
+using AtividadeExtraTecnico = InovarDal.IdentOrmModel.AtividadeExtraTecnico;
+using AtividadeExtraPercursoAtividade = InovarDal.IdentOrmModel.AtividadeExtraPercursoAtividade;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {

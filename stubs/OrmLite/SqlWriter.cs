@@ -222,6 +222,7 @@ namespace ServiceStack.OrmLite
     public static class Sql
     {
         public static bool In<T, TItem>(T value, IEnumerable<TItem> list) => list.Cast<object>().Contains(value);
+        public static bool In<T>(T value, params object[] list) => list.Contains(value);
         public static T Count<T>(T value) => value;
         public static T Sum<T>(T value) => value;
         public static T Max<T>(T value) => value;

@@ -207,4 +207,15 @@ namespace InovarDal.IdentOrmModel
         public DateTime Inicio { get; set; }
         public DateTime Fim { get; set; }
     }
+
+    /// <summary>A student's grade in an activity for one assessment period (IdMomento).</summary>
+    public class AtividadeExtraAvaliacao : IdentEntity
+    {
+        public int IdMomento { get; set; }
+        public int IdAtividade { get; set; }
+        public int IdAtividadeAluno { get; set; }
+        public string Sintese { get; set; }
+        public string Nota { get; set; }
+        public string NotaDescricao { get; set; }
+    }
 }

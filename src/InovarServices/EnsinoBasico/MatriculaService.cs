@@ -11,5 +11,15 @@ namespace InovarServices.EnsinoBasico
             using (var db = DBFactory.OpenDbConnection())
                 return db.ExecuteScalar<int?>("SELECT PK_Matricula FROM Matricula WHERE IdAluno = @idAluno AND AnoLetivo = @anoLetivo LIMIT 1", new { idAluno, anoLetivo }) ?? 0;
         }
+    
+        /// <summary>
+        /// The school year (IdAno) of the enrolment's student: that of the student's class in the year,
+        /// or 0.
+        /// </summary>
+        public int DaNivelDaMatriculaPonderandoAIdade(int pkMatricula, int anoLetivo)
+        {
+            using (var db = DBFactory.OpenDbConnection())
+                return db.ExecuteScalar<int?>("SELECT t.IdAno FROM Matricula m JOIN AlunoTurma at ON at.IdAluno = m.IdAluno JOIN Turma t ON t.Id = at.IdTurma AND t.AnoLetivo = @anoLetivo WHERE m.PK_Matricula = @pkMatricula LIMIT 1", new { pkMatricula, anoLetivo }) ?? 0;
+        }
     }
 }
