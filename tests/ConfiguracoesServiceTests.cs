@@ -37,7 +37,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
         {
             using (var db = DBFactory.OpenDbConnection())
                 db.Execute("INSERT INTO ConfigInovarAlunos (App, Chave, Valor) VALUES (1, 'ColegioJalsaNo31Maio', '1');" +
-                           "INSERT INTO TipoAvaliacao VALUES (1, 'Quantitativa', NULL), (5, 'Qualitativa', NULL), (7, 'Outra', NULL)");
+                           "INSERT INTO TipoAvaliacao (PK_TipoAvaliacao, Valor, Descricao) VALUES (1, 'Quantitativa', NULL), (5, 'Qualitativa', NULL), (7, 'Outra', NULL)");
             var tipos = ConfiguracoesService.GetConfig(2024).Value.TiposAvaliacao;
             Assert.Equal(new[] { "S/ Avaliação", "Quantitativa", "Qualitativa" }, tipos.Select(t => t.Descricao));
         }
