@@ -3,6 +3,9 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using Dapper;
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.AtividadesExtra.Services;
@@ -269,3 +272,60 @@ aImportar.ForEach(pi => pi.AnoLetivo = ano + 1);
 Console.WriteLine($"ImportarPercursosAnoAnterior: {ImportacoesService.ImportarPercursosAnoAnterior(aImportar, user, ip).Message}, GetUser {ImportacoesService.GetUser(user, ip)}");
 var novo = PercursosService.GetById(PercursosService.GetPercursos(ano + 1).Value.Single().IdPercurso).Value;
 Console.WriteLine($"  next year: {novo.Nome} (year {novo.IdAno}) activities [{string.Join(",", novo.Atividades.Select(a => $"{a.Nome}{(a.Obrigatoria ? " obrigatória" : "")}"))}]; left to import: [{Importar()}]");
+
+// Student queries and choices. The confirmations go to the SMTP server named in ConfigEmail: here a
+// local sink (Debian's python3-aiosmtpd) that keeps each message in a Maildir.
+var correio = Path.Combine(Path.GetTempPath(), $"atividadesextra-correio-{Environment.ProcessId}");
+using var sink = Process.Start("/usr/bin/python3", $"-m aiosmtpd -n -l 127.0.0.1:8025 -c aiosmtpd.handlers.Mailbox {correio}");
+Thread.Sleep(2000);
+using (var db = DBFactory.OpenDbConnection())
+{
+    db.Execute("INSERT INTO ConfigEmail (App, SMTP, PortaSMTP, NomeAmigavel, EmailEscola) VALUES (@app, '127.0.0.1', 8025, 'Escola', 'escola@example.org') ON CONFLICT (App) DO NOTHING", new { app = (int)InovarMais.Core.Shared.AppItem.INOVAR_EB });
+    var ee = db.ExecuteScalar<int>("INSERT INTO EncarregadoEducacao (Nome, Email) VALUES ('Rosa Costa', 'rosa.costa@example.org') RETURNING Id");
+    db.Execute("INSERT INTO Matricula (IdAluno, AnoLetivo, IdEncarregadoEducacao) VALUES (2, @ano, @ee)", new { ano, ee });
+    db.Execute("INSERT INTO ConfigInovarAlunos (App, Chave, Valor) VALUES (@app, 'UsaAtividadesExtra', '1')", new { app = (int)InovarMais.Core.Shared.AppItem.Inovar_Alunos });
+}
+config = ConfiguracoesService.GetConfig(ano).Value;
+config.Periodos.Add(new AtividadeExtraConfigPeriodo { Inicio = DateTime.Today.AddDays(-1), Fim = DateTime.Today.AddDays(10), Tipos = { 1 }, DisponivelPercursos = true, MaxAtividades = 2 });
+ConfiguracoesService.SaveConfig(config, user, ip);
+string Lista(List<AtividadeExtraDoAluno> l) => string.Join(", ", l.Select(a => $"{a.Nome}{(a.Inscrito ? " (inscrito)" : "")}"));
+Console.WriteLine("GetAtividadesParaInscrever(2, year 5): " + Lista(ConsultaService.GetAtividadesParaInscrever(ano, 2, 5).Value));
+Console.WriteLine("GetAtividadesParaInscrever(2, class): " + Lista(ConsultaService.GetAtividadesParaInscrever(ano, 2, 1, InovarMais.Core.Shared.AppItem.INOVAR_EB).Value));
+Console.WriteLine("GetPercursosParaInscrever(2): " + string.Join(", ", ConsultaService.GetPercursosParaInscrever(ano, 2, 5).Value.Select(pc => $"{pc.Nome} [{Lista(pc.Atividades)}]")));
+Console.WriteLine($"Next year (year 6): {ConsultaService.GetAtividadesParaInscreverProximoAno(ano, 2, 5).Value.Count} activities, {ConsultaService.GetPercursosParaInscreverProximoAno(ano, 2, 5).Value.Count} pathways; MostraProximoAnoLetivo {ConsultaService.MostraProximoAnoLetivo(ano)} / {ConsultaService.MostraProximoAnoLetivo(ano + 1)}; ExistemPercursos {ConsultaService.ExistemPercursos(ano)} / {ConsultaService.ExistemPercursos(ano + 2)}");
+var escolha = new AtividadeExtraInscreverAlunoObj { AnoLetivo = ano, IdAluno = 2, IdsAtividadesInscrever = new() { musica } };
+Console.WriteLine($"SaveInscricoes (Música): {ConsultaService.SaveInscricoes(escolha, user, ip).Ok}");
+escolha.IdsAtividadesInscrever = new() { teatro, xadrez.Id, n.Id };
+Console.WriteLine($"SaveInscricoes (three more, max 2): {ConsultaService.SaveInscricoes(escolha, user, ip).Message}");
+var artes = PercursosService.GetById(PercursosService.GetPercursos(ano).Value.Single(pc => pc.Nome == "Artes").IdPercurso).Value;
+PercursosService.SavePercursoInscricao(new() { new() { IdAluno = 2, IdAtividadePercurso = artes.Atividades.Single(a => a.Obrigatoria).IdAtividadePercurso } }, user, ip);
+using (var db = DBFactory.OpenDbConnection())
+    Console.WriteLine("GetInfoPercursosInscrito(2): " + string.Join(", ", ConsultaService.GetInfoPercursosInscrito(db, 2, ano).Select(i => $"pathway {i.IdPercurso} activity {i.IdAtividade}")));
+Console.WriteLine("GetTodasInscricoesAluno(2): " + Lista(ConsultaService.GetTodasInscricoesAluno(2, ano).Value));
+Console.WriteLine("GetHistoricoInscricoes(2): " + string.Join(", ", ConsultaService.GetHistoricoInscricoes(2, ano).Value.Select(h => $"{h.Atividade}{h.Percurso} {h.Estado}")));
+Thread.Sleep(500);
+foreach (var mensagem in Directory.GetFiles(Path.Combine(correio, "new")))
+{
+    var texto = File.ReadAllText(mensagem);
+    var corpo = texto.Substring(texto.IndexOf("\n\n", StringComparison.Ordinal) + 2).Replace("\n", "");
+    Console.WriteLine($"Mail to {texto.Split('\n').First(l => l.StartsWith("To:")).Substring(4)}: {System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(corpo)), "<[^>]+>", " "))}");
+}
+sink.Kill();
+escolha.IdsAtividadesInscrever = new() { teatro };
+Console.WriteLine($"SaveInscricoes (Teatro, no SMTP server): {ConsultaService.SaveInscricoes(escolha, user, ip).Ok}");
+using (var db = DBFactory.OpenDbConnection())
+    foreach (var log in db.Query("SELECT Para, Resultado FROM EmailLog ORDER BY Id"))
+        Console.WriteLine($"EmailLog: {log.para}: {log.resultado}");
+
+// The student's evaluations for the term reports (type 1 keeps an evaluation record)
+using (var db = DBFactory.OpenDbConnection())
+    db.Execute("UPDATE AtividadeExtraConfigTipo SET RegistoAvaliacao = true WHERE AnoLetivo = @ano AND Tipo = 1", new { ano });
+var momento = InovarServices.Semestres.MomentosAvaliacaoHelper.GetMomentosOuPeriodosByAnoLetivo(ano).First();
+Console.WriteLine($"GetAvaliacaoAluno(3): {string.Join(", ", ConsultaService.GetAvaliacaoAluno(3, ano).Value.Select(a => $"{a.Nome} period {a.IdMomento} '{a.Nota}'"))}; period {momento.Id}: {ConsultaService.GetAvaliacaoAluno(3, ano, momento.Id).Value.Count}, at its end: {ConsultaService.GetAvaliacaoAluno(3, ano, momento.Id, momento.Fim).Value.Count}");
+Console.WriteLine($"GetAvaliacaoAlunoComRegistoAvaliacao(3): {ConsultaService.GetAvaliacaoAlunoComRegistoAvaliacao(3, ano, momento.Fim).Count}");
+Console.WriteLine("GetAtividadesParaRelatorioPeriodo(3): " + string.Join(", ", ConsultaService.GetAtividadesParaRelatorioPeriodo(3, ano, momento.Id, "1.º Período").Select(f => $"{f.Nome} {f.Periodo}: planned {f.APrevistas} given {f.ADadas} attended {f.AAssistidas} FI {f.FInjustificadas} FJ {f.FJustificadas} note {f.Nota}")));
+var tabela = new System.Data.DataTable();
+foreach (var coluna in new[] { "Disciplina", "SinteseDescritiva", "Avaliacao_Qualitativa", "F_Justificadas", "F_InJustificadas", "F_Total" })
+    tabela.Columns.Add(coluna);
+ConsultaService.GetAvaliacaoParaReports(ref tabela, 3, ano, momento.Id, momento.Inicio, momento.Fim, true);
+Console.WriteLine("GetAvaliacaoParaReports(3): " + string.Join(", ", tabela.Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray))));

@@ -27,5 +27,7 @@ namespace InovarServices
         public bool ColegioJalsaNo31Maio() => Ligado(nameof(ColegioJalsaNo31Maio));
 
         public bool NorvoVex31Maio() => Ligado(nameof(NorvoVex31Maio));
+
+        public bool UsaAtividadesExtra() => Ligado(nameof(UsaAtividadesExtra));
     }
 }

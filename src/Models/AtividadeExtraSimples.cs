@@ -27,5 +27,8 @@ namespace galnevex.Services.AtividadesExtra.Models
         public DateTime? DataFim { get; set; }
         public int IdAtividade { get; set; }
         public int IdAtividadeAluno { get; set; }
+        public int Tipo { get; set; }
+        public string Nota { get; set; }
+        public string NotaDescricao { get; set; }
     }
 }

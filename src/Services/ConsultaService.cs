@@ -10,7 +10,6 @@
  * the evaluation and absence rows for term reports, the latter only when the activities feature is
  * switched on.
  */
-using Faturacao.Tabelas2017;
 using ServiceStack.OrmLite;
 using Telerik.Reporting;
 using galnevex.Services.AtividadesExtra.Models;
@@ -32,6 +31,12 @@ using static InovarDal.IdentDataConnection;
 using AtividadeExtraConfigHorario = InovarDal.IdentOrmModel.AtividadeExtraConfigHorario;
 using AtividadeExtraConfigTipo = InovarDal.IdentOrmModel.AtividadeExtraConfigTipo;
 using AtividadeExtraPercursoInscricao = InovarDal.IdentOrmModel.AtividadeExtraPercursoInscricao;
+using AtividadeExtraAluno = InovarDal.IdentOrmModel.AtividadeExtraAluno;
+using AtividadeExtra = InovarDal.IdentOrmModel.AtividadeExtra;
+using AtividadeExtraTecnico = InovarDal.IdentOrmModel.AtividadeExtraTecnico;
+using AtividadeExtraAnoEscolar = InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar;
+using AtividadeExtraPercurso = InovarDal.IdentOrmModel.AtividadeExtraPercurso;
+using AtividadeExtraConfigPeriodo = InovarDal.IdentOrmModel.AtividadeExtraConfigPeriodo;
 
 namespace galnevex.Services.AtividadesExtra.Services
 {
