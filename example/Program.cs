@@ -329,3 +329,25 @@ foreach (var coluna in new[] { "Disciplina", "SinteseDescritiva", "Avaliacao_Qua
     tabela.Columns.Add(coluna);
 ConsultaService.GetAvaliacaoParaReports(ref tabela, 3, ano, momento.Id, momento.Inicio, momento.Fim, true);
 Console.WriteLine("GetAvaliacaoParaReports(3): " + string.Join(", ", tabela.Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray))));
+
+// Reports: each exported document holds the rows computed from the database
+int turma5A;
+using (var db = DBFactory.OpenDbConnection())
+{
+    turma5A = db.ExecuteScalar<int>("SELECT Id FROM Turma WHERE AnoLetivo = @ano AND Nome = 'A'", new { ano });
+    db.Execute("INSERT INTO Escola (Id, Nome) VALUES (1, 'Escola Básica do Vale') ON CONFLICT DO NOTHING; INSERT INTO Configuracao (Fk_Escola, OrdenarPautasAlfabeticamente) VALUES (1, true) ON CONFLICT DO NOTHING");
+    using var foto = new System.Drawing.Bitmap(4, 3);
+    using var png = new MemoryStream();
+    foto.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+    db.Execute("INSERT INTO Imagem (Fk_Aluno, ImagemX) VALUES (1, @foto), (3, @mal)", new { foto = png.ToArray(), mal = new byte[] { 1, 2, 3 } });
+}
+void Documento(string job, byte[] bytes) => Console.WriteLine($"{job}:\n  " + System.Text.Encoding.UTF8.GetString(bytes).TrimEnd().Replace("\n", "\n  "));
+var turmas = new List<galnevex.Services.Models.TurmaSimplesModel> { new() { App = InovarMais.Core.Shared.AppItem.INOVAR_EB, IdTurma = turma5A } };
+Documento("GetAlunoRelatorio(1)", ReportService.GetAlunoRelatorio(new() { 1 }, ano));
+Documento("GetTurmaRelatorio(5 A)", ReportService.GetTurmaRelatorio(turmas, ano));
+Documento("GetTurmaACERelatorio(5 A)", ReportService.GetTurmaACERelatorio(turmas, ano));
+Documento($"GetAlunosAtividadeRelatorio(Teatro, {seg:MM/yyyy})", ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, seg.Year, seg.Month));
+Documento("GetRelacaoAlunosFotosRelatorio(Teatro)", ReportService.GetRelacaoAlunosFotosRelatorio(new() { teatro }, ano, (ids, dados, motivo) => Console.WriteLine($"SaveLogRGPD: [{string.Join(",", ids)}] {string.Join(",", dados)}: {motivo}")));
+Console.WriteLine("GetAlunosComAtividades: " + string.Join(", ", ReportService.GetAlunosComAtividades(ano).Value.Select(a => $"{a.Processo} {a.Nome} {a.Ano} {a.Turma}")));
+Console.WriteLine("GetTurmasComAtividades: " + string.Join(", ", ReportService.GetTurmasComAtividades(ano).Value.Select(t => $"{t.Ano} {t.Turma} ({t.Escola})")));
+Console.WriteLine("GetLinha(3): " + string.Join(", ", ReportService.GetLinha(3, ano, InovarServices.EnsinoBasico.UtilService.HashProcessosENomesAlunos(new[] { 3 })).Select(l => $"{l.Nome}: {l.Atividade} ({l.Tipo}) {l.Dia1} {l.Hora1} from {l.DataInicio} teachers {l.TecnicoProfOrientador1}, {l.TecnicoProfOrientador2}")));

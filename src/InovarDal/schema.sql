@@ -41,7 +41,25 @@ CREATE TABLE Turma (
 CREATE TABLE AlunoTurma (
     Id serial PRIMARY KEY,
     IdAluno integer NOT NULL,
-    IdTurma integer NOT NULL
+    IdTurma integer NOT NULL,
+    Ordem integer NOT NULL DEFAULT 0,
+    Situacao integer NOT NULL DEFAULT 1
+);
+
+CREATE TABLE Escola (
+    Id integer PRIMARY KEY,
+    Nome varchar(250) NOT NULL
+);
+
+CREATE TABLE Configuracao (
+    Fk_Escola integer PRIMARY KEY,
+    OrdenarPautasAlfabeticamente boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE Imagem (
+    Id serial PRIMARY KEY,
+    Fk_Aluno integer NOT NULL,
+    ImagemX bytea
 );
 
 CREATE TABLE EncarregadoEducacao (

@@ -105,6 +105,13 @@ namespace galnevex.Services.AtividadesExtra.Services
             }
         }
 
+        /// <summary>Every summary of the activity.</summary>
+        public static Result<List<AtividadeExtraSumario>> GetByAtividade(int idAtividade)
+        {
+            using (var db = DBFactory.OpenDbConnection())
+                return Result<List<AtividadeExtraSumario>>.FromOk(GetFromDB(db, idAtividade, null, DateTime.MinValue, DateTime.MaxValue));
+        }
+
         /// <summary>
         /// The summaries dated from inicio to fim, of one activity and/or signed by one teacher
         /// when these are given.

@@ -51,6 +51,20 @@ namespace SubSonic
                + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "")
                + (order.Count > 0 ? " ORDER BY " + string.Join(", ", order) : "");
 
+        /// <summary>The rows in a DataSet of one table.</summary>
+        public DataSet ExecuteDataSet()
+        {
+            var set = new DataSet();
+            using (var db = open())
+            using (var reader = db.ExecuteReader(BuildSqlStatement(), parameters))
+            {
+                var table = new DataTable();
+                table.Load(reader);
+                set.Tables.Add(table);
+            }
+            return set;
+        }
+
         public T ExecuteAsCollection<T>() where T : AbstractList, new()
         {
             var list = new T();
@@ -68,6 +82,7 @@ namespace SubSonic
         internal Constraint(SqlQuery query, string column) { this.query = query; this.column = column; }
 
         public SqlQuery IsEqualTo(object value) => query.Add(column, "=", value);
+        public SqlQuery In(System.Collections.IEnumerable values) => query.Add(column, "IN", values.Cast<object>().ToList());
     }
 
     /// <summary>A list of the rows of one DAL class.</summary>

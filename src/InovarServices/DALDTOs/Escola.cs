@@ -16,3 +16,31 @@ namespace InovarServices.DALDTOs
         public int IdNivel { get; set; }
     }
 }
+
+namespace InovarServices.DALDTOs
+{
+    /// <summary>A student placed in a class.</summary>
+    public class DTOAlunoMatriculaSimples
+    {
+        public int IdAluno { get; set; }
+        public string Nome { get; set; }
+        public int NumeroOrdem { get; set; }
+        public int Processo { get; set; }
+        public int IdMatricula { get; set; }
+    }
+
+    /// <summary>A student on a photo roster.</summary>
+    public class DTOAlunoRelacaoTurma
+    {
+        public int Processo { get; set; }
+        public string Nome { get; set; }
+        public byte[] Foto { get; set; }
+    }
+
+    /// <summary>A school of the group (table Escola).</summary>
+    public class DTOEscola
+    {
+        public int Id { get; set; }
+        public string NomeEscola { get; set; }
+    }
+}

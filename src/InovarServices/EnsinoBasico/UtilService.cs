@@ -27,6 +27,14 @@ namespace InovarServices.EnsinoBasico
                 return db.Query<(int Id, int Processo, string Nome)>("SELECT Id, Processo, Nome FROM Aluno WHERE Id IN @ids", new { ids })
                     .ToDictionary(x => x.Id, x => Tuple.Create(x.Processo, x.Nome));
         }
+
+        /// <summary>School id to the school (table Escola), for the ids found.</summary>
+        public static Dictionary<int, InovarServices.DALDTOs.DTOEscola> HashEscolaAgrupamento(IEnumerable<int> idsEscolas)
+        {
+            var ids = idsEscolas.Distinct().ToArray();
+            using (var db = DBFactory.OpenDbConnection())
+                return db.Query<InovarServices.DALDTOs.DTOEscola>("SELECT Id, Nome AS NomeEscola FROM Escola WHERE Id IN @ids", new { ids }).ToDictionary(x => x.Id);
+        }
             /// <summary>Student id to name, for the ids found in table Aluno.</summary>
         public static Dictionary<int, string> HashNomesAlunos(IEnumerable<int> idsAlunos)
             => HashProcessosENomesAlunos(idsAlunos).ToDictionary(x => x.Key, x => x.Value.Item2);

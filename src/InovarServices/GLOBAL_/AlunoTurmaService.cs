@@ -16,12 +16,16 @@ namespace InovarServices.GLOBAL_
             public int IdAno { get; set; }
             public string AnoAluno { get; set; }
             public int IdEscola { get; set; }
+            /// <summary>The name of the class's school year, e.g. "5.º ano".</summary>
+            public string Ano { get; set; }
+            /// <summary>The application the class belongs to: every class here is basic education's.</summary>
+            public InovarMais.Core.Shared.AppItem Aplicacao { get; set; } = InovarMais.Core.Shared.AppItem.INOVAR_EB;
 
             /// <summary>The class name after its school year, e.g. "5 A" with a space.</summary>
             public string GetNomeTurmaComAno(string separador) => AnoAluno + separador + Turma;
         }
 
-        private const string Sql = "SELECT at.IdAluno, t.Id AS IdTurma, t.Nome AS Turma, t.IdAno, a.NomeAbreviadoParaTurma AS AnoAluno, t.IdEscola " +
+        private const string Sql = "SELECT at.IdAluno, t.Id AS IdTurma, t.Nome AS Turma, t.IdAno, a.NomeAbreviadoParaTurma AS AnoAluno, t.IdEscola, a.Nome AS Ano " +
                                    "FROM AlunoTurma at JOIN Turma t ON t.Id = at.IdTurma JOIN AnoEscolar a ON a.IdAno = t.IdAno " +
                                    "WHERE t.AnoLetivo = @anoLetivo AND at.IdAluno IN @ids ORDER BY t.Id";
 
