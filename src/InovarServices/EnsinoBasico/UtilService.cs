@@ -32,6 +32,7 @@ namespace InovarServices.EnsinoBasico
         public static Dictionary<int, InovarServices.DALDTOs.DTOEscola> HashEscolaAgrupamento(IEnumerable<int> idsEscolas)
         {
             var ids = idsEscolas.Distinct().ToArray();
+            if (ids.Length == 0) return new Dictionary<int, InovarServices.DALDTOs.DTOEscola>();
             using (var db = DBFactory.OpenDbConnection())
                 return db.Query<InovarServices.DALDTOs.DTOEscola>("SELECT Id, Nome AS NomeEscola FROM Escola WHERE Id IN @ids", new { ids }).ToDictionary(x => x.Id);
         }
