@@ -101,7 +101,6 @@ var ana = inscritos.Single(a => a.IdAluno == 1);
 AlunosService.AtualizarObservacoes(ana.Id, "Traz touca", user, ip);
 Console.WriteLine($"Matricular (activity): {AlunosService.Matricular(n.Id, DateTime.Today, user, ip).Message}");
 Console.WriteLine("GetMatriculados: " + string.Join(", ", AlunosService.GetMatriculados(n.Id).Value.Select(a => $"{a.Nome} desde {a.DataInicio:d} obs={a.Observacoes}")));
-Console.WriteLine($"GetAll: {string.Join("; ", AtividadeService.GetAll(ano).Value.Select(a => $"{a.Nome} {a.TotalInscricoes}/{a.MaxInscricoes} espera {a.TotalListaEspera} in period {a.InPeriodoInscricao}"))}");
 var ids = new List<int> { n.Id };
 Console.WriteLine($"Totals: GetTotalInscricoes {AlunosService.GetTotalInscricoes(n.Id)}, GetTotalAlunosAtividade {AlunosService.GetTotalAlunosAtividade(n.Id)}, GetIdsAlunosInscritos [{string.Join(",", AlunosService.GetIdsAlunosInscritos(n.Id))}], GetTotalAlunosAtividades {AlunosService.GetTotalAlunosAtividades(ids)[n.Id]}, GetTotalInscricoesAtividades {AlunosService.GetTotalInscricoesAtividades(ids)[n.Id]}, GetTotalInscricoesAtivasAtividades {AlunosService.GetTotalInscricoesAtivasAtividades(ids)[n.Id]}, GetTotalListaEsperaAtividades {AlunosService.GetTotalListaEsperaAtividades(ids).GetValueOrDefault(n.Id)}, GetTotaisPorHorario {AlunosService.GetTotaisPorHorario(ids).Count}");
 Console.WriteLine($"GetIdsAtividades: {string.Join(",", AlunosService.GetIdsAtividades(new() { ana.Id }))}");
@@ -115,6 +114,7 @@ var bruno = inscritos.Single(a => a.IdAluno == 2);
 Console.WriteLine($"RemoverMatricula: {AlunosService.RemoverMatricula(bruno.Id, user, ip).Ok}, UpdateCancelar: {AlunosService.UpdateCancelar(bruno.Id, user, ip).Ok}");
 using (var db = DBFactory.OpenDbConnection())
     Console.WriteLine($"CancelarInscricoes: {AlunosService.CancelarInscricoes(db, new() { inscritos.Single(a => a.IdAluno == 3).Id }, user, ip).Ok}");
+Console.WriteLine($"GetAll: {string.Join("; ", AtividadeService.GetAll(ano).Value.Select(a => $"{a.Nome} {a.TotalInscricoes}/{a.MaxInscricoes} espera {a.TotalListaEspera} canceladas {a.TotalCanceladas} in period {a.InPeriodoInscricao}"))}");
 Console.WriteLine($"RemoverInscricao: {AlunosService.RemoverInscricao(bruno.Id, user, ip).Ok}");
 Console.WriteLine($"PodeApagarAtividade: {AtividadeService.PodeApagarAtividade(n.Id).Message}");
 
@@ -182,9 +182,10 @@ using (var db = DBFactory.OpenDbConnection())
     db.Execute("INSERT INTO OrganizacaoPeriodo (AnoLetivo, DesignacaoCurta, Inicio, Fim) VALUES (@ano, '1.º P', @i, @f)", new { ano, i = DateTime.Today.AddDays(-30), f = seg.AddDays(60) });
     foreach (var aula in aulas)
     {
-        var s = new Orm.AtividadeExtraSumario { IdAtividade = teatro, Data = aula.Inicio.Date, HoraInicio = aula.Inicio.ToString("HH:mm"), HoraFim = aula.Fim.ToString("HH:mm"), Texto = "Improvisação" };
+        var s = new Orm.AtividadeExtraSumario { IdAtividade = teatro, IdProfessor = 1, Data = aula.Inicio.Date, HoraInicio = aula.Inicio.ToString("HH:mm"), HoraFim = aula.Fim.ToString("HH:mm"), Texto = "Improvisação" };
         db.Insert(s, user);
         db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 1, Presente = true }, user);
+        if (aula == aulas[0]) db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 2, Presente = false }, user);
         var faltas = new List<AlunoFaltas> { new() { IdAluno = 1, Faltas = new() { new Falta { IdTipoFalta = 1 } } } };
         if (aula == aulas[0]) faltas.Add(new() { IdAluno = 3, Faltas = new() { new Falta { IdTipoFalta = 2 } } });
         SumariosService.SaveSumarioFaltas(db, s.Id, faltas, user);
@@ -201,7 +202,7 @@ var j2 = justificar.Last();
 j2.Faltas.ForEach(f => f.IdTipoFalta = 4);
 j2.SetMotiveID(3);
 Console.WriteLine($"SaveFaltasJustificar ({j2.Data:d}): {FaltasService.SaveFaltasJustificar(j2, user).Ok} -> {Menu()}");
-Console.WriteLine("GetFaltas(1): " + string.Join(", ", ConsultaFaltasService.GetFaltas(ano, 1).Select(f => $"{f.DiaSemana} {f.Data:d} {f.Atividade} {f.Tipo}")));
+Console.WriteLine("GetFaltas(1): " + string.Join(", ", ConsultaFaltasService.GetFaltas(ano, 1).Select(f => $"{f.DiaSemana} {f.Data:d} {f.Atividade} {f.Tipo} teacher {f.IdAtividadeProf}")));
 var tot = ConsultaFaltasService.GetTotaisFaltas(ano, 3);
 Console.WriteLine($"GetTotaisFaltas(3): total {tot.Total}, FI {tot.TotalFI}");
 Console.WriteLine("GetAssiduidade(3): " + string.Join(", ", ConsultaFaltasService.GetAssiduidade(ano, 3).Select(a => $"{a.NomeAtividade} FI={a.FI} FM={a.FM} [{string.Join(",", a.Faltas.Select(f => f.Hora))}]")));
@@ -343,7 +344,7 @@ using (var db = DBFactory.OpenDbConnection())
 }
 void Documento(string job, byte[] bytes) => Console.WriteLine($"{job}:\n  " + System.Text.Encoding.UTF8.GetString(bytes).TrimEnd().Replace("\n", "\n  "));
 var turmas = new List<galnevex.Services.Models.TurmaSimplesModel> { new() { App = InovarMais.Core.Shared.AppItem.INOVAR_EB, IdTurma = turma5A } };
-Documento("GetAlunoRelatorio(1)", ReportService.GetAlunoRelatorio(new() { 1 }, ano));
+Documento("GetAlunoRelatorio(1, 99: no student)", ReportService.GetAlunoRelatorio(new() { 1, 99 }, ano));
 Documento("GetTurmaRelatorio(5 A)", ReportService.GetTurmaRelatorio(turmas, ano));
 Documento("GetTurmaACERelatorio(5 A)", ReportService.GetTurmaACERelatorio(turmas, ano));
 Documento($"GetAlunosAtividadeRelatorio(Teatro, {seg:MM/yyyy})", ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, seg.Year, seg.Month));

@@ -56,6 +56,11 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.Equal(Ano, AtividadeService.GetAnoLetivo(id));
             Assert.Equal(new[] { "Xadrez" }, AtividadeService.GetByIds(new() { id }).Value.Select(x => x.Nome));
             Assert.Equal(2, AtividadeService.GetProfessores().Value.Count);
+
+            using (var db = DBFactory.OpenDbConnection())
+                db.Execute("INSERT INTO AtividadeExtraAluno (IdAtividade, IdAluno, DataInscricao, Cancelada, ListaEspera) VALUES (@id, 1, now(), false, false), (@id, 2, now(), true, false), (@id, 3, now(), false, true)", new { id });
+            var item = AtividadeService.GetAll(Ano).Value.Single();
+            Assert.Equal((1, 1, 1), (item.TotalInscricoes, item.TotalCanceladas, item.TotalListaEspera));
         }
 
         [Fact]

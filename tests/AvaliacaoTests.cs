@@ -118,10 +118,15 @@ namespace galnevex.Services.AtividadesExtra.Tests
                 var s = new Orm.AtividadeExtraSumario { IdAtividade = atividade, Data = new DateTime(2025, 1, 7), HoraInicio = "14:30", HoraFim = "15:30", Texto = "Improvisação" };
                 db.Insert(s, "u");
                 db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 1, Presente = true }, "u");
+                // The next lesson: teacher 2 present, teacher 1 absent.
+                s = new Orm.AtividadeExtraSumario { IdAtividade = atividade, Data = new DateTime(2025, 1, 14), HoraInicio = "14:30", HoraFim = "15:30", Texto = "Leitura" };
+                db.Insert(s, "u");
+                db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 1, Presente = false }, "u");
+                db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 2, Presente = true }, "u");
             }
 
             var linhas = AnaliseService.GetAnaliseSumarios(Ano, 0, HorariosTests.Seg, HorariosTests.Seg.AddDays(20)).Value;
-            Assert.Equal(new[] { "Elaborado", "Não assinado", "Não elaborado", "Não elaborado", "Não elaborado", "Não elaborado" },
+            Assert.Equal(new[] { "Elaborado", "Elaborado", "Falta", "Não assinado", "Não elaborado", "Não elaborado" },
                 linhas.Select(l => l.Estado).OrderBy(x => x));
             var rui = AnaliseService.GetAnaliseSumarios(Ano, 1, HorariosTests.Seg, HorariosTests.Seg.AddDays(1)).Value.Single();
             Assert.Equal((new DateTime(2025, 1, 7), "14:30 - 15:30", "Improvisação", "Elaborado"), (rui.Data, rui.Tempo, rui.Sumario, rui.Estado));

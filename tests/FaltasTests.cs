@@ -15,7 +15,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
     public class FaltasTests : DbTest
     {
         private readonly int atividade;
-        // Tuesdays 7 and 21 January 2025, 14:30-15:30; the 14th is a holiday.
+        // Tuesdays 7 and 21 January 2025, 14:30-15:30 (teachers 1 and 2); the 14th is a holiday.
         private readonly List<int> sumarios = new List<int>();
 
         public FaltasTests()
@@ -30,7 +30,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
                 Assert.True(HorariosTests.Gerar(HorariosTests.Slot(atividade)).Ok);
                 foreach (var d in new[] { 7, 21 })
                 {
-                    var s = new Orm.AtividadeExtraSumario { IdAtividade = atividade, Data = new DateTime(2025, 1, d), HoraInicio = "14:30", HoraFim = "15:30" };
+                    var s = new Orm.AtividadeExtraSumario { IdAtividade = atividade, IdProfessor = d == 7 ? 1 : 2, Data = new DateTime(2025, 1, d), HoraInicio = "14:30", HoraFim = "15:30" };
                     db.Insert(s, "u");
                     sumarios.Add(s.Id);
                 }
@@ -59,7 +59,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
 
             var totais = ConsultaFaltasService.GetTotaisFaltas(Ano, 1);
             Assert.Equal((2, 1), (totais.Total, totais.TotalFI));
-            Assert.Equal(new[] { "Justificada", "Injustificada" }, ConsultaFaltasService.GetFaltas(Ano, 1).OrderBy(f => f.Data).Select(f => f.Tipo));
+            Assert.Equal(new[] { ("Justificada", 1), ("Injustificada", 2) }, ConsultaFaltasService.GetFaltas(Ano, 1).OrderBy(f => f.Data).Select(f => (f.Tipo, f.IdAtividadeProf)));
             var relatorio = ConsultaFaltasService.GetFaltasRelatorio(Ano, 1, new DateTime(2025, 1, 1), new DateTime(2025, 1, 31)).Single();
             Assert.Equal(("21/01/2025", "Teatro", "14:30 - 15:30"), (relatorio.Data, relatorio.Disciplina, relatorio.Hora));
             Assert.Empty(ConsultaFaltasService.GetFaltasRelatorio(Ano, 1, new DateTime(2025, 1, 1), new DateTime(2025, 1, 20)));

@@ -52,6 +52,16 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.All(eventos, e => Assert.Equal(2, e.IdProfessores.Count));
             Assert.Equal("Teatro - S1", eventos[0].Descricao);
             Assert.Equal(2, HorarioService.GetHorarioTecnico(Ano, 1, Seg, Seg.AddDays(20), false).Value.Count);
+
+            // Writing limit 60 minutes, edit limit unrestricted: a later lesson without a summary
+            // is still refused after one with a summary.
+            using (var db = DBFactory.OpenDbConnection())
+                db.Execute("UPDATE AtividadeExtraConfigGeral SET NumMinutosEscritaSumario = 60, NumMinutosEditaSumario = 0;" +
+                           "INSERT INTO AtividadeExtraSumario (IdAtividade, Data, HoraInicio, HoraFim) VALUES (@Atividade, '2025-01-07', '14:30', '15:30')", new { Atividade });
+            var tecnico = HorarioService.GetHorarioTecnico(Ano, 1, Seg, Seg.AddDays(20), false).Value.OrderBy(e => e.Inicio).ToList();
+            Assert.True(tecnico[0].PodeEscreverSumario.Ok);
+            Assert.False(tecnico[1].PodeEscreverSumario.Ok);
+            Assert.Contains("terminou em", tecnico[1].PodeEscreverSumario.Message);
         }
 
         [Fact]

@@ -41,9 +41,15 @@ namespace galnevex.Services.AtividadesExtra.Tests
         [Fact]
         public void The_student_and_class_timetables_list_each_matriculated_enrolment()
         {
-            var aluno = Texto(ReportService.GetAlunoRelatorio(new() { 1, 2 }, Ano));
+            using (var db = DBFactory.OpenDbConnection())
+                db.Execute("INSERT INTO Aluno (Id, Processo, Nome) VALUES (4, 1004, 'Duarte')");
+            // Duarte has no class that year and 99 is no student: both still get a page, with an empty class.
+            var aluno = Texto(ReportService.GetAlunoRelatorio(new() { 1, 2, 4, 99 }, Ano));
             var paginas = aluno.Split("== ", StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(2, paginas.Length);
+            Assert.Equal(4, paginas.Length);
+            Assert.Contains("Aluno: Duarte\n", paginas[2]);
+            Assert.Contains("Turma: \n", paginas[2]);
+            Assert.Contains("Numero: 0\n", paginas[3]);
             Assert.Contains("Aluno: Ana\n", paginas[0]);
             Assert.Contains("Turma: 5 A\n", paginas[0]);
             Assert.Contains("AnoLetivo: 2025/2026", paginas[0]);

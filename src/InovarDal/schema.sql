@@ -280,6 +280,7 @@ CREATE TABLE AtividadeExtraHorario (
 CREATE TABLE AtividadeExtraSumario (
     Id serial PRIMARY KEY,
     IdAtividade integer NOT NULL,
+    IdProfessor integer NOT NULL DEFAULT 0,
     Numero integer NOT NULL DEFAULT 0,
     Data timestamp NOT NULL,
     HoraInicio varchar(5),

@@ -195,7 +195,7 @@ namespace galnevex.Services.AtividadesExtra.Services {
             // schedule lookup.
             int? profId = idProf <= 0 ? (int?)null : idProf;
 
-            var horario = HorarioService.GetHorario(anoLetivo, null, profId, inicio, fim, comSumario: true).Value;
+            var horario = HorarioService.GetHorario(anoLetivo, null, profId, inicio, fim, checkFaltas: true).Value;
             // A null or empty schedule gives an empty successful list instead of an error.
             if (horario == null || horario.Count == 0)
                 return Result<List<AtividadeExtraAnaliseSumario>>.FromOk(sumarios);

@@ -425,11 +425,11 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             var feriados = InovarServices.GLOBAL_.FeriadosService.DaFeriadosAnoLetivoGuardadosAsDictionary(anoLetivo);
 
-            bool temSumario = false;
-            int limiteDepois = config.NumMinutosEscritaSumario;
-
             foreach (var h in hor.Value)
             {
+                bool temSumario = false;
+                int limiteDepois = config.NumMinutosEscritaSumario;
+
                 // An event that already has a summary is checked against the edit limit instead of
                 // the writing limit, and Pode is told it is an edit.
                 if (h.IdSumario.HasValue && h.IdSumario.Value > 0)
@@ -580,7 +580,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// turns into an empty list.
         /// </summary>
         public static Result<List<AtividadeExtraHorario>> GetHorario(int anoLetivo, int? idAtividade, int? idProfessor, DateTime inicio, DateTime fim,
-            bool comSumario = false)
+            bool comSumario = false, bool checkFaltas = false)
         {
             var ret = new List<AtividadeExtraHorario>();
 
@@ -625,6 +625,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             // For each summary, the list of teacher Ids in its signatures, used below to tell
             // whether this row's teacher signed it.
             var hashAssinaturas = SumariosService.HashAssinaturasBySumario(sumarios.Select(x => x.Id).Distinct().ToList());
+            // With checkFaltas, the teachers that a summary records as not present.
+            var ausentes = checkFaltas ? DBFactory.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraSumarioProfessor>(x => Sql.In(x.IdSumario, sumarios.Select(z => z.Id).ToList()) && !x.Presente) : new List<InovarDal.IdentOrmModel.AtividadeExtraSumarioProfessor>();
 
             foreach (var h in hor)
             {
@@ -642,13 +644,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                 if (sumario != null)
                 {
                     newHor.IdSumario = sumario.Id;
-                    if (comSumario)
+                    if (comSumario || checkFaltas)
                     {
-                        // The summary text is copied only when comSumario is set, with a null text
-                        // turned into an empty string.
+                        // The summary text is copied only when comSumario or checkFaltas is set, with
+                        // a null text turned into an empty string.
                         newHor.Sumario = sumario.Texto == null ? "" : sumario.Texto;
                     }
                     newHor.TemSumarioDoProfessor = hashAssinaturas.Try(sumario.Id, new List<int>()).Contains(h.IdProfessor);
+                    newHor.TemFaltaProfessor = ausentes.Any(x => x.IdSumario == sumario.Id && x.IdProfessor == h.IdProfessor);
                 }
 
                 newHor.Id = h.Id;

@@ -96,7 +96,7 @@ namespace ServiceStack.OrmLite
         private string Scalar(Expression e)
         {
             e = StripConvert(e);
-            if (!UsesParameter(e)) return Value(Evaluate(e));
+            if (!UsesParameter(e) && !(e is MethodCallExpression sql && sql.Method.DeclaringType == typeof(Sql))) return Value(Evaluate(e));
             switch (e)
             {
                 case MemberExpression m when IsParameterMember(m):

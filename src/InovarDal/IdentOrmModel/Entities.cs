@@ -175,6 +175,7 @@ namespace InovarDal.IdentOrmModel
     public class AtividadeExtraSumario : IdentEntity
     {
         public int IdAtividade { get; set; }
+        public int IdProfessor { get; set; }
         public int Numero { get; set; }
         public DateTime Data { get; set; }
         public string HoraInicio { get; set; }

@@ -21,8 +21,8 @@ namespace InovarServices.GLOBAL_
             /// <summary>The application the class belongs to: every class here is basic education's.</summary>
             public InovarMais.Core.Shared.AppItem Aplicacao { get; set; } = InovarMais.Core.Shared.AppItem.INOVAR_EB;
 
-            /// <summary>The class name after its school year, e.g. "5 A" with a space.</summary>
-            public string GetNomeTurmaComAno(string separador) => AnoAluno + separador + Turma;
+            /// <summary>The class name after its school year, e.g. "5 A" with a space; null without a class.</summary>
+            public string GetNomeTurmaComAno(string separador) => Turma == null ? null : AnoAluno + separador + Turma;
         }
 
         private const string Sql = "SELECT at.IdAluno, t.Id AS IdTurma, t.Nome AS Turma, t.IdAno, a.NomeAbreviadoParaTurma AS AnoAluno, t.IdEscola, a.Nome AS Ano " +
@@ -42,7 +42,7 @@ namespace InovarServices.GLOBAL_
                 return db.Query<TurmaAluno>(Sql, new { anoLetivo, ids }).GroupBy(x => x.IdAluno).ToDictionary(g => g.Key, g => g.First());
         }
 
-        /// <summary>The student's class in the year, or null.</summary>
-        public static TurmaAluno GetTurmaAluno(int idAluno, int anoLetivo) => GetTurmasAlunos(new[] { idAluno }, anoLetivo).Values.FirstOrDefault();
+        /// <summary>The student's class in the year; one with no class name when the student has none.</summary>
+        public static TurmaAluno GetTurmaAluno(int idAluno, int anoLetivo) => GetTurmasAlunos(new[] { idAluno }, anoLetivo).Values.FirstOrDefault() ?? new TurmaAluno { IdAluno = idAluno };
     }
 }
