@@ -172,7 +172,7 @@ Console.WriteLine($"Save (other teacher): {HorarioService.Save(extra, user, ip).
 extra = HorarioService.GetHorario(ano, teatro, null, extra.Inicio, extra.Inicio).Value.Single();
 extra.IdProfessores = new() { 2 };
 Console.WriteLine($"DeleteEvento: {HorarioService.DeleteEvento(extra, user, ip).Message}");
-Console.WriteLine($"CopiarHorario (first week onto {seg.AddDays(28):d}-{seg.AddDays(34):d}): {HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = ano, IdAtividade = teatro, InicioSemana = seg, FimSemana = seg.AddDays(7), Inicio = seg.AddDays(28), Fim = seg.AddDays(34) }, user, ip).Ok}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}");
+Console.WriteLine($"CopiarHorario (first week onto {seg.AddDays(28):d}-{seg.AddDays(34):d}): {HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = ano, IdAtividade = teatro, InicioSemana = seg, FimSemana = seg.AddDays(6), Inicio = seg.AddDays(28), Fim = seg.AddDays(34) }, user, ip).Ok}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}");
 Console.WriteLine($"DeleteHorarioEntreDatas (Tuesdays of the copy): {HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = ano, IdAtividade = teatro, Inicio = seg.AddDays(28), Fim = seg.AddDays(34), DiaSemana = 2 }, user, ip).Message}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}, GetUser {HorarioService.GetUser(user, ip)}");
 
 // Absences (the summaries are written by the school's summaries module)
@@ -347,7 +347,7 @@ var turmas = new List<galnevex.Services.Models.TurmaSimplesModel> { new() { App 
 Documento("GetAlunoRelatorio(1, 99: no student)", ReportService.GetAlunoRelatorio(new() { 1, 99 }, ano));
 Documento("GetTurmaRelatorio(5 A)", ReportService.GetTurmaRelatorio(turmas, ano));
 Documento("GetTurmaACERelatorio(5 A)", ReportService.GetTurmaACERelatorio(turmas, ano));
-Documento($"GetAlunosAtividadeRelatorio(Teatro, {seg:MM/yyyy})", ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, seg.Year, seg.Month));
+Documento($"GetAlunosAtividadeRelatorio(Teatro, {seg:MM/yyyy})", ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, seg.Month < 9 ? seg.Year - 1 : seg.Year, seg.Month));
 Documento("GetRelacaoAlunosFotosRelatorio(Teatro)", ReportService.GetRelacaoAlunosFotosRelatorio(new() { teatro }, ano, (ids, dados, motivo) => Console.WriteLine($"SaveLogRGPD: [{string.Join(",", ids)}] {string.Join(",", dados)}: {motivo}")));
 Console.WriteLine("GetAlunosComAtividades: " + string.Join(", ", ReportService.GetAlunosComAtividades(ano).Value.Select(a => $"{a.Processo} {a.Nome} {a.Ano} {a.Turma}")));
 Console.WriteLine("GetTurmasComAtividades: " + string.Join(", ", ReportService.GetTurmasComAtividades(ano).Value.Select(t => $"{t.Ano} {t.Turma} ({t.Escola})")));

@@ -115,6 +115,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.True(AlunosService.RemoverInscricao(Reg(2), "u", "ip").Ok);
             Assert.Equal(1, AlunosService.GetTotalInscricoes(id)); // the ended row counts, the cancelled one not
             Assert.Equal(new[] { id }, AlunosService.GetIdsAtividades(new() { Reg(1) }));
+            // A limit of 0 is no limit: a student without a registration is enrolled.
+            Assert.True(AlunosService.MatricularAluno(new AtividadeExtraMatricularObj { IdAtividade = id, IdAluno = 2, DataInicio = DateTime.Today }, "u", "ip").Ok);
         }
 
         [Fact]
@@ -146,6 +148,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
             var p = PercursosService.GetById(idPercurso).Value;
             var obrig = p.Atividades.Single(a => a.Obrigatoria).IdAtividadePercurso;
 
+            Assert.True(PercursosService.SavePercursoInscricao(new() { new() { IdAluno = 1, IdAtividadePercurso = obrig } }, "u", "ip").Ok);
+            // Signing the same student up again keeps the one sign-up.
             Assert.True(PercursosService.SavePercursoInscricao(new() { new() { IdAluno = 1, IdAtividadePercurso = obrig } }, "u", "ip").Ok);
             var second = PercursosService.SavePercursoInscricao(new() { new() { IdAluno = 2, IdAtividadePercurso = obrig } }, "u", "ip");
             Assert.False(second.Ok);

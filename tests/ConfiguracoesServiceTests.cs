@@ -54,6 +54,14 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.False(ConfiguracoesService.SaveConfig(config, "u", "ip").Ok);
             config.Tipos[0].MaxAtividades = 0;
             Assert.True(ConfiguracoesService.SaveConfig(config, "u", "ip").Ok);
+
+            // A model without its summary limits fails whole: the period saved before them is not kept.
+            config.Periodos.Add(new Models.AtividadeExtraConfigPeriodo { Inicio = new DateTime(2024, 9, 1), Fim = new DateTime(2024, 9, 30) });
+            config.SumarioFaltas = null;
+            var falha = ConfiguracoesService.SaveConfig(config, "u", "ip");
+            Assert.False(falha.Ok);
+            Assert.NotEmpty(falha.Message);
+            Assert.Empty(ConfiguracoesService.GetConfig(2024).Value.Periodos);
         }
 
         [Fact]
@@ -119,6 +127,15 @@ namespace galnevex.Services.AtividadesExtra.Tests
             ConfiguracoesService.SaveConfig(config, "u", "ip");
             Assert.Equal(45, ConfiguracoesService.GetLimitesSumarioFaltas(2024).NumMinutosMarcacaoFaltas);
             Assert.Null(ConfiguracoesService.GetLimitesSumarioFaltas(0));
+            // A year with no general row yet has no limits.
+            Assert.Equal(0, ConfiguracoesService.GetLimitesSumarioFaltas(2030).NumMinutosMarcacaoFaltas);
+
+            // With no type rows in any year, a new year copies the general row and has no types.
+            using (var db = DBFactory.OpenDbConnection())
+                db.Execute("DELETE FROM AtividadeExtraConfigTipo");
+            var next = ConfiguracoesService.GetConfig(2025).Value;
+            Assert.Empty(next.Tipos);
+            Assert.Equal(45, next.SumarioFaltas.NumMinutosMarcacaoFaltas);
         }
 
         [Fact]

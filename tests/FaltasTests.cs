@@ -85,6 +85,19 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.True(FaltasService.SaveFaltasJustificar(j2, "u").Ok);
             Assert.Equal(0, Menu(3).FD);
             Assert.Single(FaltasService.GetFaltasJustificar(3, Ano));
+
+            // Another activity's lesson on the same date keeps its own absence apart.
+            using (var db = DBFactory.OpenDbConnection())
+            {
+                var coro = new Orm.AtividadeExtra { AnoLetivo = Ano, Nome = "Coro", Tipo = 1 };
+                db.Save(coro);
+                var s = new Orm.AtividadeExtraSumario { IdAtividade = coro.Id, Data = new DateTime(2025, 1, 7), HoraInicio = "16:00", HoraFim = "17:00" };
+                db.Insert(s, "u");
+                SumariosService.SaveSumarioFaltas(db, s.Id, Faltas((3, 1)), "u");
+            }
+            var sessoes = FaltasService.GetFaltasJustificar(3, Ano);
+            Assert.Equal(2, sessoes.Count);
+            Assert.All(sessoes, j => Assert.Single(j.Faltas));
         }
 
         [Fact]
@@ -106,6 +119,27 @@ namespace galnevex.Services.AtividadesExtra.Tests
         }
 
         [Fact]
+        public void The_student_views_give_their_connections_back()
+        {
+            static int Ligacoes()
+            {
+                using (var db = DBFactory.OpenDbConnection())
+                    return db.ExecuteScalar<int>("SELECT COUNT(*) FROM pg_stat_activity WHERE datname = current_database()");
+            }
+            void Vistas()
+            {
+                FaltasService.GetFaltasMenuInicial(Ano, 1);
+                ConsultaFaltasService.GetAssiduidade(Ano, 1);
+                ConsultaFaltasService.GetAssiduidade(Ano, 2);
+                ConsultaService.GetTodasInscricoesAluno(1, Ano);
+            }
+            Vistas();
+            var antes = Ligacoes();
+            for (var i = 0; i < 3; i++) Vistas();
+            Assert.InRange(Ligacoes(), 0, antes);
+        }
+
+        [Fact]
         public void PDAs_count_classes_and_absences_only_while_the_student_is_enrolled()
         {
             using (var db = DBFactory.OpenDbConnection())
@@ -123,6 +157,12 @@ namespace galnevex.Services.AtividadesExtra.Tests
                 registo.DataInicio = new DateTime(2025, 1, 15);
                 var desde = PDAsService.GetByAluno(db, Ano, 2, new DateTime(2025, 1, 6), new DateTime(2025, 3, 31), 3, atividade, registo.Id, registo.DataInicio, null);
                 Assert.Equal((1, 1, 0), (desde.Previstas, desde.Dadas, desde.Assistidas));
+
+                // The window ends at the earlier of period end and enrolment end, the day after it left out.
+                var ate = PDAsService.GetByAluno(db, Ano, 2, new DateTime(2025, 1, 6), new DateTime(2025, 1, 10), 3, atividade, registo.Id, null, new DateTime(2025, 3, 31));
+                Assert.Equal((1, 1), (ate.Previstas, ate.Dadas));
+                var saiu = PDAsService.GetByAluno(db, Ano, 2, new DateTime(2025, 1, 6), new DateTime(2025, 3, 31), 3, atividade, registo.Id, null, new DateTime(2025, 1, 20));
+                Assert.Equal((1, 1, 0), (saiu.Previstas, saiu.Dadas, saiu.FD));
             }
         }
     }

@@ -45,6 +45,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.Empty(cfg.IdsProfessores);
 
             Assert.True(Gerar(Slot(Atividade)).Ok);
+            // Generating again up to a date-only last day (Tuesday 21) replaces that day's lessons too.
+            Assert.True(HorarioService.GerarHorario(new AtividadeExtraGerarHorario { AnoLetivo = Ano, Inicio = Seg, Fim = Seg.AddDays(15), Dados = new() { Slot(Atividade) }, EliminaHorarios = true }, "u", "ip").Ok);
 
             Assert.Equal(4, HorarioService.GetHorarioCountByAtividade(Atividade, Seg, Seg.AddDays(21)));
             var eventos = HorarioService.GetHorarioAtividade(Ano, Atividade, Seg, Seg.AddDays(20)).Value;
@@ -108,15 +110,25 @@ namespace galnevex.Services.AtividadesExtra.Tests
             using (var db = DBFactory.OpenDbConnection())
                 db.Execute("INSERT INTO Feriado (AnoLetivo, Data) VALUES (@Ano, @d)", new { Ano, d = alvo.AddDays(8) });
 
-            Assert.True(HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = Ano, IdAtividade = Atividade, InicioSemana = Seg, FimSemana = Seg.AddDays(7), Inicio = alvo, Fim = alvo.AddDays(13) }, "u", "ip").Ok);
+            // The source week ends on its Friday, whose lesson is copied too; the target ends on a
+            // Monday and the Tuesday after it gets nothing.
+            Assert.True(HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = Ano, IdAtividade = Atividade, InicioSemana = Seg, FimSemana = Seg.AddDays(4), Inicio = alvo, Fim = alvo.AddDays(14) }, "u", "ip").Ok);
             // Two Tuesdays (one a holiday) and two Fridays: 2 teachers x 1 + 1 x 2.
             Assert.Equal(4, HorarioService.GetHorarioCountByAtividade(Atividade, alvo, alvo.AddDays(14)));
+            Assert.Equal(4, HorarioService.GetHorarioCountByAtividade(Atividade, alvo, alvo.AddDays(21)));
 
             var r = HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = Ano, IdAtividade = Atividade, Inicio = alvo, Fim = alvo.AddDays(13), DiaSemana = 5 }, "u", "ip");
             Assert.True(r.Ok);
             var left = HorarioService.GetHorario(Ano, Atividade, null, alvo, alvo.AddDays(13)).Value;
             Assert.All(left, e => Assert.Equal(DayOfWeek.Tuesday, e.Inicio.DayOfWeek));
             Assert.Equal(2, left.Count);
+
+            // With the summaries: those in the range go, the one of the day after it stays.
+            using (var db = DBFactory.OpenDbConnection())
+                db.Execute("INSERT INTO AtividadeExtraSumario (IdAtividade, Data, HoraInicio, HoraFim) VALUES (@Atividade, @a, '14:30', '15:30'), (@Atividade, @b, '14:30', '15:30')", new { Atividade, a = alvo.AddDays(1), b = alvo.AddDays(14) });
+            r = HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = Ano, IdAtividade = Atividade, Inicio = alvo, Fim = alvo.AddDays(13), EliminaSumario = true }, "u", "ip");
+            Assert.Equal("Eventos e sumários eliminados.", r.Message);
+            Assert.Equal(new[] { alvo.AddDays(14) }, SumariosService.GetByAtividade(Atividade).Value.Select(s => s.Data));
         }
 
         [Fact]

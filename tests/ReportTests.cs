@@ -97,7 +97,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
                     db.Insert(s, "u");
                     SumariosService.SaveSumarioFaltas(db, s.Id, new() { new AlunoFaltas { IdAluno = presente, Faltas = new() { new Falta { IdTipoFalta = 99 } } } }, "u");
                 }
-            var folha = Texto(ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, 2025, 1));
+            // January of school year 2024/25.
+            var folha = Texto(ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, 2024, 1));
             Assert.Contains("TotalAlunos: 2", folha);
             Assert.Contains("CabecalhoDia1: 08/01\nCabecalhoDia2: 22/01\nLinhas:", folha);
             Assert.Contains("- Numero=1001; Nome=Ana; Dia1=X; Dia2=\n  - Numero=1003; Nome=Carla; Dia1=; Dia2=X", folha);

@@ -271,11 +271,12 @@ namespace galnevex.Services.AtividadesExtra.Services
             {
                 var alunoInscricao = DBFactory.GetByID<Orm_AtividadeExtraAluno>(idInscricao);
                 alunoInscricao.Cancelada = true;
+                using (var db = DBFactory.OpenDbConnection()) db.Save(alunoInscricao);
                 return Result.FromOk();
             }
             catch
             {
-                return Result.FromOk("");
+                return Result.FromError("");
             }
         }
 
@@ -293,7 +294,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             }
             catch
             {
-                return Result.FromOk("");
+                return Result.FromError("");
             }
 
         }
@@ -411,7 +412,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                 if (inscricao == null || inscricao.DataFim != null)
                 {
                     //validar nr vagas
-                    if (nrInscricoes >= AtividadeService.GetMaxInscricoes(idAtividade))
+                    var maxInscricoes = AtividadeService.GetMaxInscricoes(idAtividade);
+                    if (maxInscricoes > 0 && nrInscricoes >= maxInscricoes)
                         return new AtividadeExtraMatricularResult { Ok = false, Message = "Limite de inscrições atingido", LimiteInscricao = true };
 
                     inscricao = new Orm_AtividadeExtraAluno()

@@ -759,7 +759,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         acharLimiteGeral = false;
                     }
 
-                    if (acharLimiteGeral && totalInscricoes >= atividade.MaxInscricoes)
+                    if (acharLimiteGeral && atividade.MaxInscricoes > 0 && totalInscricoes >= atividade.MaxInscricoes)
                     {
                         return new AtividadeExtraMatricularResult()
                         {
@@ -953,7 +953,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// </summary>
         internal static List<InovarDal.IdentOrmModel.AtividadeExtraAluno> GetInscricoesAlunoTodas(int idAluno, int anoLetivo)
         {
-            var db = IdentDataConnection.DBFactory.OpenDbConnection();
+            using var db = IdentDataConnection.DBFactory.OpenDbConnection();
 
             return GetInscricoesAluno(db, idAluno, anoLetivo, null);
         }

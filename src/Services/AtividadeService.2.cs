@@ -271,9 +271,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     transaction.Commit();
                     return Result.FromOk();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    return Result.FromError("");
+                    return Result.FromError(ex.Message);
                 }
             }
         }

@@ -813,9 +813,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                     } catch (Exception ex)
                     {
-                        // Any exception gives an error result with an empty message. The
+                        // Any exception gives an error result with its message. The
                         // transaction is disposed without Commit.
-                        return Result.FromError("");
+                        return Result.FromError(ex.Message);
                     }
                 }
             }
@@ -1100,10 +1100,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                         db.Delete<InovarDal.IdentOrmModel.AtividadeExtraPercursoAtividade>(x => x.IdAtividade == idAtividade);
                         transaction.Commit();
                         return Result.FromOk();
-                    } catch
+                    } catch (Exception ex)
                     {
-                        // Any failure is returned as an error with an empty message.
-                        return Result.FromError("");
+                        // Any failure is returned as an error with its message.
+                        return Result.FromError(ex.Message);
                     }
                 }
 

@@ -70,13 +70,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                         config = new AtividadeExtraConfigGeral() { 
                             AnoLetivo = anoLetivo,
                             Faturacao = lastConfig.Faturacao,
+                            PermiteListaEspera = lastConfig.PermiteListaEspera,
                             NumMinutosEscritaSumario = lastConfig.NumMinutosEscritaSumario,
                             NumMinutosEscritaAntecipadaSumario = lastConfig.NumMinutosEscritaAntecipadaSumario,
                             NumMinutosEditaSumario = lastConfig.NumMinutosEditaSumario,
                             NumMinutosMarcacaoFaltas = lastConfig.NumMinutosMarcacaoFaltas
                         };
                         var lastTipos = db.Select<AtividadeExtraConfigTipo>().GroupBy(x => x.AnoLetivo).OrderByDescending(g => g.Key).FirstOrDefault();
-                        tipos = lastTipos.Select(t => new AtividadeExtraConfigTipo()
+                        tipos = lastTipos?.Select(t => new AtividadeExtraConfigTipo()
                         {
                             AnoLetivo = anoLetivo,
                             Nome = t.Nome,
@@ -84,7 +85,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                             ApenasPercursos = t.ApenasPercursos,
                             Tipo = t.Tipo
 
-                        }).ToList();
+                        }).ToList() ?? tipos;
                     }
 
                     foreach (var tipo in tipos) { 
@@ -144,6 +145,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             try
             {
                 using (IDbConnection db = DBFactory.OpenDbConnection())
+                using (var trans = db.OpenTransaction())
                 {
                    
                     var configEntity = db.FirstOrDefault<AtividadeExtraConfigGeral>(x => x.AnoLetivo == config.AnoLetivo);
@@ -174,13 +176,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                     configEntity = FromConfigModel(config);
                     db.Save(configEntity, currentUser);
 
+                    trans.Commit();
                     return Result.FromOk();
                 }
 
             }
-            catch
+            catch (System.Exception ex)
             {
-                return Result.FromError("");
+                return Result.FromError(ex.Message);
             }
         }
 
@@ -194,9 +197,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                 return Result.FromOk();
 
             }
-            catch
+            catch (System.Exception ex)
             {
-                return Result.FromError("");
+                return Result.FromError(ex.Message);
             }
         }
 
@@ -225,6 +228,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 if(excecao.IdsAtividades == null) excecao.IdsAtividades = new List<int>();
 
                 using (IDbConnection db = DBFactory.OpenDbConnection())
+                using (var trans = db.OpenTransaction())
                 {
 
                     int idP = excecao.IdPeriodo;
@@ -240,15 +244,15 @@ namespace galnevex.Services.AtividadesExtra.Services
                         db.InsertAll(paraInserir, currentUser);  
                     } 
 
-
+                    trans.Commit();
                     return Result.FromOk();
                 }
 
 
             }
-            catch
+            catch (System.Exception ex)
             {
-                return Result.FromError("");
+                return Result.FromError(ex.Message);
             }
         }
 
@@ -261,6 +265,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
                 var config = db.FirstOrDefault<AtividadeExtraConfigGeral>(x => x.AnoLetivo == anoLetivo);
+                if (config == null) return model;
                 model = new AtividadeExtraConfigSumarioFaltas
                 {
                     NumMinutosEscritaAntecipadaSumario = config.NumMinutosEscritaAntecipadaSumario,

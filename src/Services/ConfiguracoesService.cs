@@ -113,7 +113,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                         // Loads every type row, groups the rows by year and keeps the group with
                         // the highest year. This year can differ from ultimoConfig's year. For
                         // example, with general rows for 2022 and 2023 but type rows only for
-                        // 2022, the 2022 types are copied.
+                        // 2022, the 2022 types are copied. With no type rows at all, the new year
+                        // has no types.
                         var tiposAnoAnterior = db.Select<AtividadeExtraConfigTipo>()
                             .GroupBy(x => x.AnoLetivo)
                             .OrderByDescending(g => g.Key)
@@ -122,7 +123,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         // Each copy keeps its Tipo number, so the same type keeps the same number
                         // across years. Id is left unset so that each copy becomes a separate row
                         // for the new year.
-                        tipos = tiposAnoAnterior
+                        tipos = tiposAnoAnterior?
                             .Select(t => new AtividadeExtraConfigTipo
                             {
                                 AnoLetivo = anoLetivo,
@@ -143,7 +144,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                 NaoPermiteCancelar = t.NaoPermiteCancelar,
                                 EscolhaUnicaDiaHora = t.EscolhaUnicaDiaHora,
                             })
-                            .ToList();
+                            .ToList() ?? tipos;
                     }
 
                     // Types are saved before the general row, and both are saved only inside the
@@ -254,11 +255,12 @@ namespace galnevex.Services.AtividadesExtra.Services
                 }
             }
 
-            // Any exception from the database work below is turned into an error result with an
-            // empty message.
+            // Any exception from the database work below is turned into an error result with its
+            // message, and nothing of the save is kept.
             try
             {
                 using (var db = DBFactory.OpenDbConnection())
+                using (var trans = db.OpenTransaction())
                 {
                     var configExist = db.FirstOrDefault<AtividadeExtraConfigGeral>(x => x.AnoLetivo == config.AnoLetivo);
                     AtividadeExtraConfigPeriodo periodoExist = null;
@@ -288,7 +290,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // For example, stored Tipos 1, 2 and 7 give new types 8, then 9. An empty
                     // table starts numbering at 1.
                     var proxTipo = db.Select<AtividadeExtraConfigTipo>().Select(x => x.Tipo).DefaultIfEmpty(0).Max() + 1;
-                    foreach (var t in config.Tipos)
+                    foreach (var t in config.Tipos ?? new List<Models.AtividadeExtraConfigTipo>())
                     {
                         // A Tipo of zero or less marks a type as new. Existing types keep their
                         // number, and the model object is updated in place.
@@ -307,12 +309,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                     configExist = FromConfigModel(config);
                     db.Save(configExist, userIp);
 
+                    trans.Commit();
                     return Result.FromOk();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                return Result.FromError("");
+                return Result.FromError(ex.Message);
             }
         }
 
@@ -430,6 +433,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             using (var db = DBFactory.OpenDbConnection())
             {
                 var config = db.FirstOrDefault<AtividadeExtraConfigGeral>(x => x.AnoLetivo == anoLetivo);
+                // A year with no general row yet has no limits: all zero.
+                if (config == null) return sumario;
 
                 return new AtividadeExtraConfigSumarioFaltas()
                 {

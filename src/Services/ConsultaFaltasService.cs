@@ -90,7 +90,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             var retorno = new List<AtividadeExtraAssiduidade>();
 
-            var db = InovarDal.IdentDataConnection.DBFactory.OpenDbConnection();
+            using var db = InovarDal.IdentDataConnection.DBFactory.OpenDbConnection();
 
             var matriculasExtra = AlunosService.GetMatriculasAluno(db, idAluno, anoLetivo);
 

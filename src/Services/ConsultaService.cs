@@ -546,9 +546,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                             tmpAtParaAdd.InscritoListaEspera = !registoInscricao.Cancelada && registoInscricao.ListaEspera && !registoInscricao.DataInicio.HasValue
                                 && temListaEspera && tmpAtParaAdd.MaxInscricoes > 0 && (tmpAtParaAdd.TotalInscricoes + tmpAtParaAdd.TotalListaEspera) >= tmpAtParaAdd.MaxInscricoes;
                             tmpAtParaAdd.Inscrito = !registoInscricao.Cancelada && !registoInscricao.DataInicio.HasValue;
-                            // Unlike the non-path listing, Matriculado here checks only
-                            // DataInicio, not Cancelada.
-                            tmpAtParaAdd.Matriculado = registoInscricao.DataInicio.HasValue;
+                            // As in the non-path listing, a cancelled record is not enrolled.
+                            tmpAtParaAdd.Matriculado = !registoInscricao.Cancelada && registoInscricao.DataInicio.HasValue;
                             tmpAtParaAdd.Cancelado = registoInscricao.Cancelada;
                             tmpAtParaAdd.IdHorarioEscolhido = registoInscricao.IdHorario;
                         }
@@ -1159,7 +1158,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         if (desistencias.Any())
                         {
                             mensagens.Add("Não foi possível remover a inscrição na(s) atividade(s):");
-                            mensagens.Add(string.Join(Environment.NewLine, desistencias.Select(x => hashAtivs.Try(x, null))));
+                            mensagens.Add(string.Join(Environment.NewLine, AlunosService.GetIdsAtividades(desistencias).Select(x => hashAtivs.Try(x, null))));
                         }
 
                         if (idsKeep.Any())

@@ -85,11 +85,11 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 var sql = IdentDataConnection.SqlList<HelperFaltasJustificar>(builder.ToSql());
 
-                Dictionary<DateTime, List<HelperFaltasJustificar>> fali = sql.GroupBy(x => x.Data).ToDictionary(x => x.Key, z => z.ToList());
+                Dictionary<int, List<HelperFaltasJustificar>> fali = sql.GroupBy(x => x.IdSumario).ToDictionary(x => x.Key, z => z.ToList());
                 
                 Dictionary<int, string> dicAtividades = AtividadeService.HashNomeAtividades(sql.Select(x => x.IdAtividade).Distinct().ToList());
 
-                foreach (var item in sql)
+                foreach (var item in sql.GroupBy(x => x.IdSumario).Select(g => g.First()))
                 {
                     AtividadeExtraFaltaJustificar atividade = new AtividadeExtraFaltaJustificar()
                     {
@@ -101,8 +101,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                         IdSumario = item.IdSumario
                     };
 
-                    if (fali.ContainsKey(item.Data))
-                        atividade.Faltas = fali[item.Data].Select(x => new Falta()
+                    if (fali.ContainsKey(item.IdSumario))
+                        atividade.Faltas = fali[item.IdSumario].Select(x => new Falta()
                             {Id = x.Id, IdTipoFalta = x.IdTipoFalta, IdMotivoJustificacao = x.IdMotivoJustificacao}).ToList();
                     
                     faltas.Add(atividade);
@@ -164,9 +164,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     
                     return Result.FromOk();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    return Result.FromError("");
+                    return Result.FromError(ex.Message);
                 }
             }
         }

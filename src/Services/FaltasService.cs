@@ -1,7 +1,7 @@
 /*
  * Reads and updates extracurricular-activity absences for one student through OrmLite joins of
  * absence rows, lesson summaries and activities. The read methods build per-activity totals by
- * absence type, detail rows with a time range, or entries grouped by date for justification.
+ * absence type, detail rows with a time range, or entries grouped by session for justification.
  * JustificaFalta changes one absence to type 4 and records who made the change and when.
  * DeleteFaltas sets type 99 instead of removing rows, and GetFaltasJustificar leaves type 99 rows
  * out. The public SaveFaltasJustificar removes entries flagged MarcadaApagar and passes the rest
@@ -26,7 +26,8 @@ namespace galnevex.Services.AtividadesExtra.Services
     {
         public static List<AtividadeExtraFaltas> GetFaltasMenuInicial(int anoLetivo, int idAluno)
         {
-            var atividadesAluno = AlunosService.GetMatriculasAluno(DBFactory.OpenDbConnection(), idAluno, anoLetivo);
+            using var db = DBFactory.OpenDbConnection();
+            var atividadesAluno = AlunosService.GetMatriculasAluno(db, idAluno, anoLetivo);
 
             var ret = new List<AtividadeExtraFaltas>();
 
@@ -140,14 +141,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                 var faltas = SqlList<HelperFaltasJustificar>(query);
 
                 var groupedData = faltas.GroupBy(x => x.Data).ToList();
-                // The dictionary is built from the same list as the loop, so every date in the
+                // The dictionary is built from the same list as the loop, so every summary in the
                 // loop is a key in it.
-                var groupedDataDictionary = faltas.GroupBy(x => x.Data).ToDictionary(x => x.Key, z => z.ToList());
+                var groupedDataDictionary = faltas.GroupBy(x => x.IdSumario).ToDictionary(x => x.Key, z => z.ToList());
 
                 var atividades = AtividadeService.HashNomeAtividades(faltas.Select(x => x.IdAtividade).Distinct().ToList());
 
-                // One entry is created per absence row, and not per date.
-                foreach (var falta in faltas)
+                // One entry is created per summary, that is per session, and not per date.
+                foreach (var falta in faltas.GroupBy(x => x.IdSumario).Select(g => g.First()))
                 {
                     var atividadeExtraFaltaJustificar = new AtividadeExtraFaltaJustificar
                     {
@@ -158,12 +159,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                         Tempo = falta.HoraInicio,
                         IdSumario = falta.IdSumario
                     };
-                    if (groupedDataDictionary.ContainsKey(falta.Data))
+                    if (groupedDataDictionary.ContainsKey(falta.IdSumario))
                     {
-                        // Each entry gets every absence the student has on that date, across all
-                        // activities. If two absences share a date, both entries list both of
-                        // them.
-                        atividadeExtraFaltaJustificar.Faltas = groupedDataDictionary[falta.Data].Select(x => new Falta
+                        // Each entry gets every absence the student has in that session, and
+                        // none of the other sessions of the same date.
+                        atividadeExtraFaltaJustificar.Faltas = groupedDataDictionary[falta.IdSumario].Select(x => new Falta
                         {
                             Id = x.Id,
                             IdTipoFalta = x.IdTipoFalta,

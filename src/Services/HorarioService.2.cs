@@ -219,7 +219,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         var se = db.CreateExpression<AtividadeExtraSumario>().Select()
                             .Where(x => x.IdAtividade == evento.IdAtividade
                                         && x.Data >= dInicio
-                                        && x.Data <= dFim);
+                                        && x.Data < dFim);
 
                         listaSumariosAEliminar = db.SqlList<AtividadeExtraSumario>(se.ToSelectStatement());
 
@@ -235,12 +235,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                     if (evento.EliminaSumario)
                     {
                         Result r = new Result();
+                        bool falhou = false;
 
                         if (evento.DiaSemana.HasValue)
                         {
                             foreach (var sumario in listaSumariosPorDiaSemana)
                             {
                                 r = SumariosService.Delete(sumario.Id, user, ip);
+                                falhou = falhou || !r.Ok;
                             }
 
                         }
@@ -249,10 +251,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                             foreach (var sumario in listaSumariosAEliminar)
                             {
                                 r = SumariosService.Delete(sumario.Id, user, ip);
+                                falhou = falhou || !r.Ok;
                             }
                         }
 
-                        if (r.Ok)
+                        if (r.Ok && !falhou)
                             msg = "Eventos e sumários eliminados.";
                     }
                 }
@@ -370,7 +373,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 string hor = string.Join("-", h.Inicio.ToString("HH:mm"), h.Fim.ToString("HH:mm"));
                 IEnumerable<string> profName = h.IdProfessores.Select(x => hashProfessores.Try(x, "")).Where(x=>string.IsNullOrWhiteSpace(x) == false);
 
-                string tecBdName = (profName != null ? string.Join(", ", profName) : "Sem professor");
+                string tecBdName = (profName.Any() ? string.Join(", ", profName) : "Sem professor");
                 bool isTecnico = false;
                 string tecName = isTecnico ? tecBdName : "";
                 Evento e = new Evento(data, hor, a.Nome, tecBdName, h.Descricao, h.Inicio, h.Fim, Enumeracoes.FonteAgenda.AtividadesExtra, "", isTecnico, tecName, h.IdAtividade);
@@ -536,7 +539,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         if (h.EliminaHorarios)
                         {
                             List<int> idsAtiv = h.Dados.Select(x => x.IdAtividade).Distinct().ToList();
-                            Delete(db, idsAtiv, h.Inicio, h.Fim);
+                            Delete(db, idsAtiv, h.Inicio.Date, h.Fim.Date.AddDays(1));
                         }
 
                         foreach (var x in h.Dados)
@@ -576,7 +579,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             string updUser = GetUser(user, ip);
             DateTime inicioSemana = h.InicioSemana.Date;
-            DateTime fimSemana = h.FimSemana.Date;
+            DateTime fimSemana = h.FimSemana.Date.AddDays(1);
             DateTime dInicio = h.Inicio.Date;
             DateTime dFim = h.Fim.Date.AddDays(1).Date;
 
@@ -602,7 +605,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         foreach (var x in forApply)
                         {
                             dt.Rows.Clear();
-                            for (DateTime i = dInicio; i <= dFim; i = i.AddDays(1))
+                            for (DateTime i = dInicio; i < dFim; i = i.AddDays(1))
                             {
                                 if (i.DayOfWeek != x.Inicio.DayOfWeek)
                                     continue;

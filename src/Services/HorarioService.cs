@@ -323,7 +323,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         var sqlSumario = db.CreateExpression<InovarDal.IdentOrmModel.AtividadeExtraSumario>().Select()
                             .Where(x => x.IdAtividade == evento.IdAtividade &&                            
                             x.Data >= dInicio &&
-                            x.Data <= dFim);
+                            x.Data < dFim);
 
                         sumarios = db.SqlList<InovarDal.IdentOrmModel.AtividadeExtraSumario>(sqlSumario.ToSelectStatement());
 
@@ -345,16 +345,18 @@ namespace galnevex.Services.AtividadesExtra.Services
                     }
 
                     // Summaries are deleted one at a time through SumariosService.Delete, outside
-                    // any transaction, and the message depends only on the result of the last
-                    // call.
+                    // any transaction, and the message tells of them only when the last call
+                    // succeeded and none failed before it.
                     if (evento.EliminaSumario)
                     {
                         Result resSum = new Result();
+                        var falhou = false;
                         if (evento.DiaSemana.HasValue)
                         {
                             foreach (var sumario in sumariosPorDia)
                             {
                                 resSum = SumariosService.Delete(sumario.Id, user, ip);
+                                falhou = falhou || !resSum.Ok;
                             }
                         }
                         else
@@ -362,10 +364,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                             foreach (var sumario in sumarios)
                             {
                                 resSum = SumariosService.Delete(sumario.Id, user, ip);
+                                falhou = falhou || !resSum.Ok;
                             }
                         }
 
-                        if (resSum.Ok)
+                        if (resSum.Ok && !falhou)
                         {
                             msg = "Eventos e sumários eliminados.";
                         }
@@ -559,7 +562,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // Teachers with no name in the lookup are dropped, and the remaining names are
                     // joined with ", ".
                     var profs = hor.IdProfessores.Select(x => hashProfessores.Try(x, "")).Where(x => !string.IsNullOrWhiteSpace(x));
-                    string responsavel = profs != null ? string.Join(", ", profs) : "Sem professor";
+                    string responsavel = profs.Any() ? string.Join(", ", profs) : "Sem professor";
                     bool soInicio = false;
                     string hora = soInicio ? responsavel : "";
 
@@ -802,9 +805,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                         if (h.EliminaHorarios)
                         {
                             var idsAtiv = h.Dados.Select(x => x.IdAtividade).Distinct().ToList();
-                            // The delete uses h.Inicio and h.Fim as given, so only rows lying
-                            // fully inside that exact range are removed.
-                            Delete(db, idsAtiv, h.Inicio, h.Fim);
+                            // The delete takes whole days, up to midnight after h.Fim, the same
+                            // days that the loop below fills.
+                            Delete(db, idsAtiv, h.Inicio.Date, h.Fim.Date.AddDays(1));
                         }
 
                         foreach (var hor in h.Dados)
@@ -859,7 +862,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var userBySubSonic = GetUser(user, ip);
 
             DateTime inicioSemana = h.InicioSemana.Date;
-            DateTime fimSemana = h.FimSemana.Date;
+            DateTime fimSemana = h.FimSemana.Date.AddDays(1).Date;
 
             DateTime dInicio = h.Inicio.Date;
             DateTime dFim = h.Fim.Date.AddDays(1).Date;
@@ -871,7 +874,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 var dt = BuildDatatableHorario();
                 using (IDbConnection db = DBFactory.OpenDbConnection())
                 {
-                    // The source week uses plain dates on both ends, so a row must end by 00:00 of
+                    // The source week takes whole days: a row must end by midnight after
                     // FimSemana's day to be read.
                     var sql = db.CreateExpression<InovarDal.IdentOrmModel.AtividadeExtraHorario>().Select()
                         .Where(x => x.IdAtividade == h.IdAtividade &&
@@ -894,7 +897,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                             // The table is emptied before each source row so each bulk copy sends
                             // only that row's copies.
                             dt.Rows.Clear();
-                            for (DateTime dia = dInicio; dia <= dFim; dia = dia.AddDays(1))
+                            for (DateTime dia = dInicio; dia < dFim; dia = dia.AddDays(1))
                             {
                                 if (dia.DayOfWeek == hor.Inicio.DayOfWeek && dataService.ListarSeEDataLectiva(dia))
                                 {

@@ -75,10 +75,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                         transaction.Commit();
                         return Result.FromOk("Atividades importadas.");
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         transaction.Rollback();
-                        return Result.FromError("");
+                        return Result.FromError(ex.Message);
                     }
                 }
             }
@@ -130,17 +130,18 @@ namespace galnevex.Services.AtividadesExtra.Services
                         var atividadesPercursosAno = AtividadeExtraPercursoAtividadeService.GetAll(x => x.IdPercurso == p.Id);
                         if (atividadesPercursosAno != null && atividadesPercursosAno.Any())
                         {
-                            var h = atividadesAnoAnterior.Where(x => x.IdAno == existe.AnoLetivo).Select(x => new HelperAtiv()
+                            var h = AtividadeExtraService.GetAll(x => x.AnoLetivo == existe.AnoLetivo).Select(x => new HelperAtiv()
                             {
                                 Id = x.Id,
                                 Nome = x.Nome,
-                                Tipo = x.Tipo,
+                                Tipo = x.Publica ? 1 : 2,
                                 IdAno = existe.AnoLetivo
                             }).Distinct().ToList();
 
                             foreach (var ativ in atividadesPercursosAno)
                             {
-                                var atividade = ativsAnoAnterior.First(x => x.Id == ativ.IdAtividade);
+                                var atividade = ativsAnoAnterior.FirstOrDefault(x => x.Id == ativ.IdAtividade);
+                                if (atividade == null) continue;
                                 var helper = new HelperAtiv()
                                 {
                                     Id = atividade.Id,
@@ -182,6 +183,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var percursosParaImportar = percursos.Where(x => idsPercursos.Contains(x.Id)).ToList();
 
             //importar atividades que não existem no ano atual
+            var idsAnterioresAtividades = atividadesParaImportar.Select(x => x.Id).ToList();
             if (atividadesParaImportar != null && atividadesParaImportar.Any())
             {
                 foreach (var atividade in atividadesParaImportar)
@@ -199,14 +201,15 @@ namespace galnevex.Services.AtividadesExtra.Services
                 var atividadesPercursos = AtividadeExtraPercursoAtividadeService.GetAll(x => idsPercursos.Contains(x.IdPercurso));
                 foreach (var percurso in percursosParaImportar)
                 {
+                    var idPercursoAnterior = percurso.Id;
                     percurso.Id = 0;
                     percurso.AnoLetivo = anoLetivo;
                     percurso.Save(userIp);
 
                     if (atividadesPercursos != null && atividadesPercursos.Any())
                     {
-                        var ativsPercurso = atividadesPercursos.Where(x => x.IdPercurso == percurso.Id).Select(x => x.IdAtividade).ToList(); ;
-                        var atividadesParaImportarPercurso = atividadesParaImportar.Where(x => ativsPercurso.Contains(x.Id)).ToList();
+                        var ativsPercurso = atividadesPercursos.Where(x => x.IdPercurso == idPercursoAnterior).Select(x => x.IdAtividade).ToList(); ;
+                        var atividadesParaImportarPercurso = atividadesParaImportar.Where((x, i) => ativsPercurso.Contains(idsAnterioresAtividades[i])).ToList();
 
                         //associar atividades do percurso
                         foreach (var atividade in atividadesParaImportarPercurso)

@@ -6,7 +6,7 @@
  * activities together with their schedule configs, school-year links and technicians.
  * ImportarPercursosAnoAnterior clones routes and links each one to current-year activities found
  * through a lowercase name, type and IdAno key. Each import uses one connection and one
- * transaction, and returns an error Result with an empty message after rolling back.
+ * transaction, and returns an error Result with the exception's message after rolling back.
  */
 using System;
 using System.Collections.Generic;
@@ -36,8 +36,8 @@ namespace galnevex.Services.AtividadesExtra.Services
     public class ImportacoesService
     {
         /// <summary>
-        /// Row shape for the previous-year route/activity join. Id and IdAno are taken from the
-        /// route and Tipo from the activity.
+        /// Row shape for the previous-year route/activity join. Id, IdAno and NomePercurso are taken
+        /// from the route, Nome and Tipo from the activity.
         /// </summary>
         public class Helper
         {
@@ -75,7 +75,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var jsqb = new JoinSqlBuilder<AtividadeExtraPercurso, AtividadeExtraPercurso>()
                 .Join<AtividadeExtraPercursoAtividade>(x => x.IdPercurso, y => y.Id)
                 .Join<AtividadeExtra>(x => x.Id, y => y.IdAtividade)
-                .Select(x => new { Id = x.Id, Nome = x.Nome, IdAno = x.IdAno })
+                .Select(x => new { Id = x.Id, NomePercurso = x.Nome, IdAno = x.IdAno })
                 .Select<AtividadeExtra>(x => new { Nome = x.Nome, Tipo = x.Tipo})
                 .Where<AtividadeExtra>(x => x.AnoLetivo == anoLetivo - 1);
 
@@ -206,10 +206,10 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         return Result.FromOk("Atividades importadas.");
                     }
-                    catch 
+                    catch (Exception ex)
                     {
                         trans.Rollback();
-                        return Result.FromError("");
+                        return Result.FromError(ex.Message);
                     }
                 }
             }
@@ -315,11 +315,11 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         return Result.FromOk("Percursos importados com sucesso.");
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         trans.Rollback();
 
-                        return Result.FromError("");
+                        return Result.FromError(ex.Message);
                     }
                 }
             }

@@ -43,11 +43,11 @@ namespace galnevex.Services.AtividadesExtra.Services
             expr = db.CreateExpression<AtividadeExtraHorario>().Select(x => "COUNT(DISTINCT Inicio)").Where(y => y.IdAtividade == idAtividade && y.Inicio >= dataInicio && y.Fim <= dataFim).GroupBy(z => z.IdAtividade).ToSelectStatement();
 
             int previstas = db.Scalar<int>(expr);
-            int dadas = (int)db.Count<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade && x.Data >= dataInicio && x.Data <= dataFim);
+            int dadas = (int)db.Count<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade && x.Data >= dataInicio && x.Data < dataFim);
 
             int[] idTipoFalta = new int[] { 1, 3, 4 }; //FI, FJ, FD
 
-            TotaisFaltas faltas = GetFaltasAlunoAtividade(db, idAluno, idAtividade, dataInicio, dataFim);
+            TotaisFaltas faltas = GetFaltasAlunoAtividade(db, idAluno, idAtividade, dataInicio, dataFim.AddDays(-1));
 
             int totalFaltas = faltas.FI + faltas.FJ + faltas.FD;
 

@@ -44,9 +44,10 @@ namespace galnevex.Services.AtividadesExtra.Services
             // enrollment from 1 Oct gives 1 Oct; a null enrollment start makes the comparison
             // false, so the period start is used.
             var dataInicio = (inicioPeriodo < inicioAtividadeAluno ? inicioAtividadeAluno : inicioPeriodo).Value.Date;
-            // Uses the enrollment end when it is set, otherwise the period end, moved to the
-            // following midnight so the inclusive comparisons below take in the whole last day.
-            var dataFim = (fimAtividadeAluno.HasValue ? fimAtividadeAluno.Value : fimPeriodo).AddDays(1).Date;
+            // Takes the earlier of period end and enrollment end (the period end when there is no
+            // enrollment end), moved to the following midnight, so the schedule rows of the whole
+            // last day end by it and the summaries dated that day are before it.
+            var dataFim = (fimAtividadeAluno.HasValue && fimAtividadeAluno.Value < fimPeriodo ? fimAtividadeAluno.Value : fimPeriodo).AddDays(1).Date;
 
             // Distinct start times are counted, so two schedule rows sharing one start count as
             // one scheduled class.
@@ -62,10 +63,11 @@ namespace galnevex.Services.AtividadesExtra.Services
             var numRealizadas = (int)db.Count<InovarDal.IdentOrmModel.AtividadeExtraSumario>(x =>
                 x.IdAtividade == idAtividade
                 && x.Data >= dataInicio
-                 && x.Data <= dataFim
+                 && x.Data < dataFim
                 );
 
-            var totaisFaltas = GetFaltasAlunoAtividade(db: db, idAluno: idAluno, idAtividade: idAtividade, dataInicio: dataInicio, dataFim: dataFim);
+            // GetFaltasAlunoAtividade takes the last day itself as its inclusive end.
+            var totaisFaltas = GetFaltasAlunoAtividade(db: db, idAluno: idAluno, idAtividade: idAtividade, dataInicio: dataInicio, dataFim: dataFim.AddDays(-1));
 
             var totalFaltas = totaisFaltas.FI + totaisFaltas.FJ + totaisFaltas.FD;
             // Every absence is taken off the classes held, e.g. 10 held with FI 2, FJ 1, FD 0

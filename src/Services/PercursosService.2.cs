@@ -193,6 +193,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     {
                         foreach (var model in models)
                         {
+                            if (db.Count<InovarDal.IdentOrmModel.AtividadeExtraPercursoInscricao>(x => x.IdAluno == model.IdAluno && x.IdAtividadePercurso == model.IdAtividadePercurso) > 0) continue;
                             InovarDal.IdentOrmModel.AtividadeExtraPercursoInscricao inscricao = new InovarDal.IdentOrmModel.AtividadeExtraPercursoInscricao();
                             inscricao.IdAluno = model.IdAluno;
                             inscricao.IdAtividadePercurso = model.IdAtividadePercurso;

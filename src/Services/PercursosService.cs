@@ -326,6 +326,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
 					foreach (var am in models)
 					{
+						// A student already signed up to the link keeps the one sign-up.
+						if (db.Count<Orm.AtividadeExtraPercursoInscricao>(x => x.IdAluno == am.IdAluno && x.IdAtividadePercurso == am.IdAtividadePercurso) > 0) continue;
+
 						var _e = new Orm.AtividadeExtraPercursoInscricao();
 
 						_e.IdAluno = am.IdAluno;

@@ -110,7 +110,7 @@ namespace galnevex.Services.AtividadesExtra.Services
       var idtipoFaltaPresenca = 99;
       var utilService = new UtilService();
 
-      var inicioMes = new DateTime(anoLetivo, idMes, 1);
+      var inicioMes = new DateTime(idMes < 9 ? anoLetivo + 1 : anoLetivo, idMes, 1);
       var fimMes = inicioMes.AddMonths(1);
 
       foreach (var idAtiv in idAtividade)
@@ -125,14 +125,14 @@ namespace galnevex.Services.AtividadesExtra.Services
             .Select<AtividadeExtraSumario>(x => x.Data)
             .Select<AtividadeExtraAlunoFalta>(x => new { x.IdAluno, x.IdTipoFalta })
             .Where<AtividadeExtraSumario>(x => x.IdAtividade == idAtiv)
-            .Where<AtividadeExtraSumario>(x => x.Data > inicioMes && x.Data < fimMes);
+            .Where<AtividadeExtraSumario>(x => x.Data >= inicioMes && x.Data < fimMes);
 
           var faltasSumario = cmd.SqlList<SumarioFaltaHelper>(que.ToSql());
 
           var atividade = AtividadeService.GetById(idAtiv).Value;
           var alunos =
             AlunosService.GetMatriculados(atividade.Id).Value.OrderBy(x => x.Processo).ToList();
-          var sumarios = SumariosService.GetByAtividade(atividade.Id).Value.Where(x => x.Data.Year == anoLetivo && x.Data.Month == idMes).ToList();
+          var sumarios = SumariosService.GetByAtividade(atividade.Id).Value.Where(x => x.Data.Year == inicioMes.Year && x.Data.Month == idMes).ToList();
           var faltasPorDia = faltasSumario.GroupBy(x => x.Data);
 
           var hashProcessoNome = InovarServices.EnsinoBasico.UtilService.HashProcessosENomesAlunos(alunos.Select(x => x.IdAluno));
@@ -222,7 +222,8 @@ namespace galnevex.Services.AtividadesExtra.Services
           Turma = atividade.Nome
         };
 
-        var ds = GetAlunosFotos(alunos, configuracao.OrdenarPautasAlfabeticamente, out idsAluno);
+        var ds = GetAlunosFotos(alunos, configuracao.OrdenarPautasAlfabeticamente, out var idsAlunoAtividade);
+        idsAluno.AddRange(idsAlunoAtividade);
         var dados = ds.ToTypedList<Formula>();
 
         dados.ForEach(x => {

@@ -208,8 +208,9 @@ namespace galnevex.Services.AtividadesExtra.Services
         public static byte[] GetAlunosAtividadeRelatorio(List<int> idAtividade, int anoLetivo, int idMes)
         {
             var book = new ReportBook();
-            // The month name follows the current thread culture, and anoLetivo is used directly as
-            // the calendar year. An idMes outside 1 to 12 makes the DateTime constructor throw
+            // The month name follows the current thread culture. The school year anoLetivo runs
+            // from September of anoLetivo to August of anoLetivo + 1, which gives the month's
+            // calendar year. An idMes outside 1 to 12 makes the DateTime constructor throw
             // ArgumentOutOfRangeException.
             var mesNome = new DateTime(anoLetivo, idMes, 1).ToString("MMMM");
 
@@ -219,7 +220,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             // The window is half-open, so the last day of the month is included at any time of
             // day. For idMes 12, AddMonths rolls fimMes over to January of the next year.
-            DateTime inicioMes = new DateTime(anoLetivo, idMes, 1);
+            DateTime inicioMes = new DateTime(idMes < 9 ? anoLetivo + 1 : anoLetivo, idMes, 1);
             DateTime fimMes = inicioMes.AddMonths(1);
             foreach (var idAtiv in idAtividade)
             {
@@ -249,7 +250,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     var matriculados = AlunosService.GetMatriculados(atividade.Id, null)
                     .Value.OrderBy(x => x.Processo);
 
-                    var sumariosMes = SumariosService.GetByAtividade(atividade.Id).Value.Where(x => x.Data.Year == anoLetivo && x.Data.Month == idMes).ToList();
+                    var sumariosMes = SumariosService.GetByAtividade(atividade.Id).Value.Where(x => x.Data.Year == inicioMes.Year && x.Data.Month == idMes).ToList();
 
                     // Rows are grouped by date, so a date with several students forms one group.
                     // The same ascending key order is used for the cells and for the headers
