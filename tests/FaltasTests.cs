@@ -124,7 +124,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
             static int Ligacoes()
             {
                 using (var db = DBFactory.OpenDbConnection())
-                    return db.ExecuteScalar<int>("SELECT COUNT(*) FROM pg_stat_activity WHERE datname = current_database()");
+                    return db.ExecuteScalar<int>("SELECT COUNT(*) FROM pg_stat_activity WHERE datname = current_database() AND backend_type = 'client backend'");
             }
             void Vistas()
             {
