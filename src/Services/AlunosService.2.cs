@@ -21,7 +21,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         #region Inscritos
 
         /// <summary>
-        /// Devolve a lista de alunos inscritos numa ativdade extra
+        /// Devolve a lista de alunos inscritos numa atividade extra
         /// </summary>
         /// <param name="idAtividade"></param>
         /// <returns></returns>
@@ -35,7 +35,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         #region Matriculados
 
         /// <summary>
-        /// Devolve a lista de alunos matriculados numa atividade extra, se for passado o idPercurso apenas serão veificados os alunos nesse percurso específico
+        /// Devolve a lista de alunos matriculados numa atividade extra, se for passado o idPercurso apenas serão verificados os alunos nesse percurso específico
         /// </summary>
         /// <param name="idAtividade"></param>
         /// <param name="idPercurso"></param>
@@ -189,9 +189,9 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             var nrInscricoes = GetTotalInscricoes(idAtividade);
             var anoLetivo = AtividadeService.GetAnoLetivo(idAtividade);
-            var maxInscricaoes = AtividadeService.GetMaxInscricoes(idAtividade);
+            var maxInscricoes = AtividadeService.GetMaxInscricoes(idAtividade);
 
-            var listaEspera = maxInscricaoes > 0 && nrInscricoes >= maxInscricaoes;
+            var listaEspera = maxInscricoes > 0 && nrInscricoes >= maxInscricoes;
 
             if (listaEspera)
             {
@@ -325,9 +325,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 }
             }
 
-            var messageResult = AtividadeExtraMatricularResult.BuildResult(results);
-
-            return messageResult;
+            return AtividadeExtraMatricularResult.BuildResult(results);
         }
 
         /// <summary>

@@ -914,13 +914,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                 
                 db.Save(registo, userAndIp);
             }
-            
-                // A successful update returns an AtividadeExtraMatricularResult with Ok set and no
-                // message.
-                return new AtividadeExtraMatricularResult()
-                {
-                    Ok = true
-                };
+
+            // A successful update returns an AtividadeExtraMatricularResult with Ok set and no
+            // message.
+            return new AtividadeExtraMatricularResult()
+            {
+                Ok = true
+            };
         }
 
         /// <summary>

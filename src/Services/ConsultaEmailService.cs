@@ -223,13 +223,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             var emailEscola = InovarAppHelper.GetEmailEscola();
 
-            var aux = new EmailService().Get_EmailNomeAmigavel_EmailRespondPara();
+            var remetente = new EmailService().Get_EmailNomeAmigavel_EmailRespondPara();
 
             string resultado;
 
             try
             {
-                resultado = new EmailService().SendEmail(configEmail.SMTP, configEmail.LoginSMTP, configEmail.PasswSMTP, assunto, emailEscola, emailPara, mensagemHtml, configEmail.EnableSSL, configEmail.PortaSMTP.ToString(), aux.Item1, aux.Item2, null);
+                resultado = new EmailService().SendEmail(configEmail.SMTP, configEmail.LoginSMTP, configEmail.PasswSMTP, assunto, emailEscola, emailPara, mensagemHtml, configEmail.EnableSSL, configEmail.PortaSMTP.ToString(), remetente.Item1, remetente.Item2, null);
             }
             catch (Exception ex)
             {

@@ -427,18 +427,18 @@ namespace galnevex.Services.AtividadesExtra.Services
                 listaEsperaPorTipo = GetListaEsperaPorTipo(config);
 
                 //1º Vai buscar todas as atividades
-                var temp = DaAtividades(db, config, anoLetivo, idAnoAluno, false, false, true);
+                var resultado = DaAtividades(db, config, anoLetivo, idAnoAluno, false, false, true);
                 // DaAtividades was called with validaExcecoes false, so no general active period
                 // is needed and exceptions are not removed; isPercursos true limits it to
                 // path-only types. Its error message is passed through unchanged.
-                if (!temp.Ok || temp.Value == null)
+                if (!resultado.Ok || resultado.Value == null)
                 {
-                    return Result<List<AtividadeExtraDoAlunoPercurso>>.FromError(temp.Message);
+                    return Result<List<AtividadeExtraDoAlunoPercurso>>.FromError(resultado.Message);
                 }
 
                 // Indexed by activity id, keeping the first model per id, so each path can clone
                 // the activities it lists.
-                atividadesDoAluno = temp.Value.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
+                atividadesDoAluno = resultado.Value.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First());
 
                 //2º Vai buscar as atividades que ele já esteja inscrito/matriculado e não estão canceladas
                 registoInscricoes = AlunosService.GetInscricoesAlunoPercursos(db, idAluno, anoLetivo)
@@ -496,33 +496,33 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // Indexing an ILookup with a missing key yields an empty sequence, so a path
                 // without membership rows adds no activities; members not returned by DaAtividades
                 // are skipped.
-                foreach (var ieatt in atividadesPercurso[p.Id])
+                foreach (var atividadePercurso in atividadesPercurso[p.Id])
                 {
-                    if (atividadesDoAluno.ContainsKey(ieatt.IdAtividade))
+                    if (atividadesDoAluno.ContainsKey(atividadePercurso.IdAtividade))
                     {
                         // A deep copy is needed because one activity can belong to several paths,
                         // and each copy receives its own path id, obligation flag, period and
                         // enrolment state.
-                        var tmpAtParaAdd = atividadesDoAluno[ieatt.IdAtividade].DeepClone();
-                        tmpAtParaAdd.IdPercurso = ieatt.IdPercurso;
-                        tmpAtParaAdd.Obrigatoria = ieatt.Obrigatoria;
-                        tmpAtParaAdd.IdPeriodo = ieatt.IdPeriodo;
-                        tmpAtParaAdd.IdAtividadePercurso = ieatt.Id;
+                        var copia = atividadesDoAluno[atividadePercurso.IdAtividade].DeepClone();
+                        copia.IdPercurso = atividadePercurso.IdPercurso;
+                        copia.Obrigatoria = atividadePercurso.Obrigatoria;
+                        copia.IdPeriodo = atividadePercurso.IdPeriodo;
+                        copia.IdAtividadePercurso = atividadePercurso.Id;
                         // First value comes from the student's path enrolments in any path; it is
                         // overwritten below when an activity enrolment record exists.
-                        tmpAtParaAdd.Inscrito = idsInscritosNosPercursos.Contains(ieatt.IdAtividade);
+                        copia.Inscrito = idsInscritosNosPercursos.Contains(atividadePercurso.IdAtividade);
 
                         //Esta atividade pertencente ao percurso inscrito consegue ter a possibilidade de inscrever alguem?
-                        var temListaEspera = TemListaEspera(listaEsperaPorTipo, tmpAtParaAdd.Tipo);
+                        var temListaEspera = TemListaEspera(listaEsperaPorTipo, copia.Tipo);
                         // Only mandatory members of a path with a positive MaxInscricoes recount
                         // enrolments. The count leaves out accepted (Matriculado) ones, so, for
                         // example, a limit of 10 with 10 non-accepted enrolments flags the path as
                         // full.
-                        if (p.MaxInscricoes != null && p.MaxInscricoes > 0 && ieatt.Obrigatoria)
+                        if (p.MaxInscricoes != null && p.MaxInscricoes > 0 && atividadePercurso.Obrigatoria)
                         {
                             // IdAtividadePercurso was set from the membership row just above, so
                             // Value is present.
-                            var todosInscritos = PercursosService.GetInscricoes(tmpAtParaAdd.IdAtividadePercurso.Value);
+                            var todosInscritos = PercursosService.GetInscricoes(copia.IdAtividadePercurso.Value);
 
                             //Retiramos os aceites
                             var inscritosNaoaceites = todosInscritos.Value
@@ -536,26 +536,26 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         // The enrolment record chosen for this activity id sets the displayed
                         // state of the copy.
-                        if (registoInscricoes.ContainsKey(tmpAtParaAdd.Id))
+                        if (registoInscricoes.ContainsKey(copia.Id))
                         {
-                            var registoInscricao = registoInscricoes[tmpAtParaAdd.Id];
-                            tmpAtParaAdd.IdInscricao = registoInscricao.Id;
+                            var registoInscricao = registoInscricoes[copia.Id];
+                            copia.IdInscricao = registoInscricao.Id;
                             // Waiting status requires a pending record flagged ListaEspera and
                             // also that the activity is full under a type that allows waiting,
                             // using the same cap test as ListaEspera below.
-                            tmpAtParaAdd.InscritoListaEspera = !registoInscricao.Cancelada && registoInscricao.ListaEspera && !registoInscricao.DataInicio.HasValue
-                                && temListaEspera && tmpAtParaAdd.MaxInscricoes > 0 && (tmpAtParaAdd.TotalInscricoes + tmpAtParaAdd.TotalListaEspera) >= tmpAtParaAdd.MaxInscricoes;
-                            tmpAtParaAdd.Inscrito = !registoInscricao.Cancelada && !registoInscricao.DataInicio.HasValue;
+                            copia.InscritoListaEspera = !registoInscricao.Cancelada && registoInscricao.ListaEspera && !registoInscricao.DataInicio.HasValue
+                                && temListaEspera && copia.MaxInscricoes > 0 && (copia.TotalInscricoes + copia.TotalListaEspera) >= copia.MaxInscricoes;
+                            copia.Inscrito = !registoInscricao.Cancelada && !registoInscricao.DataInicio.HasValue;
                             // As in the non-path listing, a cancelled record is not enrolled.
-                            tmpAtParaAdd.Matriculado = !registoInscricao.Cancelada && registoInscricao.DataInicio.HasValue;
-                            tmpAtParaAdd.Cancelado = registoInscricao.Cancelada;
-                            tmpAtParaAdd.IdHorarioEscolhido = registoInscricao.IdHorario;
+                            copia.Matriculado = !registoInscricao.Cancelada && registoInscricao.DataInicio.HasValue;
+                            copia.Cancelado = registoInscricao.Cancelada;
+                            copia.IdHorarioEscolhido = registoInscricao.IdHorario;
                         }
                         // Set for every copy, enrolled or not: true when the type allows waiting
                         // and enrolled plus waiting reach a positive cap.
-                        tmpAtParaAdd.ListaEspera = temListaEspera && tmpAtParaAdd.MaxInscricoes > 0 && (tmpAtParaAdd.TotalInscricoes + tmpAtParaAdd.TotalListaEspera) >= tmpAtParaAdd.MaxInscricoes;
+                        copia.ListaEspera = temListaEspera && copia.MaxInscricoes > 0 && (copia.TotalInscricoes + copia.TotalListaEspera) >= copia.MaxInscricoes;
 
-                        novo.Atividades.Add(tmpAtParaAdd);
+                        novo.Atividades.Add(copia);
                     }
                 }
 
@@ -743,14 +743,14 @@ namespace galnevex.Services.AtividadesExtra.Services
             }
 
             //Percursos que n ão estão na lista das matriculas em percursos
-            var percursosAcription = info
+            var percursosSemMatricula = info
                 .Where(x => !matriculasPercursos.Any(z => x.IdPercurso == z.IdPercurso && z.IdPercurso.HasValue))
                 .Select(x => new AtividadeExtraAluno { IdAtividade = x.IdAtividade, IdPercurso = x.IdPercurso, DataInscricao = x.DataInscricao })
                 .ToList();
 
             // The added records carry only the activity, path and DataInscricao, so a path known
             // only from path enrolments still gets a history row.
-            matriculasPercursos.AddRange(percursosAcription);
+            matriculasPercursos.AddRange(percursosSemMatricula);
 
             //Há percursos?
             if (matriculasPercursos.Any())
@@ -1285,9 +1285,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             // Each row fills only IdPercurso, IdAtividade and DataInscricao, the aliases selected
             // above.
-            var inscritosNosPercursos = db.SqlList<PercursoInscritoInfo>(jsel.ToSql());
-
-            return inscritosNosPercursos;
+            return db.SqlList<PercursoInscritoInfo>(jsel.ToSql());
         }
 
         #endregion
@@ -1424,14 +1422,14 @@ namespace galnevex.Services.AtividadesExtra.Services
             // Finds the period or evaluation moment with the given id. When it is absent, the
             // attendance window runs from MinValue to MaxValue, and no date filter applies because
             // a null date is passed on.
-            var periodoNum = MomentosAvaliacaoHelper
+            var periodoAvaliacao = MomentosAvaliacaoHelper
                 .GetMomentosOuPeriodosByAnoLetivo(anoLetivo)
                 .FirstOrDefault(p => p.Id == periodo);
 
-            var inicioPeriodo = periodoNum != null ? periodoNum.Inicio : DateTime.MinValue;
-            var fimPeriodo = periodoNum != null ? periodoNum.Fim : DateTime.MaxValue;
+            var inicioPeriodo = periodoAvaliacao != null ? periodoAvaliacao.Inicio : DateTime.MinValue;
+            var fimPeriodo = periodoAvaliacao != null ? periodoAvaliacao.Fim : DateTime.MaxValue;
 
-            var comAvaliacao = GetAvaliacaoAlunoComRegistoAvaliacao(idAluno, anoLetivo, periodoNum?.Fim);
+            var comAvaliacao = GetAvaliacaoAlunoComRegistoAvaliacao(idAluno, anoLetivo, periodoAvaliacao?.Fim);
             // Returns early when no started enrolment is left after the type and date filters.
             if (!comAvaliacao.Any())
             {

@@ -130,7 +130,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                         var atividadesPercursosAno = AtividadeExtraPercursoAtividadeService.GetAll(x => x.IdPercurso == p.Id);
                         if (atividadesPercursosAno != null && atividadesPercursosAno.Any())
                         {
-                            var h = AtividadeExtraService.GetAll(x => x.AnoLetivo == existe.AnoLetivo).Select(x => new HelperAtiv()
+                            var atividadesAtuais = AtividadeExtraService.GetAll(x => x.AnoLetivo == existe.AnoLetivo).Select(x => new HelperAtiv()
                             {
                                 Id = x.Id,
                                 Nome = x.Nome,
@@ -151,7 +151,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                 };
 
                                 var encontrou = false;
-                                foreach (var a in h)
+                                foreach (var a in atividadesAtuais)
                                 {
                                     if (a.Tipo == helper.Tipo && a.IdAno == helper.IdAno && string.Equals(a.Nome, helper.Nome, StringComparison.InvariantCultureIgnoreCase))
                                     {
@@ -208,7 +208,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                     if (atividadesPercursos != null && atividadesPercursos.Any())
                     {
-                        var ativsPercurso = atividadesPercursos.Where(x => x.IdPercurso == idPercursoAnterior).Select(x => x.IdAtividade).ToList(); ;
+                        var ativsPercurso = atividadesPercursos.Where(x => x.IdPercurso == idPercursoAnterior).Select(x => x.IdAtividade).ToList();
                         var atividadesParaImportarPercurso = atividadesParaImportar.Where((x, i) => ativsPercurso.Contains(idsAnterioresAtividades[i])).ToList();
 
                         //associar atividades do percurso

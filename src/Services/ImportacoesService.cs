@@ -244,9 +244,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         var idsAtividadesAnoAnterior = atividadesPercurso.Select(r => r.IdAtividade).Distinct().ToList();
 
-                        var atividadesPercurosAnoAnterior = db.Select<AtividadeExtra>(x =>  Sql.In(x.Id, idsAtividadesAnoAnterior) );                   
-
-                        db.Select<AtividadeExtra>(x => x.AnoLetivo == percursos.First().AnoLetivo);
+                        var atividadesPercursoAnoAnterior = db.Select<AtividadeExtra>(x =>  Sql.In(x.Id, idsAtividadesAnoAnterior) );                   
 
                         // The target year is taken from the first route only, while each cloned
                         // route is saved with its own item.AnoLetivo.
@@ -279,7 +277,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                             // and IdPeriodo for the new link.
                             foreach (var ativ in atividadesPercurso.Where(r => r.IdPercurso == item.IdPercurso).ToList())
                             {
-                                var atividadeAnoAnterior = atividadesPercurosAnoAnterior.FirstOrDefault(a => a.Id == ativ.IdAtividade);
+                                var atividadeAnoAnterior = atividadesPercursoAnoAnterior.FirstOrDefault(a => a.Id == ativ.IdAtividade);
 
                                 if (atividadeAnoAnterior != null)
                                 {
@@ -288,14 +286,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                                     // are years with a matching key.
                                     var anosAtividade = db.Select< AtividadeExtraAnoEscolar > (x => x.IdAtividade == atividadeAnoAnterior.Id);
 
-                                    foreach (var anoE in anosAtividade) 
+                                    foreach (var anoEscolarAtividade in anosAtividade) 
                                     {
-                                        var atvanof = $"{atividadeAnoAnterior.Nome.ToLowerInvariant()}_{atividadeAnoAnterior.Tipo}_{anoE.IdAno}";
+                                        var chave = $"{atividadeAnoAnterior.Nome.ToLowerInvariant()}_{atividadeAnoAnterior.Tipo}_{anoEscolarAtividade.IdAno}";
 
                                         // When no current-year activity matches, the link is
                                         // skipped with no error. These are the cases that
                                         // GetPercursosImportar reports as missing.
-                                        if (ativsDict.TryGetValue(atvanof, out int idAtividade))
+                                        if (ativsDict.TryGetValue(chave, out int idAtividade))
                                         {
                                             var percursoAtividade = new AtividadeExtraPercursoAtividade() 
                                             {

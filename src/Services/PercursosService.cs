@@ -329,13 +329,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 						// A student already signed up to the link keeps the one sign-up.
 						if (db.Count<Orm.AtividadeExtraPercursoInscricao>(x => x.IdAluno == am.IdAluno && x.IdAtividadePercurso == am.IdAtividadePercurso) > 0) continue;
 
-						var _e = new Orm.AtividadeExtraPercursoInscricao();
+						var inscricao = new Orm.AtividadeExtraPercursoInscricao();
 
-						_e.IdAluno = am.IdAluno;
+						inscricao.IdAluno = am.IdAluno;
 
-						_e.IdAtividadePercurso = am.IdAtividadePercurso;
+						inscricao.IdAtividadePercurso = am.IdAtividadePercurso;
 
-						db.Save(_e, s_user);
+						db.Save(inscricao, s_user);
 					}
 
 					trans.Commit();
@@ -387,7 +387,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 				return null;
 			}
 
-			var htIdsPercurso = db
+			var idsPercursos = db
 				.Select<AtividadeExtraPercursoAtividade>(x => Sql.In(x.Id, idsAtividadesPercurso))
 				.Select(x => x.IdPercurso)
 				.Distinct()
@@ -395,7 +395,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 				.ToList();
 
 			// Ids are sorted, so concurrent callers lock track rows in the same ascending order.
-			foreach (var idPercurso in htIdsPercurso)
+			foreach (var idPercurso in idsPercursos)
 			{
 				// UPDLOCK with ROWLOCK holds an update lock on the track row for the caller's
 				// transaction, so concurrent sign-ups for the same track wait here.
@@ -526,17 +526,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 		{
 			// Grouping by Id before ToDictionary keeps a duplicate id from throwing; the first
 			// name wins.
-			var percursos = DBFactory.Select<Orm.AtividadeExtraPercurso>().GroupBy(x => x.Id).ToDictionary(x => x.Key, z => z.First().Nome);
-
-			return percursos;
+			return DBFactory.Select<Orm.AtividadeExtraPercurso>().GroupBy(x => x.Id).ToDictionary(x => x.Key, z => z.First().Nome);
 		}
 
 		internal static Dictionary<int, string> HashNomePercursos(List<int> ids)
 		{
-			var percursos = GetByIds_Internal(ids).GroupBy(x => x.Id)
+			return GetByIds_Internal(ids).GroupBy(x => x.Id)
 				.ToDictionary(x => x.Key, z => z.First().Nome);
-
-			return percursos;
 		}
 
 		/// <summary>
