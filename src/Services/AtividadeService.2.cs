@@ -50,9 +50,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 foreach (var ativ in ativs)
                 {
-                    var config = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar>(x => x.IdAtividade == ativ.Id);
+                    var anos = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar>(x => x.IdAtividade == ativ.Id);
                     var horarios = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraConfigHorario>(x => x.IdAtividade == ativ.Id);
-                    var atividade = ToModel<AtividadeExtra>(ativ, null, horarios, config);
+                    var atividade = ToModel<AtividadeExtra>(ativ, null, horarios, anos);
                     models.Add(atividade);
                 }
                 if (models == null)
@@ -65,8 +65,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         public static Result<List<NamedItem<int>>> GetProfessores()
         {
             List<InovarServices.DALDTOs.DTOProfessores> profs = new InovarServices.EnsinoBasico.ProfessorService().DaListaProfessores(1, true);
-            List<NamedItem<int>> nameds = profs.Select(x => new NamedItem<int>(x.PK_Professor, x.NomeReduzido)).ToList();
-            return Result<List<NamedItem<int>>>.FromOk(nameds);
+            return Result<List<NamedItem<int>>>.FromOk(profs.Select(x => new NamedItem<int>(x.PK_Professor, x.NomeReduzido)).ToList());
         }
 
         public static Result<List<NamedItem<int>>> GetAnos(int anoLetivo)

@@ -49,9 +49,9 @@ namespace galnevex.Services.AtividadesExtra.Services
             {
                 // Every activity of the given school year is loaded here. The Percursos filter is
                 // applied afterwards in memory, not in SQL.
-                List<InovarDal.IdentOrmModel.AtividadeExtra> InovarSqlDBAtividadesExtras = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtra>(x => x.AnoLetivo == anoLetivo);
+                List<InovarDal.IdentOrmModel.AtividadeExtra> atividadesBD = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtra>(x => x.AnoLetivo == anoLetivo);
 
-                if (InovarSqlDBAtividadesExtras == null)
+                if (atividadesBD == null)
                 {
                     return Result<List<Models.AtividadeExtra>>.FromError("Atividades não encontradas");
                 }
@@ -72,10 +72,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // activity of type 3 is dropped. If no type is marked, the list ends up empty
                     // and an empty Ok list is returned.
                     var tiposPercursos = config.Tipos.Where(x => x.ApenasPercursos).Select(x => x.Tipo).ToList();
-                    InovarSqlDBAtividadesExtras = InovarSqlDBAtividadesExtras.Where(x => tiposPercursos.Contains(x.Tipo)).ToList();
+                    atividadesBD = atividadesBD.Where(x => tiposPercursos.Contains(x.Tipo)).ToList();
                 }
 
-                foreach (var ativ in InovarSqlDBAtividadesExtras)
+                foreach (var ativ in atividadesBD)
                 {
                     // Staff are passed as null, which ToModels replaces with an empty list, so
                     // activities in this listing carry no Tecnicos. Only schedules and school
@@ -103,9 +103,9 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             // Each professor returned by DaListaProfessores(1, true) is reduced to a NamedItem
             // built from PK_Professor and NomeReduzido, in the order the service returns them.
-            ProfessorService pS = new ProfessorService();
+            ProfessorService professorService = new ProfessorService();
             return Result<List<NamedItem<int>>>.FromOk(
-                    pS.DaListaProfessores(1, true)
+                    professorService.DaListaProfessores(1, true)
                         .Select(x => new NamedItem<int>(x.PK_Professor, x.NomeReduzido))
                         .ToList()
                 );
@@ -123,17 +123,17 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // Years whose IdNivel is 47 or 999 are not offered.
                 if (!g.IdNivel.IsIn(47, 999))
                 {
-                    string IDNIVEL = "";
+                    string nome = "";
                     // Years at level 46 get the "Prof - " prefix, so Ano = 10 at level 46 is
                     // labelled "Prof - 10". Other levels show the bare Ano value, and the item's
                     // id is always IdAno.
                     if (g.IdNivel == 46)
                     {
-                        IDNIVEL = "Prof - ";
+                        nome = "Prof - ";
                     }
 
-                    IDNIVEL += g.Ano;
-                    anos.Add(new NamedItem<int>(g.IdAno, IDNIVEL));
+                    nome += g.Ano;
+                    anos.Add(new NamedItem<int>(g.IdAno, nome));
                 }
             }
             return Result<List<NamedItem<int>>>.FromOk(anos);
@@ -315,9 +315,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     {
                         if (tiposReservados.Contains(a.Tipo))
                         {
-                            var tiPer = tiposPorPeriodo[idP].ToList();
+                            var tiposPeriodo = tiposPorPeriodo[idP].ToList();
 
-                            if (!tiPer.Any() || tiPer.Contains(a.Tipo))
+                            if (!tiposPeriodo.Any() || tiposPeriodo.Contains(a.Tipo))
                             {
                                 if (!inscricoesPeriodos.ContainsKey(a.Id) || !inscricoesPeriodos[a.Id].Any(x => x == idP))
                                 {
@@ -411,13 +411,13 @@ namespace galnevex.Services.AtividadesExtra.Services
             // The four reads share one connection, which is closed before the model is built.
             // Because no type names are passed to ToModel, ToModels opens its own connection to
             // read them.
-            InovarDal.IdentOrmModel.AtividadeExtra InovarSqlDBAtividadesExtras = null;
+            InovarDal.IdentOrmModel.AtividadeExtra atividadeBD = null;
             List<InovarDal.IdentOrmModel.AtividadeExtraConfigHorario> horarios = new List<InovarDal.IdentOrmModel.AtividadeExtraConfigHorario>();
             List<InovarDal.IdentOrmModel.AtividadeExtraTecnico> profs = new List<InovarDal.IdentOrmModel.AtividadeExtraTecnico>();
             List<InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar> anos = new List<InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar>();
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
-                InovarSqlDBAtividadesExtras = db.GetByIdParam<InovarDal.IdentOrmModel.AtividadeExtra>(id);
+                atividadeBD = db.GetByIdParam<InovarDal.IdentOrmModel.AtividadeExtra>(id);
                 horarios = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraConfigHorario>(x => x.IdAtividade == id);
                 profs = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraTecnico>(x => x.IdAtividade == id);
                 anos = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraAnoEscolar>(x => x.IdAtividade == id);
@@ -425,12 +425,12 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             // An unknown id returns an error result. The related lists loaded for it are
             // discarded.
-            if (InovarSqlDBAtividadesExtras == null)
+            if (atividadeBD == null)
             {
                 return Result<Models.AtividadeExtra>.FromError("Atividade não encontrada");
             }
 
-            return Result<Models.AtividadeExtra>.FromOk(ToModel<Models.AtividadeExtra>(InovarSqlDBAtividadesExtras, profs, horarios,anos));
+            return Result<Models.AtividadeExtra>.FromOk(ToModel<Models.AtividadeExtra>(atividadeBD, profs, horarios,anos));
         }
 
         
@@ -443,7 +443,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
-                List <Models.AtividadeExtraTecnico> at = new List<Models.AtividadeExtraTecnico>();
+                List <Models.AtividadeExtraTecnico> tecnicos = new List<Models.AtividadeExtraTecnico>();
                 var atProfs = db.SelectParam<InovarDal.IdentOrmModel.AtividadeExtraTecnico>(x => x.IdAtividade == idAtividade);
 
                 // Unlike GetProfessoresAtividade_Internal, an activity with no staff is reported
@@ -458,15 +458,15 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // Try.
                 var hashProfs = UtilService.HashNomesProfessores(atProfs.Select(x => x.IdProfessor), true);
 
-                foreach (InovarDal.IdentOrmModel.AtividadeExtraTecnico ii in atProfs)
+                foreach (InovarDal.IdentOrmModel.AtividadeExtraTecnico tecnico in atProfs)
                 {
                     Models.AtividadeExtraTecnico t = new Models.AtividadeExtraTecnico();
-                    t.Id = ii.Id;
-                    t.IdProfessor = ii.IdProfessor;
-                    t.Nome = hashProfs.Try(ii.IdProfessor, "");
-                    at.Add(t);
+                    t.Id = tecnico.Id;
+                    t.IdProfessor = tecnico.IdProfessor;
+                    t.Nome = hashProfs.Try(tecnico.IdProfessor, "");
+                    tecnicos.Add(t);
                 }
-                return Result<List<Models.AtividadeExtraTecnico>>.FromOk(at);
+                return Result<List<Models.AtividadeExtraTecnico>>.FromOk(tecnicos);
             }
         }
 
@@ -486,17 +486,17 @@ namespace galnevex.Services.AtividadesExtra.Services
                     return new List<Models.AtividadeExtraTecnico>();
                 }
 
-                List<Models.AtividadeExtraTecnico> at = new List<Models.AtividadeExtraTecnico>();
+                List<Models.AtividadeExtraTecnico> tecnicos = new List<Models.AtividadeExtraTecnico>();
                 var hashProfs = UtilService.HashNomesProfessores(atProfs.Select(x => x.IdProfessor), true);
-                foreach (InovarDal.IdentOrmModel.AtividadeExtraTecnico ii in atProfs)
+                foreach (InovarDal.IdentOrmModel.AtividadeExtraTecnico tecnico in atProfs)
                 {
                     Models.AtividadeExtraTecnico t = new Models.AtividadeExtraTecnico();
-                    t.Id = ii.Id;
-                    t.IdProfessor = ii.IdProfessor;
-                    t.Nome = hashProfs.Try(ii.IdProfessor, "");
-                    at.Add(t);
+                    t.Id = tecnico.Id;
+                    t.IdProfessor = tecnico.IdProfessor;
+                    t.Nome = hashProfs.Try(tecnico.IdProfessor, "");
+                    tecnicos.Add(t);
                 }
-                return at;
+                return tecnicos;
             }
         }
 
@@ -520,11 +520,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                     .Where<InovarDal.IdentOrmModel.AtividadeExtra>(x => x.AnoLetivo == anoLetivo)
                     .And<InovarDal.IdentOrmModel.AtividadeExtraTecnico>(x => x.IdProfessor == idProfessor);
 
-                var r = db.SqlList<AtividadeExtraSimples>(joinExpression.ToSql());
+                var atividades = db.SqlList<AtividadeExtraSimples>(joinExpression.ToSql());
 
                 // A professor with no activities in the year is returned as an error result, not
                 // an empty list.
-                if (r == null || !r.Any())
+                if (atividades == null || !atividades.Any())
                 {
                     return Result<List<AtividadeExtraSimples>>.FromError("Não foram encontradas atividades para o professor.");
                 }
@@ -532,9 +532,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // Type names are filled in after the join, reusing the same connection, with ""
                 // for a type that is missing from the year's type table.
                 Dictionary<int, string> nomesTipos = GetNomesTipos(db, anoLetivo);
-                r.ForEach(a => a.NomeTipo = nomesTipos.TryGetValue(a.Tipo, out string nomeTipo) ? nomeTipo : "");
+                atividades.ForEach(a => a.NomeTipo = nomesTipos.TryGetValue(a.Tipo, out string nomeTipo) ? nomeTipo : "");
 
-                return Result<List<AtividadeExtraSimples>>.FromOk(r);
+                return Result<List<AtividadeExtraSimples>>.FromOk(atividades);
             }
         }
 
@@ -648,30 +648,30 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             foreach (var ativ in ativs)
             {
-                T ret_item = new T();
-                ret_item.AnoLetivo = ativ.AnoLetivo;
-                ret_item.Descricao = ativ.Descricao;
-                ret_item.Id = ativ.Id;
-                ret_item.MaxInscricoes = ativ.MaxInscricoes;
-                ret_item.MinInscricoes = ativ.MinInscricoes;
-                ret_item.Nome = ativ.Nome;
-                ret_item.Propina = ativ.Propina;
-                ret_item.Tipo = ativ.Tipo;
+                T item = new T();
+                item.AnoLetivo = ativ.AnoLetivo;
+                item.Descricao = ativ.Descricao;
+                item.Id = ativ.Id;
+                item.MaxInscricoes = ativ.MaxInscricoes;
+                item.MinInscricoes = ativ.MinInscricoes;
+                item.Nome = ativ.Nome;
+                item.Propina = ativ.Propina;
+                item.Tipo = ativ.Tipo;
                 // Every AnoLetivo seen here is a key of nomesTiposCache, so this indexer cannot
                 // miss. An unknown Tipo still yields "".
-                ret_item.NomeTipo = nomesTiposCache[ativ.AnoLetivo].TryGetValue(ativ.Tipo, out string nomeTipo) ? nomeTipo : "";
-                ret_item.EscolhaUnicaHorario = ativ.EscolhaUnicaHorario;
-                ret_item.TotalInscricoes = totais.ContainsKey(ativ.Id) ? totais[ativ.Id] : 0;
-                ret_item.TotalListaEspera = totaisLE.ContainsKey(ativ.Id) ? totaisLE[ativ.Id] : 0;
+                item.NomeTipo = nomesTiposCache[ativ.AnoLetivo].TryGetValue(ativ.Tipo, out string nomeTipo) ? nomeTipo : "";
+                item.EscolhaUnicaHorario = ativ.EscolhaUnicaHorario;
+                item.TotalInscricoes = totais.ContainsKey(ativ.Id) ? totais[ativ.Id] : 0;
+                item.TotalListaEspera = totaisLE.ContainsKey(ativ.Id) ? totaisLE[ativ.Id] : 0;
 
                 // limites por horário (só faz sentido com escolha única)
-                ret_item.LimitesPorHorario = ativ.EscolhaUnicaHorario
+                item.LimitesPorHorario = ativ.EscolhaUnicaHorario
                     && hashHorarios[ativ.Id].Any(x => x.MaxInscricoes > 0);
 
                 // LimitesPorHorario, set just above, follows the same rule as in GetAll. Each
                 // schedule carries its own enrolled and waiting-list totals. TryGetValue leaves
                 // tot null when the schedule has no entry, and the null checks turn that into 0.
-                ret_item.Horario = hashHorarios[ativ.Id].Select(x =>
+                item.Horario = hashHorarios[ativ.Id].Select(x =>
                 {
                     AlunosService.TotaisHorario tot;
                     totaisPorHorario.TryGetValue(x.Id, out tot);
@@ -690,13 +690,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 // Staff entries carry IdProfessor and the resolved name, with "" when no name is
                 // found. The link row's Id is not copied onto the model.
-                ret_item.Tecnicos = hashProfessores[ativ.Id].Select(x => new Models.AtividadeExtraTecnico() { IdProfessor = x.IdProfessor, Nome = hashProfs.Try(x.IdProfessor, "") }).ToList();
+                item.Tecnicos = hashProfessores[ativ.Id].Select(x => new Models.AtividadeExtraTecnico() { IdProfessor = x.IdProfessor, Nome = hashProfs.Try(x.IdProfessor, "") }).ToList();
                 // Each row of anos becomes a school-year entry. Its short name comes from
                 // NomeAnoEscolarService for the activity's school year, or "" when the year id has
                 // no entry in hashAnos.
-                ret_item.Anos = anos.Select(x => new Models.AtividadeExtraAnoEscolar() { IdAno = x.IdAno, Nome = hashAnos.ContainsKey(x.IdAno) ? NomeAnoEscolarService.GetNomeAnoAbreviadoTurma(x.IdAno, ativ.AnoLetivo, hashAnos[x.IdAno]) : "" }).ToList();
+                item.Anos = anos.Select(x => new Models.AtividadeExtraAnoEscolar() { IdAno = x.IdAno, Nome = hashAnos.ContainsKey(x.IdAno) ? NomeAnoEscolarService.GetNomeAnoAbreviadoTurma(x.IdAno, ativ.AnoLetivo, hashAnos[x.IdAno]) : "" }).ToList();
 
-                ret.Add(ret_item);
+                ret.Add(item);
             }
 
             return ret;
@@ -771,8 +771,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         if (ativ == null)
                         {
-                            ativ = new InovarDal.IdentOrmModel.AtividadeExtra()
-                            ;
+                            ativ = new InovarDal.IdentOrmModel.AtividadeExtra();
                         }
 
                         ativ.AnoLetivo = model.AnoLetivo;
@@ -982,10 +981,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                     return;
                 }
 
-                var idTurmasRemoved = existentes.Where(x => !toSave.Any(z => x.IdAno == z.IdAno)).ToList();
-                if (idTurmasRemoved.Any())
+                var anosRemovidos = existentes.Where(x => !toSave.Any(z => x.IdAno == z.IdAno)).ToList();
+                if (anosRemovidos.Any())
                 {
-                    db.DeleteAll(idTurmasRemoved);
+                    db.DeleteAll(anosRemovidos);
                 }
 
                 //ver quais estao na lista porem nao existem na base de dados para as guardar
@@ -1043,10 +1042,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                     return;
                 }
 
-                var idPRemoved = existentes.Where(x => !toSave.Any(z => x.IdProfessor == z.IdProfessor)).ToList();
-                if (idPRemoved.Any())
+                var professoresRemovidos = existentes.Where(x => !toSave.Any(z => x.IdProfessor == z.IdProfessor)).ToList();
+                if (professoresRemovidos.Any())
                 {
-                    db.DeleteAll(idPRemoved);
+                    db.DeleteAll(professoresRemovidos);
                 }
 
                 //ver quais estao na lista porem nao existem na base de dados para as guardar

@@ -8,6 +8,7 @@ using System.Data;
 using InovarDal.IdentOrmModel;
 using static InovarDal.IdentDataConnection;
 using InovarServices.EnsinoBasico;
+using InovarMais.Core.Common;
 using AtividadeExtraConfigTipo = InovarDal.IdentOrmModel.AtividadeExtraConfigTipo;
 using AtividadeExtraConfigPeriodo = InovarDal.IdentOrmModel.AtividadeExtraConfigPeriodo;
 using AtividadeExtraConfigHorario = InovarDal.IdentOrmModel.AtividadeExtraConfigHorario;
@@ -54,7 +55,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                 Nome = "Extracurricular",
                                 MaxAtividades = 5,
                                 ApenasPercursos = false,
-                                Tipo = 1
+                                Tipo = (int)AtividadeExtraTipo.Extracurricular
                             },
                             new AtividadeExtraConfigTipo()
                             {
@@ -62,7 +63,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                 Nome = "Circum-Escolar (ACE)",
                                 MaxAtividades = 5,
                                 ApenasPercursos = true,
-                                Tipo = 2
+                                Tipo = (int)AtividadeExtraTipo.CircumEscolar
                             }
                         };
                     }
@@ -210,12 +211,12 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 var respPeriodo = db.SelectParam<AtividadeExtraPeriodoExcecao>(x => x.IdPeriodo == periodo);
 
-                var excessao = new AtividadeExtraPeriodoExcecaoModel() { 
+                var excecao = new AtividadeExtraPeriodoExcecaoModel() { 
                     IdPeriodo = periodo,
                     IdsAtividades = respPeriodo.Select(x => x.IdAtividade).ToList()
                 };              
 
-                return Result<AtividadeExtraPeriodoExcecaoModel>.FromOk(excessao);
+                return Result<AtividadeExtraPeriodoExcecaoModel>.FromOk(excecao);
 
             }
         }
@@ -292,7 +293,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             var limites = model.SumarioFaltas;
 
-            AtividadeExtraConfigGeral config = new AtividadeExtraConfigGeral()
+            return new AtividadeExtraConfigGeral()
             {
                 Id = model.Id,
                 Faturacao = model.Faturacao,
@@ -303,15 +304,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                 NumMinutosEditaSumario = limites.NumMinutosEditaSumario,
                 NumMinutosMarcacaoFaltas = limites.NumMinutosMarcacaoFaltas,
             };
-
-            return config;
         }
 
         private static AtividadeExtraConfigPeriodo FromPeriodoModel(Models.AtividadeExtraConfigPeriodo model, int anoLetivo)
         {
             if (model == null) return new AtividadeExtraConfigPeriodo();
 
-            AtividadeExtraConfigPeriodo periodo = new AtividadeExtraConfigPeriodo()
+            return new AtividadeExtraConfigPeriodo()
             {
                 Id = model.Id,
                 AnoLetivo = anoLetivo,
@@ -319,14 +318,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                 Fim = model.Fim,
                 DisponivelPercursos = model.DisponivelPercursos
             };
-            return periodo;
         }
 
         private static AtividadeExtraConfigTipo FromTipoModel(Models.AtividadeExtraConfigTipo model, int anoLetivo)
         {
             if (model == null) return new AtividadeExtraConfigTipo();
 
-            AtividadeExtraConfigTipo tipo = new AtividadeExtraConfigTipo()
+            return new AtividadeExtraConfigTipo()
             {
                 Id = model.Id,
                 AnoLetivo = anoLetivo,
@@ -335,7 +333,6 @@ namespace galnevex.Services.AtividadesExtra.Services
                 ApenasPercursos = model.ApenasPercursos,
                 Tipo = model.Tipo,
             };
-            return tipo;
         }
 
         private static void SaveHorario(IDbConnection db, int idAtividade, List<Models.AtividadeExtraConfigHorario> horario, string userIp)
@@ -379,15 +376,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 var limite = config.Tipos.Where(x => x.Tipo == atividade.Tipo).FirstOrDefault();
                 //vamos contar as atividades em que o aluno está nesse tipo;
-                var qrActA = new JoinSqlBuilder<AtividadeExtraAluno, AtividadeExtra>()
+                var join = new JoinSqlBuilder<AtividadeExtraAluno, AtividadeExtra>()
                         .Join<AtividadeExtraAluno, AtividadeExtra>(x => x.IdAtividade, y => y.Id)
                         .Where<AtividadeExtraAluno>(aea => aea.IdAluno == idAluno && aea.Cancelada == false && aea.DataFim == null)
                         .And<AtividadeExtra>(ae => ae.Tipo == atividade.Tipo && ae.AnoLetivo == atividade.AnoLetivo && ae.Id != atividade.Id)
                         .SelectCount<AtividadeExtraAluno>(x => x.Id);
 
-                string sql = qrActA.ToSql();
-                int resp = db.SqlScalar<int>(sql, qrActA);
-                return resp >= limite.MaxAtividades;
+                return db.SqlScalar<int>(join.ToSql(), join) >= limite.MaxAtividades;
             }
 
             

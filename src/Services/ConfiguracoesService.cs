@@ -688,11 +688,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     .And<AtividadeExtra>(ae => ae.Tipo == atividade.Tipo && ae.AnoLetivo == atividade.AnoLetivo && ae.Id != atividade.Id)
                     .SelectCount(x => x.Id);
 
-                var sql = join.ToSql();
-
                 // The builder object is passed as the parameters for its own generated SQL, and
                 // the count is compared with the maximum using greater-or-equal.
-                return db.SqlScalar<int>(sql, join) >= config.MaxAtividades;
+                return db.SqlScalar<int>(join.ToSql(), join) >= config.MaxAtividades;
             }
         }
     }

@@ -32,9 +32,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
         public static Result<List<NamedItem<int>>> GetPlanosFaturacao(int anoLetivo)
         {
-            var dict_id_plano = new global::Faturacao.Services.FaturacaoService().GetDictIdPlanoDescricao(anoLetivo);
-            var lst = dict_id_plano.Select(x => new NamedItem<int>(x.Key, x.Value)).ToList();
-            return Result<List<NamedItem<int>>>.FromOk(lst);
+            var descricoesPlanos = new global::Faturacao.Services.FaturacaoService().GetDictIdPlanoDescricao(anoLetivo);
+            var planos = descricoesPlanos.Select(x => new NamedItem<int>(x.Key, x.Value)).ToList();
+            return Result<List<NamedItem<int>>>.FromOk(planos);
         }
 
         public static List<AtividadeExtraFaturacao> ListaAlunosPorAtividade(int anoLetivo)
@@ -57,13 +57,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                 }
 
                 // Distinct ids mean a student enrolled in several activities is looked up once.
-                var dict_processo_aluno = UtilService.HashProcessosENomesAlunos(lst.Select(x => x.IdAluno).Distinct().ToList());
+                var processosENomes = UtilService.HashProcessosENomesAlunos(lst.Select(x => x.IdAluno).Distinct().ToList());
                 foreach (var afat in lst)
                 {
                     // Students missing from the lookup get process 0 and an empty name.
-                    var t = dict_processo_aluno.Try(afat.IdAluno, Tuple.Create(0, ""));
-                    afat.Processo = t.Item1;
-                    afat.NomeAluno = t.Item2;
+                    var aluno = processosENomes.Try(afat.IdAluno, Tuple.Create(0, ""));
+                    afat.Processo = aluno.Item1;
+                    afat.NomeAluno = aluno.Item2;
                 }
 
                 return lst;
