@@ -68,9 +68,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                         HoraFim = r.HoraFim
                     };
                     List<AtividadeExtraTecnico> tecnicos = new List<AtividadeExtraTecnico>();
-                    foreach (var g in v.Select(x => x.IdProfessor).Distinct())
+                    foreach (var idProfessor in v.Select(x => x.IdProfessor).Distinct())
                     {
-                        tecnicos.Add(new AtividadeExtraTecnico { IdProfessor = g, Nome = hashTecnicos.Try(g, "") });
+                        tecnicos.Add(new AtividadeExtraTecnico { IdProfessor = idProfessor, Nome = hashTecnicos.Try(idProfessor, "") });
                     }
                     List<int> lstIdProf = new List<int>();
                     if (tecnicos.Count == 1)
@@ -355,11 +355,11 @@ namespace galnevex.Services.AtividadesExtra.Services
         public static Result<List<Evento>> GetHorarioAlunoConsulta(int anoLetivo, int idAluno, DateTime inicio, DateTime fim)
         {
             List<Evento> eventos = new List<Evento>();
-            Result<List<AtividadeExtraHorario>> r_hors = GetHorarioAluno(anoLetivo, idAluno, inicio, fim);
-            if (!r_hors.Ok || r_hors.Value == null)
+            Result<List<AtividadeExtraHorario>> resultado = GetHorarioAluno(anoLetivo, idAluno, inicio, fim);
+            if (!resultado.Ok || resultado.Value == null)
                 return Result<List<Evento>>.FromOk(eventos);
 
-            List<AtividadeExtraHorario> hors = r_hors.Value;
+            List<AtividadeExtraHorario> hors = resultado.Value;
             Dictionary<int, string> hashProfessores = UtilService.HashNomesProfessores(hors.Where(x=>x.IdProfessores!=null).SelectMany(x => x.IdProfessores), true);
             Dictionary<int, AtividadeExtraSimples> hashAtiv = AtividadeService.GetByIds(hors.Select(x=>x.IdAtividade).ToList()).Value.GroupBy(x=>x.Id).ToDictionary(x=>x.Key, z=>z.First());
 
@@ -601,8 +601,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                                              && x.Inicio >= dInicio
                                                              && x.Fim <= dFim);
 
-                        List<InovarDal.IdentOrmModel.AtividadeExtraHorario> forApply = eventosParaReplicar;
-                        foreach (var x in forApply)
+                        foreach (var x in eventosParaReplicar)
                         {
                             dt.Rows.Clear();
                             for (DateTime i = dInicio; i < dFim; i = i.AddDays(1))
@@ -681,8 +680,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
-                var count = db.Count<InovarDal.IdentOrmModel.AtividadeExtraHorario>(x => x.IdAtividade == idAtividade && x.Inicio >= inicio && x.Fim<= fim);
-                return (int)count;
+                return (int)db.Count<InovarDal.IdentOrmModel.AtividadeExtraHorario>(x => x.IdAtividade == idAtividade && x.Inicio >= inicio && x.Fim<= fim);
             }
         }
 

@@ -149,7 +149,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 return Result.FromError("");
             }
 
-            var userBySubSonic = GetUser(user, ip);
+            var userIp = GetUser(user, ip);
 
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
@@ -177,7 +177,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                             // 3 is deleted below.
                             var old = horariosAlteracao.Find(x => x.IdProfessor == prof);
                             int id = old == null ? 0 : old.Id;
-                            var by = new InovarDal.IdentOrmModel.AtividadeExtraHorario()
+                            var registo = new InovarDal.IdentOrmModel.AtividadeExtraHorario()
                             {
                                 Id = id,
                                 AnoLetivo = h.AnoLetivo,
@@ -187,7 +187,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                 Inicio = h.Inicio,
                                 Fim = h.Fim
                             };
-                            OrmObjectsExtensions.Save(db, by, userBySubSonic);
+                            OrmObjectsExtensions.Save(db, registo, userIp);
                         }
 
                         // Only rows of the stored event can be removed here; on a new event
@@ -400,10 +400,10 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             var newHor = new List<AtividadeExtraHorario>();
 
-            foreach (var x in hor.Value.GroupBy(x => Tuple.Create(x.Inicio, x.Fim)))
+            foreach (var grupo in hor.Value.GroupBy(x => Tuple.Create(x.Inicio, x.Fim)))
             {
-                var h = x.First();
-                h.IdProfessores = x.Select(x1 => x1.IdProfessor).ToList();
+                var h = grupo.First();
+                h.IdProfessores = grupo.Select(x => x.IdProfessor).ToList();
                 newHor.Add(h);
             }
             hor.Value = newHor;
@@ -690,8 +690,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             DateTime dataMin = inicio;
             DateTime dataMax = inicio;
 
-            var hService = new InovarServices.EnsinoBasico.HorariosService();
-            hService.UpdateDatasMinMaxParaFazerSumario(ref dataMin, ref dataMax, inicio, anoLetivo,
+            var horariosService = new InovarServices.EnsinoBasico.HorariosService();
+            horariosService.UpdateDatasMinMaxParaFazerSumario(ref dataMin, ref dataMax, inicio, anoLetivo,
                 -limiteAntes, 0, true, limiteDepois, 0, true, feriados);
 
             // With no early limit the lower bound becomes the earlier of now and the event start,
@@ -791,7 +791,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 return Result.FromError("Dados inválidos.");
             }
 
-            var userBySubSonic = GetUser(user, ip);
+            var userIp = GetUser(user, ip);
 
             try
             {
@@ -826,13 +826,13 @@ namespace galnevex.Services.AtividadesExtra.Services
                                     var hi = inicio.Add(hor.Horario.HoraInicio.Value.TimeOfDay);
                                     var hf = inicio.Add(hor.Horario.HoraFim.Value.TimeOfDay);
 
-                                    foreach (var idprof in hor.IdsProfessores)
+                                    foreach (var idProfessor in hor.IdsProfessores)
                                     {
                                         // Values must follow the column order of
                                         // BuildDatatableHorario, ending with the audit user string
                                         // and the current time.
-                                        dt.Rows.Add(hor.IdAtividade, hor.IdSala, hi, hf, idprof, h.AnoLetivo,
-                                            userBySubSonic, DateTime.Now);
+                                        dt.Rows.Add(hor.IdAtividade, hor.IdSala, hi, hf, idProfessor, h.AnoLetivo,
+                                            userIp, DateTime.Now);
                                     }
                                 }
                                 inicio = inicio.AddDays(1);
@@ -859,7 +859,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// </summary>
         public static Result CopiarHorario(EventosToCopy h, string user, string ip)
         {
-            var userBySubSonic = GetUser(user, ip);
+            var userIp = GetUser(user, ip);
 
             DateTime inicioSemana = h.InicioSemana.Date;
             DateTime fimSemana = h.FimSemana.Date.AddDays(1).Date;
@@ -905,7 +905,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                                     var hf = dia.Add(hor.Fim.TimeOfDay);
 
                                     dt.Rows.Add(hor.IdAtividade, hor.IdSala, hi, hf, hor.IdProfessor, h.AnoLetivo,
-                                        userBySubSonic, DateTime.Now);
+                                        userIp, DateTime.Now);
                                 }
                             }
                             InsertHorarios(db, trans, dt, user, ip);
@@ -967,7 +967,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// </summary>
         private static DataTable BuildDatatableHorario()
         {
-            var dt = new DataTable("AtividadeExtraHorario")
+            return new DataTable("AtividadeExtraHorario")
             {
                 Columns =
                 {
@@ -981,7 +981,6 @@ namespace galnevex.Services.AtividadesExtra.Services
                     {"CreatedOn", typeof(DateTime)}
                 }
             };
-            return dt;
         }
 
         /// <summary>
