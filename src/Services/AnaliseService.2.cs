@@ -61,8 +61,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             var hashProcessosAluno = UtilService.HashProcessosENomesAlunos(idsAluno);
             var hashNomesProf = UtilService.HashNomesProfessores(idsProf, true);
             var turmasAlunos = AlunoTurmaService.GetTurmasAlunos(idsAluno, anoLetivo, false, false, false);
-            var idsPercuros = helpers.Where(x => x.IdPercurso.HasValue).Select(x => x.IdPercurso.Value).ToList();
-            var percursosNomes = PercursosService.HashNomePercursos(idsPercuros);
+            var idsPercursos = helpers.Where(x => x.IdPercurso.HasValue).Select(x => x.IdPercurso.Value).ToList();
+            var percursosNomes = PercursosService.HashNomePercursos(idsPercursos);
 
             foreach (var group in helpers.GroupBy(x => x.Id))
             {
@@ -91,13 +91,13 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 foreach (var m in group.GroupBy(x => x.IdMatricula))
                 {
-                    var ma = m.First();
+                    var matricula = m.First();
 
-                    var idAluno = ma.IdAluno;
+                    var idAluno = matricula.IdAluno;
                     var aluno = hashProcessosAluno.Try(idAluno, Tuple.Create(0, ""));
-                    var idPercurso = ma.IdPercurso;
+                    var idPercurso = matricula.IdPercurso;
 
-                    var am = new AtividadeExtraAnalise()
+                    var analise = new AtividadeExtraAnalise()
                     {
                         Id = h.Id,
                         Nome = h.Nome,
@@ -107,21 +107,21 @@ namespace galnevex.Services.AtividadesExtra.Services
                         IdAluno = idAluno,
                         Processo = aluno.Item1,
                         NomeAluno = aluno.Item2,
-                        DataInicio = ma.DataInicio,
-                        DataFim = ma.DataFim
+                        DataInicio = matricula.DataInicio,
+                        DataFim = matricula.DataFim
                     };
 
                     if (idPercurso.HasValue && idPercurso.Value > 0 && percursosNomes.ContainsKey(idPercurso.Value))
-                        am.Percurso = percursosNomes[idPercurso.Value];
+                        analise.Percurso = percursosNomes[idPercurso.Value];
 
-                    if (ma.Cancelada) am.Estado = AtividadeExtraAnalise.EstadoMatricula.Cancelada;
-                    else if (ma.DataFim != null && ma.DataFim < DateTime.Now) am.Estado = AtividadeExtraAnalise.EstadoMatricula.Terminada;
-                    else if (ma.DataInicio != null) am.Estado = AtividadeExtraAnalise.EstadoMatricula.Ativa;
-                    else am.Estado = AtividadeExtraAnalise.EstadoMatricula.NaoIniciada;
+                    if (matricula.Cancelada) analise.Estado = AtividadeExtraAnalise.EstadoMatricula.Cancelada;
+                    else if (matricula.DataFim != null && matricula.DataFim < DateTime.Now) analise.Estado = AtividadeExtraAnalise.EstadoMatricula.Terminada;
+                    else if (matricula.DataInicio != null) analise.Estado = AtividadeExtraAnalise.EstadoMatricula.Ativa;
+                    else analise.Estado = AtividadeExtraAnalise.EstadoMatricula.NaoIniciada;
 
-                    if (turmasAlunos.ContainsKey(idAluno)) am.Turma = turmasAlunos[idAluno].GetNomeTurmaComAno(" ");
+                    if (turmasAlunos.ContainsKey(idAluno)) analise.Turma = turmasAlunos[idAluno].GetNomeTurmaComAno(" ");
 
-                    analises.Add(am);
+                    analises.Add(analise);
                 }
             }
 
@@ -149,7 +149,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             var analises = new List<galnevex.Services.AtividadesExtra.Models.AtividadeExtraAnaliseSumario>();
 
-            int? idTecnico = idProf <= 0 ? (int?)null : idProf;
+            int? idTecnico = idProf <= 0 ? null : idProf;
 
             var horarios = HorarioService.GetHorario(anoLetivo, null, idTecnico, inicio, fim, true).Value;
 
@@ -160,7 +160,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
             foreach (var h in horarios)
             {
-                var x = new galnevex.Services.AtividadesExtra.Models.AtividadeExtraAnaliseSumario()
+                var analise = new galnevex.Services.AtividadesExtra.Models.AtividadeExtraAnaliseSumario()
                 {
                     Atividade = h.NomeAtividade,
                     Data = h.Inicio.Date,
@@ -169,9 +169,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     Sumario = h.Sumario
                 };
 
-                x.Estado = h.TemFaltaProfessor ? "Falta" : string.IsNullOrWhiteSpace(h.Sumario) ? "Não elaborado" : h.TemSumarioDoProfessor ? "Elaborado" : "Não assinado";
+                analise.Estado = h.TemFaltaProfessor ? "Falta" : string.IsNullOrWhiteSpace(h.Sumario) ? "Não elaborado" : h.TemSumarioDoProfessor ? "Elaborado" : "Não assinado";
 
-                analises.Add(x);
+                analises.Add(analise);
             }
 
             return Result<List<galnevex.Services.AtividadesExtra.Models.AtividadeExtraAnaliseSumario>>.FromOk(analises);

@@ -193,7 +193,7 @@ namespace galnevex.Services.AtividadesExtra.Services {
             List<AtividadeExtraAnaliseSumario> sumarios = new List<AtividadeExtraAnaliseSumario>();
             // A zero or negative idProf becomes null, which passes no teacher filter to the
             // schedule lookup.
-            int? profId = idProf <= 0 ? (int?)null : idProf;
+            int? profId = idProf <= 0 ? null : idProf;
 
             var horario = HorarioService.GetHorario(anoLetivo, null, profId, inicio, fim, checkFaltas: true).Value;
             // A null or empty schedule gives an empty successful list instead of an error.

@@ -16,23 +16,23 @@ namespace galnevex.Services.AtividadesExtra.Services
     {
         public static Result<List<AtividadesExtraAvaliacaoModel>> GetAvaliacaoPorMatricula(int idAtividadeAluno)
         {
-            using (IDbConnection cmd = DBFactory.OpenDbConnection())
+            using (IDbConnection db = DBFactory.OpenDbConnection())
             {
-                var matricula = cmd.GetById<AtividadeExtraAluno>(idAtividadeAluno);
-                var avaliacoes = cmd.SelectParam<AtividadeExtraAvaliacao>(x => x.IdAtividadeAluno == idAtividadeAluno);
+                var matricula = db.GetById<AtividadeExtraAluno>(idAtividadeAluno);
+                var avaliacoes = db.SelectParam<AtividadeExtraAvaliacao>(x => x.IdAtividadeAluno == idAtividadeAluno);
 
                 var result = new List<AtividadesExtraAvaliacaoModel>();
 
                 var idAtividade = matricula.IdAtividade;
-                var atividade = cmd.GetById<AtividadeExtra>(idAtividade);
+                var atividade = db.GetById<AtividadeExtra>(idAtividade);
 
-                var sems = MomentosAvaliacaoHelper.GetMomentosOuPeriodosByAnoLetivo(atividade.AnoLetivo);
+                var momentos = MomentosAvaliacaoHelper.GetMomentosOuPeriodosByAnoLetivo(atividade.AnoLetivo);
 
-                foreach (var sem in sems)
+                foreach (var momento in momentos)
                 {
-                    var avaliacao = avaliacoes.Find(x => x.IdMomento == sem.Id) ?? new AtividadeExtraAvaliacao()
+                    var avaliacao = avaliacoes.Find(x => x.IdMomento == momento.Id) ?? new AtividadeExtraAvaliacao()
                     {
-                        IdMomento = sem.Id,
+                        IdMomento = momento.Id,
                         IdAtividade = atividade.Id,
                         IdAtividadeAluno = idAtividadeAluno,
                     };
@@ -43,9 +43,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     atividadeAluno.IdAtividadeAluno = avaliacao.IdAtividadeAluno;
                     atividadeAluno.IdAtividade = avaliacao.IdAtividade;
                     atividadeAluno.Sintese = avaliacao.Sintese;
-                    atividadeAluno.PDAsFaltas = PDAsService.GetByAluno(cmd, sem, atividade.AnoLetivo, matricula, atividade.Id);
+                    atividadeAluno.PDAsFaltas = PDAsService.GetByAluno(db, momento, atividade.AnoLetivo, matricula, atividade.Id);
 
-                    atividadeAluno.IsEnabled = sem.Fim > matricula.DataInicio;
+                    atividadeAluno.IsEnabled = momento.Fim > matricula.DataInicio;
                     result.Add(atividadeAluno);
                 }
 
@@ -60,11 +60,11 @@ namespace galnevex.Services.AtividadesExtra.Services
             string userDb = GetUser(user, ip);
             try
             {
-                using (IDbConnection cmd = DBFactory.OpenDbConnection())
+                using (IDbConnection db = DBFactory.OpenDbConnection())
                 {
                     AtividadeExtraAvaliacao atividadeAluno = null;
                     if (avaliacao.Id > 0)
-                        atividadeAluno = cmd.GetById<AtividadeExtraAvaliacao>(avaliacao.Id);
+                        atividadeAluno = db.GetById<AtividadeExtraAvaliacao>(avaliacao.Id);
 
                     if (atividadeAluno == null)
                     {
@@ -73,7 +73,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                     atividadeAluno = FromModel(avaliacao);
 
-                    cmd.Save(atividadeAluno, userDb);
+                    db.Save(atividadeAluno, userDb);
                     return Result.FromOk();
                 }
             }
@@ -94,15 +94,15 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             if (model == null)  return new AtividadeExtraAvaliacao();
 
-            var l = new AtividadeExtraAvaliacao();
+            var entidade = new AtividadeExtraAvaliacao();
 
-            l.Id = model.Id;
-            l.IdMomento = model.IdMomento;
-            l.IdAtividadeAluno = model.IdAtividadeAluno;
-            l.IdAtividade = model.IdAtividade;
-            l.Sintese = model.Sintese;
+            entidade.Id = model.Id;
+            entidade.IdMomento = model.IdMomento;
+            entidade.IdAtividadeAluno = model.IdAtividadeAluno;
+            entidade.IdAtividade = model.IdAtividade;
+            entidade.Sintese = model.Sintese;
 
-            return l;
+            return entidade;
         }
     }
 }

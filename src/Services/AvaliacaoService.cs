@@ -87,7 +87,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             // The user string is built outside the try, so an exception here reaches the caller
             // instead of becoming an error result.
-            var _user = GetUser(user, ip);
+            var userIp = GetUser(user, ip);
             try
             {
                 using (IDbConnection dbConnection = DBFactory.OpenDbConnection())
@@ -106,7 +106,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // The record sent to Save is always built from the incoming model by
                     // FromModel, so every saved field, Id included, comes from the request.
                     avaliacaoDB = FromModel(avaliacao);
-                    dbConnection.Save(avaliacaoDB, _user);
+                    dbConnection.Save(avaliacaoDB, userIp);
                     return Result.FromOk();
                 }
             }

@@ -27,7 +27,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new List<FaltaAtivExtra>();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != (int)ETipoFalta.Anulada).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 
@@ -72,12 +72,12 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new TotalFaltas();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != 99).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo: anoLetivo).Where(x => x.IdTipoFalta != (int)ETipoFalta.Anulada).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 
             retorno.Total = faltasAluno.Count();
-            retorno.TotalFI = faltasAluno.Where(x => x.IdTipoFalta == 1).Count();
+            retorno.TotalFI = faltasAluno.Where(x => x.IdTipoFalta == (int)ETipoFalta.Injustificada).Count();
 
             return retorno;
         }
@@ -108,9 +108,9 @@ namespace galnevex.Services.AtividadesExtra.Services
             // below give 0 instead of throwing.
             var faltasGroup = faltasAluno.ToLookup(x => x.IdAtividade);
 
-            foreach (var aluno in matriculasExtra)
+            foreach (var matricula in matriculasExtra)
             {
-                var idAtividade = aluno.IdAtividade;
+                var idAtividade = matricula.IdAtividade;
                 var nomeAtv = dadosAtividades.ContainsKey(idAtividade) ? dadosAtividades[idAtividade] : "";
 
                 // Runs one detail query per enrollment in the loop, filtered to that activity.
@@ -122,14 +122,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                 {
                     IdAtividade = idAtividade,
                     NomeAtividade = nomeAtv,
-                    FI = faltas.Where(x => x.IdTipoFalta == 1).Sum(x => x.Total),
-                    FM = faltas.Where(x => x.IdTipoFalta == 2).Sum(x => x.Total),
-                    FJ = faltas.Where(x => x.IdTipoFalta == 4).Sum(x => x.Total),
-                    FD = faltas.Where(x => x.IdTipoFalta == 3).Sum(x => x.Total),
-                    FP = faltas.Where(x => x.IdTipoFalta == 5).Sum(x => x.Total),
-                    TPC = faltas.Where(x => x.IdTipoFalta == 6).Sum(x => x.Total),
+                    FI = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Injustificada).Sum(x => x.Total),
+                    FM = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Material).Sum(x => x.Total),
+                    FJ = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada).Sum(x => x.Total),
+                    FD = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Disciplinar).Sum(x => x.Total),
+                    FP = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Pontualidade).Sum(x => x.Total),
+                    TPC = faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.TPC).Sum(x => x.Total),
                     Faltas = detalhesFaltasAluno
-                                .Where(x => x.IdTipoFalta != 99)
+                                .Where(x => x.IdTipoFalta != (int)ETipoFalta.Anulada)
                                 .Select(z => new FaltaAtivExtra { Data = z.Data, Hora = z.Tempo, IdTipoFalta = z.IdTipoFalta }).ToList()
                 };
 
@@ -148,7 +148,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var retorno = new List<FaltaAtivExtraRelatorio>();
 
             var faltasAluno = FaltasService
-                .GetDetalhesFaltas(idAluno, anoLetivo, inicio: inicio, fim: fim).Where(x => x.IdTipoFalta == 1).ToList();
+                .GetDetalhesFaltas(idAluno, anoLetivo, inicio: inicio, fim: fim).Where(x => x.IdTipoFalta == (int)ETipoFalta.Injustificada).ToList();
 
             if (!faltasAluno.Any()) return retorno;
 

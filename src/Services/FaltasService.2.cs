@@ -43,9 +43,9 @@ namespace galnevex.Services.AtividadesExtra.Services
           if (fim != null && fim.Value > DateTime.MinValue)
              builder.And<AtividadeExtraSumario>(x => x.Data <= fim.Value);
 
-          var sql = IdentDataConnection.SqlList<Helper>(builder.ToSql());
+          var linhas = IdentDataConnection.SqlList<Helper>(builder.ToSql());
 
-          var detalhes =  sql.Select(x => new AtividadeExtraFaltaDetalhe()
+          return linhas.Select(x => new AtividadeExtraFaltaDetalhe()
           {
              IdTipoFalta = x.IdTipoFalta,
              Data = x.Data,
@@ -53,8 +53,6 @@ namespace galnevex.Services.AtividadesExtra.Services
              IdProfessor = x.IdProfessor,
              IdAtividade = x.IdAtividade
           }).ToList();
-
-          return detalhes;
           
        }
        
@@ -80,16 +78,16 @@ namespace galnevex.Services.AtividadesExtra.Services
                     .Select<AtividadeExtraAlunoFalta>(x => new { x.Id, x.IdAluno, x.IdMotivoJustificacao, x.IdSumario, x.IdTipoFalta })
                     .Select<AtividadeExtraSumario>(x => new { IdSumario = x.Id, x.IdAtividade, x.HoraInicio, x.Data})
                     .Select<AtividadeExtra>(x => x.AnoLetivo)
-                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta != 99)
+                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta != (int)ETipoFalta.Anulada)
                     .And<AtividadeExtra>(x => x.AnoLetivo == anoLetivo);
 
                 var sql = IdentDataConnection.SqlList<HelperFaltasJustificar>(builder.ToSql());
 
-                Dictionary<int, List<HelperFaltasJustificar>> fali = sql.GroupBy(x => x.IdSumario).ToDictionary(x => x.Key, z => z.ToList());
+                Dictionary<int, List<HelperFaltasJustificar>> faltasPorSumario = linhas.GroupBy(x => x.IdSumario).ToDictionary(x => x.Key, z => z.ToList());
                 
-                Dictionary<int, string> dicAtividades = AtividadeService.HashNomeAtividades(sql.Select(x => x.IdAtividade).Distinct().ToList());
+                Dictionary<int, string> dicAtividades = AtividadeService.HashNomeAtividades(linhas.Select(x => x.IdAtividade).Distinct().ToList());
 
-                foreach (var item in sql.GroupBy(x => x.IdSumario).Select(g => g.First()))
+                foreach (var item in linhas.GroupBy(x => x.IdSumario).Select(g => g.First()))
                 {
                     AtividadeExtraFaltaJustificar atividade = new AtividadeExtraFaltaJustificar()
                     {
@@ -101,8 +99,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                         IdSumario = item.IdSumario
                     };
 
-                    if (fali.ContainsKey(item.IdSumario))
-                        atividade.Faltas = fali[item.IdSumario].Select(x => new Falta()
+                    if (faltasPorSumario.ContainsKey(item.IdSumario))
+                        atividade.Faltas = faltasPorSumario[item.IdSumario].Select(x => new Falta()
                             {Id = x.Id, IdTipoFalta = x.IdTipoFalta, IdMotivoJustificacao = x.IdMotivoJustificacao}).ToList();
                     
                     faltas.Add(atividade);
@@ -137,16 +135,16 @@ namespace galnevex.Services.AtividadesExtra.Services
                 var builder = new JoinSqlBuilder<AtividadeExtraAlunoFalta, AtividadeExtraSumario>()
                     .Join<AtividadeExtraAlunoFalta, AtividadeExtraSumario>(f => f.IdSumario, s => s.Id)
                     .Select<AtividadeExtraAlunoFalta>(x => x.Id)
-                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta == 1)
+                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta == (int)ETipoFalta.Injustificada)
                     .And<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade && x.Data == data);
 
                 string sql = builder.ToSql() 
                     + " AND AtividadeExtraSumario.HoraInicio = @horaInicio" +
                        " AND AtividadeExtraSumario.HoraFim = @horaFim";
 
-                var idsAluno = conn.SqlScalar<int?>(sql, parametros);
+                var idFalta = conn.SqlScalar<int?>(sql, parametros);
 
-                if (idsAluno == null)
+                if (idFalta == null)
                     return Result.FromOk();
 
                 var usuario = GetUser(user, ip);
@@ -156,9 +154,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                 try
                 {
-                    int id = idsAluno.Value;
+                    int id = idFalta.Value;
                     conn.UpdateOnly(new AtividadeExtraAlunoFalta 
-                    { IdTipoFalta = 04, IdMotivoJustificacao = motivo, ModifiedBy = usuario, ModifiedOn = DateTime.Now }, 
+                    { IdTipoFalta = (int)ETipoFalta.Justificada, IdMotivoJustificacao = motivo, ModifiedBy = usuario, ModifiedOn = DateTime.Now }, 
                         x => new { x.IdTipoFalta, x.IdMotivoJustificacao, x.ModifiedBy, x.ModifiedOn}, 
                         x => x.Id == id);
                     

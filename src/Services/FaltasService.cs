@@ -46,9 +46,9 @@ namespace galnevex.Services.AtividadesExtra.Services
             // only its own rows.
             var faltas = SumariosService.GetFaltas(anoLetivo, idAluno).ToLookup(x => x.IdAtividade);
 
-            foreach (var att in atividadesAluno.ToList())
+            foreach (var matricula in atividadesAluno.ToList())
             {
-                var idAtividade = att.IdAtividade;
+                var idAtividade = matricula.IdAtividade;
                 // If an activity id has no matching AtividadeExtra row, the entry still appears,
                 // with an empty name.
                 var nome = atividades.ContainsKey(idAtividade) ? atividades[idAtividade] : "";
@@ -66,12 +66,12 @@ namespace galnevex.Services.AtividadesExtra.Services
                     NomeAtividade = nome,
                     IdAluno = idAluno,
                     AnoLetivo = anoLetivo,
-                    FI = faltasAtividade.Where(x => x.IdTipoFalta == 1).Sum(x => x.Total),
-                    FJ = faltasAtividade.Where(x => x.IdTipoFalta == 4).Sum(x => x.Total),
-                    FM = faltasAtividade.Where(x => x.IdTipoFalta == 2).Sum(x => x.Total),
-                    FD = faltasAtividade.Where(x => x.IdTipoFalta == 3).Sum(x => x.Total),
-                    FP = faltasAtividade.Where(x => x.IdTipoFalta == 5).Sum(x => x.Total),
-                    TPC = faltasAtividade.Where(x => x.IdTipoFalta == 6).Sum(x => x.Total)
+                    FI = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.Injustificada).Sum(x => x.Total),
+                    FJ = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada).Sum(x => x.Total),
+                    FM = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.Material).Sum(x => x.Total),
+                    FD = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.Disciplinar).Sum(x => x.Total),
+                    FP = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.Pontualidade).Sum(x => x.Total),
+                    TPC = faltasAtividade.Where(x => x.IdTipoFalta == (int)ETipoFalta.TPC).Sum(x => x.Total)
                 };
 
                 ret.Add(faltasAtividadeGeral);
@@ -135,12 +135,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                 .Select<AtividadeExtraAlunoFalta>(x => new { x.Id, x.IdAluno, x.IdMotivoJustificacao, x.IdSumario, x.IdTipoFalta })
                 .Select<AtividadeExtraSumario>(x => new { IdSumario = x.Id, x.IdAtividade, x.HoraInicio, x.Data })
                 .Select<AtividadeExtra>(x => x.AnoLetivo)
-                .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta != 99)
+                .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta != (int)ETipoFalta.Anulada)
                 .And<AtividadeExtra>(x => x.AnoLetivo == anoLetivo).ToSql();
 
                 var faltas = SqlList<HelperFaltasJustificar>(query);
 
-                var groupedData = faltas.GroupBy(x => x.Data).ToList();
                 // The dictionary is built from the same list as the loop, so every summary in the
                 // loop is a key in it.
                 var groupedDataDictionary = faltas.GroupBy(x => x.IdSumario).ToDictionary(x => x.Key, z => z.ToList());
@@ -194,7 +193,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 var queryGetId = new JoinSqlBuilder<AtividadeExtraAlunoFalta, AtividadeExtraSumario>()
                     .Join<AtividadeExtraAlunoFalta, AtividadeExtraSumario>(f => f.IdSumario, s => s.Id)
                     .Select<AtividadeExtraAlunoFalta>(x => x.Id)
-                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta == 1)
+                    .Where<AtividadeExtraAlunoFalta>(x => x.IdAluno == idAluno && x.IdTipoFalta == (int)ETipoFalta.Injustificada)
                     .And<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade && x.Data == data).ToSql()
                     + " AND AtividadeExtraSumario.HoraInicio = @horaInicio AND AtividadeExtraSumario.HoraFim = @horaFim";
 
@@ -217,7 +216,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // leaves the other columns of that row as they are.
                     dc.UpdateOnly(new AtividadeExtraAlunoFalta
                     {
-                        IdTipoFalta = 4,
+                        IdTipoFalta = (int)ETipoFalta.Justificada,
                         IdMotivoJustificacao = idMotivo,
                         ModifiedBy = currentUser,
                         ModifiedOn = DateTime.Now
@@ -275,7 +274,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // hides them from GetFaltasJustificar.
                 dc.UpdateOnly(new AtividadeExtraAlunoFalta
                 {
-                    IdTipoFalta = 99,
+                    IdTipoFalta = (int)ETipoFalta.Anulada,
                     IdMotivoJustificacao = null,
                     ModifiedBy = currentUser,
                     ModifiedOn = DateTime.Now

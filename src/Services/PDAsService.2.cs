@@ -45,8 +45,6 @@ namespace galnevex.Services.AtividadesExtra.Services
             int previstas = db.Scalar<int>(expr);
             int dadas = (int)db.Count<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade && x.Data >= dataInicio && x.Data < dataFim);
 
-            int[] idTipoFalta = new int[] { 1, 3, 4 }; //FI, FJ, FD
-
             TotaisFaltas faltas = GetFaltasAlunoAtividade(db, idAluno, idAtividade, dataInicio, dataFim.AddDays(-1));
 
             int totalFaltas = faltas.FI + faltas.FJ + faltas.FD;

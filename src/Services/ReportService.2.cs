@@ -5,6 +5,7 @@ using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Shared;
+using InovarMais.Core.Common;
 using InovarServices;
 using InovarServices.API.Global;
 using InovarServices.API.Turmas;
@@ -60,9 +61,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         reportBook.Reports.Add(relAluno);
       }
 
-      var novoArray = reportBook.Export();
-
-      return novoArray;
+      return reportBook.Export();
     }
     
 
@@ -97,9 +96,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         reportBook.Reports.Add(relTurma);
       }
 
-      var novoArray = reportBook.Export();
-
-      return novoArray;
+      return reportBook.Export();
     }
 
     public static byte[] GetAlunosAtividadeRelatorio(List<int> idAtividade, int anoLetivo, int idMes)
@@ -107,7 +104,7 @@ namespace galnevex.Services.AtividadesExtra.Services
       var reportBook = new ReportBook();
 
       var mesNome = new DateTime(anoLetivo, idMes, 1).ToString("MMMM");
-      var idtipoFaltaPresenca = 99;
+      var idTipoFaltaPresenca = (int)ETipoFalta.Anulada;
       var utilService = new UtilService();
 
       var inicioMes = new DateTime(idMes < 9 ? anoLetivo + 1 : anoLetivo, idMes, 1);
@@ -117,7 +114,7 @@ namespace galnevex.Services.AtividadesExtra.Services
       {
         var linhas = new List<Relatorios.Alunos.AtividadesExtra.AlunosPorAtividade.Dados.Linha>();
 
-        using (var cmd = DBFactory.OpenDbConnection())
+        using (var db = DBFactory.OpenDbConnection())
         {
           var que = new JoinSqlBuilder<AtividadeExtraAlunoFalta, AtividadeExtraSumario>();
           que = que
@@ -127,7 +124,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             .Where<AtividadeExtraSumario>(x => x.IdAtividade == idAtiv)
             .Where<AtividadeExtraSumario>(x => x.Data >= inicioMes && x.Data < fimMes);
 
-          var faltasSumario = cmd.SqlList<SumarioFaltaHelper>(que.ToSql());
+          var faltasSumario = db.SqlList<SumarioFaltaHelper>(que.ToSql());
 
           var atividade = AtividadeService.GetById(idAtiv).Value;
           var alunos =
@@ -144,7 +141,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var i = 1;
             foreach (var dia in faltasPorDia.OrderBy(x => x.Key))
             {
-              dicionarioValores[$"Dia{i}"] = dia.Any(x => x.IdAluno == aluno.IdAluno && x.IdTipoFalta == idtipoFaltaPresenca) ? "X" : "";
+              dicionarioValores[$"Dia{i}"] = dia.Any(x => x.IdAluno == aluno.IdAluno && x.IdTipoFalta == idTipoFaltaPresenca) ? "X" : "";
               i++;
             }
 
@@ -184,11 +181,11 @@ namespace galnevex.Services.AtividadesExtra.Services
             NomeAtividade = atividade.Nome
           };
           var dicionarioCabecalho = new Dictionary<string, object>();
-          var z = 1;
+          var numeroDia = 1;
           foreach (var dia in faltasPorDia.OrderBy(x => x.Key))
           {
-            dicionarioCabecalho[$"CabecalhoDia{z}"] = dia.Key.ToString("dd/MM");
-            z++;
+            dicionarioCabecalho[$"CabecalhoDia{numeroDia}"] = dia.Key.ToString("dd/MM");
+            numeroDia++;
           }
           utilService.SetValuesOfDictionaryTo(dicionarioCabecalho, ref dados);
 
@@ -197,9 +194,7 @@ namespace galnevex.Services.AtividadesExtra.Services
           reportBook.Reports.Add(relPorAtividade);
         }
       }
-      var novoArray = reportBook.Export();
-
-      return novoArray;
+      return reportBook.Export();
     }
 
     public static byte[] GetRelacaoAlunosFotosRelatorio(List<int> idAtividade, int anoLetivo, Action<List<int>, List<string>, string> SaveLogRGPD)
@@ -243,15 +238,13 @@ namespace galnevex.Services.AtividadesExtra.Services
       //Salvar log RGPD
       SaveLogRGPD?.Invoke(idsAluno, new List<string>() {"Foto do aluno"}, "AE005 Relação de Alunos - Fotos (dados pessoais)");
      
-      var bytes = reportBook.Export();
-
-      return bytes;
+      return reportBook.Export();
     }
 
     public static Result<List<AlunoModel>> GetAlunosComAtividades(int anoLetivo)
     {
       var listaAlunos = new List<AlunoModel>();
-      using (var cmd = DBFactory.OpenDbConnection())
+      using (var db = DBFactory.OpenDbConnection())
       {
         var que = new JoinSqlBuilder<AtividadeExtraAluno, AtividadeExtra>();
         que = que.Join<AtividadeExtraAluno, AtividadeExtra>(x => x.IdAtividade, y => y.Id);
@@ -260,7 +253,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         que = que.And<AtividadeExtraAluno>(x => x.DataInicio != null);
         que = que.SelectDistinct();
 
-        var alunos = cmd.SqlList<AlunoModel>(que.ToSql());
+        var alunos = db.SqlList<AlunoModel>(que.ToSql());
 
         var hashProcessoNome = InovarServices.EnsinoBasico.UtilService.HashProcessosENomesAlunos(alunos.Select(x => x.IdAluno));
         var turmasAlunos = AlunoTurmaService.GetTurmasAlunos(alunos.Select(x => x.IdAluno), anoLetivo);
@@ -294,11 +287,11 @@ namespace galnevex.Services.AtividadesExtra.Services
       var hashTurmasCompletas = new Dictionary<int, TurmaModel>();
 
       var alunos = GetAlunosComAtividades(anoLetivo).Value;
-      var sortedAlunos = alunos.Select(x => x.IdAluno);
-      var alunosTurmas = AlunoTurmaService.GetTurmasAlunos(sortedAlunos, anoLetivo).Values;
+      var idsAlunos = alunos.Select(x => x.IdAluno);
+      var alunosTurmas = AlunoTurmaService.GetTurmasAlunos(idsAlunos, anoLetivo).Values;
 
-      var hashProcessoNome = InovarServices.EnsinoBasico.UtilService.HashEscolaAgrupamento(alunosTurmas.Select(x => x.IdEscola));
-      var hashIdEscolaNome = hashProcessoNome.ToDictionary(e => e.Key, e => e.Value.NomeEscola);
+      var hashEscolas = InovarServices.EnsinoBasico.UtilService.HashEscolaAgrupamento(alunosTurmas.Select(x => x.IdEscola));
+      var hashIdEscolaNome = hashEscolas.ToDictionary(e => e.Key, e => e.Value.NomeEscola);
 
       foreach (var alunoTurma in alunosTurmas)
       {
@@ -320,8 +313,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         }
       }
 
-      var turmasCompletas = Result<List<TurmaModel>>.FromOk(hashTurmasCompletas.Values.ToList());
-      return turmasCompletas;
+      return Result<List<TurmaModel>>.FromOk(hashTurmasCompletas.Values.ToList());
     }
 
     public static List<Relatorios.Alunos.AtividadesExtra.PorAlunoTurma.Linha> GetLinha(int idAluno, int anoLetivo, Dictionary<int, Tuple<int, string>> hashProcessoNome)
@@ -330,9 +322,9 @@ namespace galnevex.Services.AtividadesExtra.Services
       var alunoNome = hashProcessoNome.Try(idAluno, Tuple.Create<int, string>(0, ""));
       var utilService = new UtilService();
 
-      using (var cmd = DBFactory.OpenDbConnection())
+      using (var db = DBFactory.OpenDbConnection())
       {
-        var atividadesFiltradas = AlunosService.GetInscricoesAluno(cmd, idAluno, anoLetivo, x => x.DataInicio != null);
+        var atividadesFiltradas = AlunosService.GetInscricoesAluno(db, idAluno, anoLetivo, x => x.DataInicio != null);
         foreach (var idAtiv in atividadesFiltradas)
         {
           var atividade = AtividadeService.GetById(idAtiv.IdAtividade).Value;
@@ -346,7 +338,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             Numero = alunoNome.Item1.ToString(),
             Nome = alunoNome.Item2,
             Atividade = atividade.Nome,
-            Tipo = tipoAE == 1 ? "AEC" : "ACE",
+            Tipo = tipoAE == (int)AtividadeExtraTipo.Extracurricular ? "AEC" : "ACE",
             DataInicio = idAtiv.DataInicio?.ToString("dd/MM/yyyy") ?? "",
             DataTermo = idAtiv.DataFim?.ToString("dd/MM/yyyy") ?? ""
           };
@@ -379,25 +371,25 @@ namespace galnevex.Services.AtividadesExtra.Services
       string diaNome = "";
       switch (dia)
       {
-        case 1:
+        case (int)DayOfWeek.Monday:
           diaNome = "2.ª";
           break;
-        case 2:
+        case (int)DayOfWeek.Tuesday:
           diaNome = "3.ª";
           break;
-        case 3:
+        case (int)DayOfWeek.Wednesday:
           diaNome = "4.ª";
           break;
-        case 4:
+        case (int)DayOfWeek.Thursday:
           diaNome = "5.ª";
           break;
-        case 5:
+        case (int)DayOfWeek.Friday:
           diaNome = "6.ª";
           break;
-        case 6:
+        case (int)DayOfWeek.Saturday:
           diaNome = "Sáb";
           break;
-        case 0:
+        case (int)DayOfWeek.Sunday:
           diaNome = "Dom";
           break;
       }
@@ -481,9 +473,9 @@ namespace galnevex.Services.AtividadesExtra.Services
 
       for (int skip = 0; skip <= listaAlunos.Count - 1; skip += 6)
       {
-        var i1 = new List<int>();
-        var i2 = new List<Image>();
-        var i3 = new List<string>();
+        var processos = new List<int>();
+        var fotos = new List<Image>();
+        var nomes = new List<string>();
 
         for (int i = skip; i <= skip + 5; i++)
         {
@@ -495,34 +487,34 @@ namespace galnevex.Services.AtividadesExtra.Services
             var nome = new UtilService().ReduzNomeEColocaPriLetraMaiuscula(row.Nome);
             row.Nome = nome;
 
-            i1.Add(row.Processo);
+            processos.Add(row.Processo);
 
             if (row.Foto == null)
-              i2.Add(null);
+              fotos.Add(null);
             else
             {
               try
               {
-                i2.Add(row.Foto.ToImage());
+                fotos.Add(row.Foto.ToImage());
               }
               catch
               {
-                i2.Add(null);
+                fotos.Add(null);
               }
             }
 
-            i3.Add(row.Nome);
+            nomes.Add(row.Nome);
           }
           else
           {
-            i1.Add(0);
-            i2.Add(null);
-            i3.Add("");
+            processos.Add(0);
+            fotos.Add(null);
+            nomes.Add("");
           }
         }
 
-        tabela.Rows.Add(i1[0], i2[0], i3[0], i1[1], i2[1], i3[1], i1[2], i2[2], i3[2], i1[3], i2[3], i3[3], i1[4], i2[4],
-          i3[4], i1[5], i2[5], i3[5]);
+        tabela.Rows.Add(processos[0], fotos[0], nomes[0], processos[1], fotos[1], nomes[1], processos[2], fotos[2], nomes[2], processos[3], fotos[3], nomes[3], processos[4], fotos[4],
+          nomes[4], processos[5], fotos[5], nomes[5]);
       }
 
       tabela.AcceptChanges();

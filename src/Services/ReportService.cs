@@ -93,7 +93,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // the page. The result is a deferred LINQ query, so it is sorted again each time
                 // it is enumerated below.
                 var alunos = GetAlunosTurma(app: t.App, idTurma: t.IdTurma)
-                    .OrderBy(x => x.Processo); var linhas = new List<PorAlunoTurma.Linha>();
+                    .OrderBy(x => x.Processo);
+                var linhas = new List<PorAlunoTurma.Linha>();
                 var turmaNome = InovarServices.API.Turmas.TurmaRegularService.TryGetNomeTurma(t.App, t.IdTurma);
                 var ids = alunos.Select(x => x.IdAluno);
                 // One batch lookup per class supplies the number and name that GetLinha copies
@@ -134,7 +135,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             foreach (var t in turmas)
             {
                 var alunos = GetAlunosTurma(app: t.App, idTurma: t.IdTurma)
-                    .OrderBy(x => x.Processo); var linhas = new List<ACEPorTurma.Dados.Linha>();
+                    .OrderBy(x => x.Processo);
+                var linhas = new List<ACEPorTurma.Dados.Linha>();
                 var turmaNome = InovarServices.API.Turmas.TurmaRegularService.TryGetNomeTurma(t.App, t.IdTurma);
                 var idAlunos = alunos.Select(x => x.IdAluno).Distinct();
                 using (var db = DBFactory.OpenDbConnection())
@@ -214,7 +216,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             // ArgumentOutOfRangeException.
             var mesNome = new DateTime(anoLetivo, idMes, 1).ToString("MMMM");
 
-            int idtipoFaltaPresenca = 99;
+            int idTipoFaltaPresenca = (int)ETipoFalta.Anulada;
 
             var utilService = new UtilService();
 
@@ -270,7 +272,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                         foreach (var data in datasSumarios.OrderBy(x => x.Key))
                         {
-                            props["Dia" + numeroDia] = data.Any(x => x.IdAluno == aluno.IdAluno && x.IdTipoFalta == idtipoFaltaPresenca) ? "X" : "";
+                            props["Dia" + numeroDia] = data.Any(x => x.IdAluno == aluno.IdAluno && x.IdTipoFalta == idTipoFaltaPresenca) ? "X" : "";
                             numeroDia += 1;
                         }
 
@@ -289,9 +291,9 @@ namespace galnevex.Services.AtividadesExtra.Services
                     // dados by name.
                     var sumCab = new Dictionary<string, object>();
                     int i = 1;
-                    foreach (var datap in datasSumarios.OrderBy(x => x.Key))
+                    foreach (var dataSumario in datasSumarios.OrderBy(x => x.Key))
                     {
-                        sumCab["CabecalhoDia" + i] = datap.Key.ToString("dd/MM");
+                        sumCab["CabecalhoDia" + i] = dataSumario.Key.ToString("dd/MM");
                         i += 1;
                     }
 
@@ -302,12 +304,12 @@ namespace galnevex.Services.AtividadesExtra.Services
                     var horarios = new List<AlunosPorAtividade.Dados.Horario>();
                     foreach (var h in horariosConfig)
                     {
-                        var d = new AlunosPorAtividade.Dados.Horario
+                        var horario = new AlunosPorAtividade.Dados.Horario
                         {
                             HoraInicio = h.HoraInicio.Value.ToString("HH:mm"),
                             HoraFim = h.HoraFim.Value.ToString("HH:mm")
                         };
-                        horarios.Add(d);
+                        horarios.Add(horario);
                     }
 
         
@@ -346,7 +348,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             // Loads the Configuracao row with Fk_Escola 1 once, before the loop. Only its
             // OrdenarPautasAlfabeticamente flag is used here, to choose between accent-insensitive
             // name order and Processo order in GetAlunosFotos.
-            var cobj = new Configuracao(Configuracao.Columns.Fk_Escola, 1);
+            var configuracao = new Configuracao(Configuracao.Columns.Fk_Escola, 1);
             List<int> idsAlunos = new List<int>();
 
             foreach (var id in idAtividade)
@@ -367,7 +369,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // idsAlunosAtividade holds only the students GetAlunosFotos actually placed on the
                 // roster. They are collected across all activities, so a student on two rosters
                 // appears twice.
-                var tables = GetAlunosFotos(alunos, cobj.OrdenarPautasAlfabeticamente, out List<int> idsAlunosAtividade);
+                var tables = GetAlunosFotos(alunos, configuracao.OrdenarPautasAlfabeticamente, out List<int> idsAlunosAtividade);
                 idsAlunos.AddRange(idsAlunosAtividade);
 
                 // ToTypedList maps the DataTable columns onto AE005.Formula items. All six
@@ -427,7 +429,7 @@ namespace galnevex.Services.AtividadesExtra.Services
 
                     // An ID missing from the name lookup still produces an entry, with Processo 0
                     // and an empty name, as long as the student has a class.
-                    var pn = processosENomes.Try(aluno.IdAluno, Tuple.Create(0, ""));
+                    var processoENome = processosENomes.Try(aluno.IdAluno, Tuple.Create(0, ""));
 
                     AlunoTurmaService.TurmaAluno turma = null;
                     if (turmasAlunos.ContainsKey(aluno.IdAluno))
@@ -436,8 +438,8 @@ namespace galnevex.Services.AtividadesExtra.Services
                         var alunoTurma = new AlunoModel
                         {
                             IdAluno = aluno.IdAluno,
-                            Processo = pn.Item1,
-                            Nome = pn.Item2,
+                            Processo = processoENome.Item1,
+                            Nome = processoENome.Item2,
                             IdTurma = turma.IdTurma,
                             Ano = turma.AnoAluno,
                             Turma = turma.Turma,
@@ -662,14 +664,14 @@ namespace galnevex.Services.AtividadesExtra.Services
                 // Only enrolments without a DataFim appear on the roster and in idsAlunos.
                 if (x.DataFim == null)
                 {
-                    var dt2 = new DTOAlunoRelacaoTurma
+                    var alunoRelacao = new DTOAlunoRelacaoTurma
                     {
                         Processo = x.Processo,
                         Foto = dict.ContainsKey(x.IdAluno) ? dict[x.IdAluno] : null,
                         Nome = x.Nome
                     };
 
-                    listAlunos.Add(dt2);
+                    listAlunos.Add(alunoRelacao);
                     idsAlunos.Add(x.IdAluno);
                 }
 

@@ -25,7 +25,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             public int Total { get; set; }
         }
 
-        /// <summary>A student's absences in the school year's activities, counted by activity and type.</summary>
+        /// <summary>A student's absences in the school year's activities, counted userIp activity and type.</summary>
         public static List<TotalFaltasTipo> GetFaltas(int anoLetivo, int idAluno)
         {
             var sql = new JoinSqlBuilder<AtividadeExtraAlunoFalta, AtividadeExtraSumario>()
@@ -52,7 +52,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 {
                     var lista = aluno.Faltas ?? new List<Falta>();
                     var ids = lista.Select(x => x.Id).Where(x => x > 0).ToList();
-                    db.UpdateOnly(new AtividadeExtraAlunoFalta { IdTipoFalta = 99, IdMotivoJustificacao = null, ModifiedBy = user, ModifiedOn = DateTime.Now },
+                    db.UpdateOnly(new AtividadeExtraAlunoFalta { IdTipoFalta = (int)ETipoFalta.Anulada, IdMotivoJustificacao = null, ModifiedBy = user, ModifiedOn = DateTime.Now },
                         x => new { x.IdTipoFalta, x.IdMotivoJustificacao, x.ModifiedBy, x.ModifiedOn },
                         x => x.IdSumario == idSumario && x.IdAluno == aluno.IdAluno && !Sql.In(x.Id, ids));
                     foreach (var falta in lista)
@@ -76,12 +76,12 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// <summary>Numbers the activity's summaries 1, 2, ... in the order of their date and start.</summary>
         public static void GravaNumeracaoSumarios(IDbConnection db, int idAtividade, string user, string ip)
         {
-            var by = GetUser(user, ip);
+            var userIp = GetUser(user, ip);
             var sumarios = db.SelectParam<AtividadeExtraSumario>(x => x.IdAtividade == idAtividade).OrderBy(x => x.Data).ThenBy(x => x.HoraInicio).ToList();
             for (int i = 0; i < sumarios.Count; i++)
             {
                 if (sumarios[i].Numero == i + 1) continue;
-                db.UpdateOnly(new AtividadeExtraSumario { Numero = i + 1, ModifiedBy = by, ModifiedOn = DateTime.Now },
+                db.UpdateOnly(new AtividadeExtraSumario { Numero = i + 1, ModifiedBy = userIp, ModifiedOn = DateTime.Now },
                     x => new { x.Numero, x.ModifiedBy, x.ModifiedOn }, x => x.Id == sumarios[i].Id);
             }
         }
@@ -113,7 +113,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         }
 
         /// <summary>
-        /// The summaries dated from inicio to fim, of one activity and/or signed by one teacher
+        /// The summaries dated from inicio to fim, of one activity and/or signed userIp one teacher
         /// when these are given.
         /// </summary>
         public static List<AtividadeExtraSumario> GetFromDB(IDbConnection db, int? idAtividade, int? idProfessor, DateTime inicio, DateTime fim)
