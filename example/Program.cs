@@ -9,6 +9,7 @@ using System.Threading;
 using Dapper;
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.AtividadesExtra.Services;
+using InovarMais.Core.Common;
 using ServiceStack.OrmLite;
 using static InovarDal.IdentDataConnection;
 using Orm = InovarDal.IdentOrmModel;
@@ -49,9 +50,9 @@ using (var db = DBFactory.OpenDbConnection())
     Console.WriteLine($"GetPeriodoAtivo: #{ativo?.Id}");
     Console.WriteLine($"GetTiposDisponiveis: {string.Join(", ", ConfiguracoesService.GetTiposDisponiveis(db, config, ativo).Select(t => t.Nome))}");
 
-    var ativ = new Orm.AtividadeExtra { AnoLetivo = ano, Nome = "Xadrez", Tipo = 1, MaxInscricoes = 10 };
+    var ativ = new Orm.AtividadeExtra { AnoLetivo = ano, Nome = "Xadrez", Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = 10 };
     db.Save(ativ, user);
-    var outra = new Orm.AtividadeExtra { AnoLetivo = ano, Nome = "Robótica", Tipo = 1, MaxInscricoes = 10 };
+    var outra = new Orm.AtividadeExtra { AnoLetivo = ano, Nome = "Robótica", Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = 10 };
     db.Save(outra, user);
     db.Save(new Orm.AtividadeExtraAluno { IdAtividade = outra.Id, IdAluno = 1, DataInscricao = DateTime.Now }, user);
     Console.WriteLine($"CheckLimiteTipo(aluno 1, Xadrez): {ConfiguracoesService.CheckLimiteTipo(1, ativ.Id)}");
@@ -72,8 +73,8 @@ Console.WriteLine("GetProfessores: " + string.Join(", ", AtividadeService.GetPro
 Console.WriteLine("GetAnos: " + string.Join(", ", AtividadeService.GetAnos(ano).Value.Select(a => $"{a.Id}={a.Nome}")));
 var nova = new AtividadeExtra
 {
-    AnoLetivo = ano, Nome = "Natação", Tipo = 1, MaxInscricoes = 2, MinInscricoes = 1, Propina = 12.5m,
-    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 3, HoraInicio = DateTime.Today.AddHours(17), HoraFim = DateTime.Today.AddHours(18) } },
+    AnoLetivo = ano, Nome = "Natação", Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = 2, MinInscricoes = 1, Propina = 12.5m,
+    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = (int)DayOfWeek.Wednesday, HoraInicio = DateTime.Today.AddHours(17), HoraFim = DateTime.Today.AddHours(18) } },
     Anos = new() { new AtividadeExtraAnoEscolar { IdAno = 5 } },
     Tecnicos = new() { new AtividadeExtraTecnico { IdProfessor = 1 } }
 };
@@ -143,8 +144,8 @@ using (var db = DBFactory.OpenDbConnection())
     db.Execute("INSERT INTO Feriado (AnoLetivo, Data, Descricao) VALUES (@ano, @d, 'Feriado municipal')", new { ano, d = seg.AddDays(8) });
 AtividadeService.Save(new AtividadeExtra
 {
-    AnoLetivo = ano, Nome = "Teatro", Tipo = 1, MaxInscricoes = 10,
-    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 2, HoraInicio = DateTime.Today.AddHours(14.5), HoraFim = DateTime.Today.AddHours(15.5) } },
+    AnoLetivo = ano, Nome = "Teatro", Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = 10,
+    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = (int)DayOfWeek.Tuesday, HoraInicio = DateTime.Today.AddHours(14.5), HoraFim = DateTime.Today.AddHours(15.5) } },
     Tecnicos = new() { new AtividadeExtraTecnico { IdProfessor = 1 }, new AtividadeExtraTecnico { IdProfessor = 2 } }
 }, user, ip);
 var teatro = AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Teatro").Id;
@@ -173,7 +174,7 @@ extra = HorarioService.GetHorario(ano, teatro, null, extra.Inicio, extra.Inicio)
 extra.IdProfessores = new() { 2 };
 Console.WriteLine($"DeleteEvento: {HorarioService.DeleteEvento(extra, user, ip).Message}");
 Console.WriteLine($"CopiarHorario (first week onto {seg.AddDays(28):d}-{seg.AddDays(34):d}): {HorarioService.CopiarHorario(new EventosToCopy { AnoLetivo = ano, IdAtividade = teatro, InicioSemana = seg, FimSemana = seg.AddDays(6), Inicio = seg.AddDays(28), Fim = seg.AddDays(34) }, user, ip).Ok}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}");
-Console.WriteLine($"DeleteHorarioEntreDatas (Tuesdays of the copy): {HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = ano, IdAtividade = teatro, Inicio = seg.AddDays(28), Fim = seg.AddDays(34), DiaSemana = 2 }, user, ip).Message}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}, GetUser {HorarioService.GetUser(user, ip)}");
+Console.WriteLine($"DeleteHorarioEntreDatas (Tuesdays of the copy): {HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = ano, IdAtividade = teatro, Inicio = seg.AddDays(28), Fim = seg.AddDays(34), DiaSemana = (int)DayOfWeek.Tuesday }, user, ip).Message}, count {HorarioService.GetHorarioCountByAtividade(teatro, seg.AddDays(28), seg.AddDays(35))}, GetUser {HorarioService.GetUser(user, ip)}");
 
 // Absences (the summaries are written by the school's summaries module)
 var aulas = horario.Take(2).ToList();
@@ -186,8 +187,8 @@ using (var db = DBFactory.OpenDbConnection())
         db.Insert(s, user);
         db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 1, Presente = true }, user);
         if (aula == aulas[0]) db.Insert(new Orm.AtividadeExtraSumarioProfessor { IdSumario = s.Id, IdProfessor = 2, Presente = false }, user);
-        var faltas = new List<AlunoFaltas> { new() { IdAluno = 1, Faltas = new() { new Falta { IdTipoFalta = 1 } } } };
-        if (aula == aulas[0]) faltas.Add(new() { IdAluno = 3, Faltas = new() { new Falta { IdTipoFalta = 2 } } });
+        var faltas = new List<AlunoFaltas> { new() { IdAluno = 1, Faltas = new() { new Falta { IdTipoFalta = (int)ETipoFalta.Injustificada } } } };
+        if (aula == aulas[0]) faltas.Add(new() { IdAluno = 3, Faltas = new() { new Falta { IdTipoFalta = (int)ETipoFalta.Material } } });
         SumariosService.SaveSumarioFaltas(db, s.Id, faltas, user);
     }
     SumariosService.GravaNumeracaoSumarios(db, teatro, user, ip);
@@ -199,7 +200,7 @@ var justificar = FaltasService.GetFaltasJustificar(1, ano);
 Console.WriteLine("GetFaltasJustificar(1): " + string.Join(", ", justificar.Select(j => $"{j.Data:d} {j.NomeAtividade} {j.Tempo} [{string.Join(",", j.Faltas.Select(f => f.IdTipoFalta))}]")));
 Console.WriteLine($"JustificaFalta ({aulas[0].Inicio:d}): {FaltasService.JustificaFalta(1, teatro, aulas[0].Inicio.Date, aulas[0].Inicio.ToString("HH:mm"), aulas[0].Fim.ToString("HH:mm"), 2, user, ip).Ok} -> {Menu()}");
 var j2 = justificar.Last();
-j2.Faltas.ForEach(f => f.IdTipoFalta = 4);
+j2.Faltas.ForEach(f => f.IdTipoFalta = (int)ETipoFalta.Justificada);
 j2.SetMotiveID(3);
 Console.WriteLine($"SaveFaltasJustificar ({j2.Data:d}): {FaltasService.SaveFaltasJustificar(j2, user).Ok} -> {Menu()}");
 Console.WriteLine("GetFaltas(1): " + string.Join(", ", ConsultaFaltasService.GetFaltas(ano, 1).Select(f => $"{f.DiaSemana} {f.Data:d} {f.Atividade} {f.Tipo} teacher {f.IdAtividadeProf}")));
@@ -256,8 +257,8 @@ Console.WriteLine("ListaAlunosPorAtividade: " + string.Join(", ", FaturacaoServi
 // Imports into the next school year
 AtividadeService.Save(new AtividadeExtra
 {
-    AnoLetivo = ano, Nome = "Música", Tipo = 1, MaxInscricoes = 10,
-    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 4, HoraInicio = DateTime.Today.AddHours(16), HoraFim = DateTime.Today.AddHours(17) } },
+    AnoLetivo = ano, Nome = "Música", Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = 10,
+    Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = (int)DayOfWeek.Thursday, HoraInicio = DateTime.Today.AddHours(16), HoraFim = DateTime.Today.AddHours(17) } },
     Anos = new() { new AtividadeExtraAnoEscolar { IdAno = 5 } },
 }, user, ip);
 var musica = AtividadeService.GetAtividades(ano, false).Value.Single(a => a.Nome == "Música").Id;

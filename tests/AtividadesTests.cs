@@ -4,6 +4,7 @@ using System.Linq;
 using Dapper;
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.AtividadesExtra.Services;
+using InovarMais.Core.Common;
 using Xunit;
 using static InovarDal.IdentDataConnection;
 
@@ -19,8 +20,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
         {
             var model = new AtividadeExtra
             {
-                AnoLetivo = Ano, Nome = nome, Tipo = 1, MaxInscricoes = max,
-                Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = 3, HoraInicio = DateTime.Today.AddHours(17), HoraFim = DateTime.Today.AddHours(18) } },
+                AnoLetivo = Ano, Nome = nome, Tipo = (int)AtividadeExtraTipo.Extracurricular, MaxInscricoes = max,
+                Horario = new() { new AtividadeExtraConfigHorario { DiaSemana = (int)DayOfWeek.Wednesday, HoraInicio = DateTime.Today.AddHours(17), HoraFim = DateTime.Today.AddHours(18) } },
                 Anos = new() { new AtividadeExtraAnoEscolar { IdAno = 5 } },
                 Tecnicos = professores.Select(p => new AtividadeExtraTecnico { IdProfessor = p }).ToList()
             };

@@ -4,6 +4,7 @@ using System.Linq;
 using Dapper;
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.AtividadesExtra.Services;
+using InovarMais.Core.Common;
 using ServiceStack.OrmLite;
 using Xunit;
 using static InovarDal.IdentDataConnection;
@@ -178,8 +179,8 @@ namespace galnevex.Services.AtividadesExtra.Tests
             using (var db = DBFactory.OpenDbConnection())
             {
                 db.Execute("INSERT INTO Aluno (Id, Processo, Nome) VALUES (4, 104, 'Rita')");
-                var a = new Orm.AtividadeExtra { AnoLetivo = 2024, Nome = "Xadrez", Tipo = 1 };
-                var old = new Orm.AtividadeExtra { AnoLetivo = 2023, Nome = "Teatro", Tipo = 1 };
+                var a = new Orm.AtividadeExtra { AnoLetivo = 2024, Nome = "Xadrez", Tipo = (int)AtividadeExtraTipo.Extracurricular };
+                var old = new Orm.AtividadeExtra { AnoLetivo = 2023, Nome = "Teatro", Tipo = (int)AtividadeExtraTipo.Extracurricular };
                 db.Save(a);
                 db.Save(old);
                 AtividadeExtraLogService.Registar(db, "primeiro", "u (ip)", 4, a.Id);

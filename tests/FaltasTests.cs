@@ -4,6 +4,7 @@ using System.Linq;
 using Dapper;
 using galnevex.Services.AtividadesExtra.Models;
 using galnevex.Services.AtividadesExtra.Services;
+using InovarMais.Core.Common;
 using ServiceStack.OrmLite;
 using Xunit;
 using static InovarDal.IdentDataConnection;
@@ -74,7 +75,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
             var porJustificar = FaltasService.GetFaltasJustificar(3, Ano).OrderBy(j => j.Data).ToList();
             Assert.Equal(new[] { 2, 3 }, porJustificar.Select(j => j.Faltas.Single().IdTipoFalta));
             var j1 = porJustificar[0];
-            j1.Faltas.Single().IdTipoFalta = 4;
+            j1.Faltas.Single().IdTipoFalta = (int)ETipoFalta.Justificada;
             j1.SetMotiveID(5);
             Assert.True(FaltasService.SaveFaltasJustificar(j1, "u").Ok);
             Assert.Equal(5, FaltasService.GetFaltasJustificar(3, Ano).Single(j => j.IdSumario == j1.IdSumario).GetMotiveId());
@@ -89,7 +90,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
             // Another activity's lesson on the same date keeps its own absence apart.
             using (var db = DBFactory.OpenDbConnection())
             {
-                var coro = new Orm.AtividadeExtra { AnoLetivo = Ano, Nome = "Coro", Tipo = 1 };
+                var coro = new Orm.AtividadeExtra { AnoLetivo = Ano, Nome = "Coro", Tipo = (int)AtividadeExtraTipo.Extracurricular };
                 db.Save(coro);
                 var s = new Orm.AtividadeExtraSumario { IdAtividade = coro.Id, Data = new DateTime(2025, 1, 7), HoraInicio = "16:00", HoraFim = "17:00" };
                 db.Insert(s, "u");

@@ -29,7 +29,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
         internal static ConfigAtividadeExtraHorario Slot(int atividade, int? horaInicio = 14) => new ConfigAtividadeExtraHorario
         {
             IdAtividade = atividade, IdSala = 1, IdsProfessores = new() { 1, 2 },
-            Horario = new AtividadeExtraConfigHorario { DiaSemana = 2, HoraInicio = horaInicio.HasValue ? DateTime.Today.AddHours(horaInicio.Value + 0.5) : null, HoraFim = DateTime.Today.AddHours(15.5) }
+            Horario = new AtividadeExtraConfigHorario { DiaSemana = (int)DayOfWeek.Tuesday, HoraInicio = horaInicio.HasValue ? DateTime.Today.AddHours(horaInicio.Value + 0.5) : null, HoraFim = DateTime.Today.AddHours(15.5) }
         };
 
         internal static Result Gerar(params ConfigAtividadeExtraHorario[] dados)
@@ -117,7 +117,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
             Assert.Equal(4, HorarioService.GetHorarioCountByAtividade(Atividade, alvo, alvo.AddDays(14)));
             Assert.Equal(4, HorarioService.GetHorarioCountByAtividade(Atividade, alvo, alvo.AddDays(21)));
 
-            var r = HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = Ano, IdAtividade = Atividade, Inicio = alvo, Fim = alvo.AddDays(13), DiaSemana = 5 }, "u", "ip");
+            var r = HorarioService.DeleteHorarioEntreDatas(new EventoToDelete { AnoLetivo = Ano, IdAtividade = Atividade, Inicio = alvo, Fim = alvo.AddDays(13), DiaSemana = (int)DayOfWeek.Friday }, "u", "ip");
             Assert.True(r.Ok);
             var left = HorarioService.GetHorario(Ano, Atividade, null, alvo, alvo.AddDays(13)).Value;
             Assert.All(left, e => Assert.Equal(DayOfWeek.Tuesday, e.Inicio.DayOfWeek));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using galnevex.Services.AtividadesExtra.Models;
+using galnevex.Services.AtividadesExtra.Services;
 using Xunit;
 
 namespace galnevex.Services.AtividadesExtra.Tests
@@ -35,7 +36,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
         [Fact]
         public void Motive_is_read_and_written_on_justified_absences_only()
         {
-            var j = new AtividadeExtraFaltaJustificar { Faltas = new List<Falta> { new Falta { IdTipoFalta = 2, IdMotivoJustificacao = 7 }, new Falta { IdTipoFalta = 4 } } };
+            var j = new AtividadeExtraFaltaJustificar { Faltas = new List<Falta> { new Falta { IdTipoFalta = (int)ETipoFalta.Material, IdMotivoJustificacao = 7 }, new Falta { IdTipoFalta = (int)ETipoFalta.Justificada } } };
             Assert.Equal(0, j.GetMotiveId());
             j.SetMotiveID(3);
             Assert.Equal(3, j.GetMotiveId());

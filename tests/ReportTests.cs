@@ -95,7 +95,7 @@ namespace galnevex.Services.AtividadesExtra.Tests
                 {
                     var s = new Orm.AtividadeExtraSumario { IdAtividade = teatro, Data = dia, HoraInicio = "17:00", HoraFim = "18:00" };
                     db.Insert(s, "u");
-                    SumariosService.SaveSumarioFaltas(db, s.Id, new() { new AlunoFaltas { IdAluno = presente, Faltas = new() { new Falta { IdTipoFalta = 99 } } } }, "u");
+                    SumariosService.SaveSumarioFaltas(db, s.Id, new() { new AlunoFaltas { IdAluno = presente, Faltas = new() { new Falta { IdTipoFalta = (int)ETipoFalta.Anulada } } } }, "u");
                 }
             // January of school year 2024/25.
             var folha = Texto(ReportService.GetAlunosAtividadeRelatorio(new() { teatro }, 2024, 1));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using galnevex.Services.AtividadesExtra.Services;
 
 namespace galnevex.Services.AtividadesExtra.Models
 {
@@ -59,13 +60,13 @@ namespace galnevex.Services.AtividadesExtra.Models
 
         public int GetMotiveId()
         {
-            return Faltas.Where(x => x.IdTipoFalta == 4).DefaultIfEmpty(new Falta { IdMotivoJustificacao = 0 }).FirstOrDefault()
+            return Faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada).DefaultIfEmpty(new Falta { IdMotivoJustificacao = 0 }).FirstOrDefault()
                 .IdMotivoJustificacao ?? 0;
         }
 
         public void SetMotiveID(int? idMotive)
         {
-            foreach (var item in Faltas.Where(x => x.IdTipoFalta == 4))
+            foreach (var item in Faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada))
                 item.IdMotivoJustificacao = idMotive;
         }
     }

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using InovarDal.IdentOrmModel;
+using galnevex.Services.AtividadesExtra.Services;
 
 
 namespace galnevex.Services.AtividadesExtra.Models
@@ -98,10 +99,10 @@ namespace galnevex.Services.AtividadesExtra.Models
             // DefaultIfEmpty supplies a fallback Falta with motive 0 when nothing matches.
             // Example: entries of type 2 (motive 7) and type 4 (motive 3) give 3, while only the
             // type 2 entry gives 0.
-            var options = Faltas.Where(x => x.IdTipoFalta == 4).DefaultIfEmpty(new Falta { IdMotivoJustificacao = 0 }).FirstOrDefault();
+            var justificada = Faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada).DefaultIfEmpty(new Falta { IdMotivoJustificacao = 0 }).FirstOrDefault();
             // A matching entry whose motive is null also yields 0, so a return of 0 cannot tell a
             // missing entry from an unset motive.
-            return options.IdMotivoJustificacao.HasValue ? options.IdMotivoJustificacao.Value : 0;
+            return justificada.IdMotivoJustificacao.HasValue ? justificada.IdMotivoJustificacao.Value : 0;
         }
 
         /// <summary>
@@ -112,8 +113,8 @@ namespace galnevex.Services.AtividadesExtra.Models
         /// </summary>
         public void SetMotiveID(int? idMotive)
         {
-            var options = Faltas.Where(x => x.IdTipoFalta == 4);
-            foreach(var opt in options) { opt.IdMotivoJustificacao = idMotive; }
+            var justificadas = Faltas.Where(x => x.IdTipoFalta == (int)ETipoFalta.Justificada);
+            foreach(var falta in justificadas) { falta.IdMotivoJustificacao = idMotive; }
         }
     }
 
@@ -804,16 +805,16 @@ namespace galnevex.Services.AtividadesExtra.Models
         /// "Matriculado" otherwise. Example: Cancelada true with DataInicio set and no DataFim
         /// gives "Matriculado".
         /// </summary>
-        public AtividadeExtraHistoricoInscricoes(InovarDal.IdentOrmModel.AtividadeExtraAluno insc, int anoL, string atividade, string percurso)
+        public AtividadeExtraHistoricoInscricoes(InovarDal.IdentOrmModel.AtividadeExtraAluno insc, int anoLetivo, string atividade, string percurso)
         {
-            this.AnoLetivo = anoL;
+            this.AnoLetivo = anoLetivo;
             this.IdAluno = insc.IdAluno;
             this.Data = insc.DataInscricao;
             this.Atividade = atividade;
             this.Percurso = percurso;
-            var stado = insc.Cancelada ? "Cancelada" : "A aguardar validação";
-            if (insc.DataInicio.HasValue) { stado = insc.DataFim.HasValue ? "Terminado" : "Matriculado"; }
-            this.Estado = stado;
+            var estado = insc.Cancelada ? "Cancelada" : "A aguardar validação";
+            if (insc.DataInicio.HasValue) { estado = insc.DataFim.HasValue ? "Terminado" : "Matriculado"; }
+            this.Estado = estado;
         }
     }
 

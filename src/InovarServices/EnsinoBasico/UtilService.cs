@@ -36,7 +36,8 @@ namespace InovarServices.EnsinoBasico
             using (var db = DBFactory.OpenDbConnection())
                 return db.Query<InovarServices.DALDTOs.DTOEscola>("SELECT Id, Nome AS NomeEscola FROM Escola WHERE Id IN @ids", new { ids }).ToDictionary(x => x.Id);
         }
-            /// <summary>Student id to name, for the ids found in table Aluno.</summary>
+
+        /// <summary>Student id to name, for the ids found in table Aluno.</summary>
         public static Dictionary<int, string> HashNomesAlunos(IEnumerable<int> idsAlunos)
             => HashProcessosENomesAlunos(idsAlunos).ToDictionary(x => x.Key, x => x.Value.Item2);
 

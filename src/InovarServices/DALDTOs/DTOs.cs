@@ -15,10 +15,7 @@ namespace InovarServices.DALDTOs
         public string Ano { get; set; }
         public int IdNivel { get; set; }
     }
-}
 
-namespace InovarServices.DALDTOs
-{
     /// <summary>A student placed in a class.</summary>
     public class DTOAlunoMatriculaSimples
     {
