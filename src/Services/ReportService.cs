@@ -205,7 +205,7 @@ namespace galnevex.Services.AtividadesExtra.Services
         /// Builds one monthly attendance sheet per activity ID. Each distinct summary date in the
         /// month becomes a numbered day column, and each student returned by GetMatriculados gets a
         /// row. A cell holds "X" when the joined rows contain that student with IdTipoFalta equal
-        /// to idtipoFaltaPresenca on that date.
+        /// to idTipoFaltaPresenca on that date.
         /// </summary>
         public static byte[] GetAlunosAtividadeRelatorio(List<int> idAtividade, int anoLetivo, int idMes)
         {
