@@ -1440,14 +1440,14 @@ namespace galnevex.Services.AtividadesExtra.Services
             // the first row is kept per enrolment and the list is ordered by activity name.
             var tratados = comAvaliacao.GroupBy(x => x.IdAtividadeAluno).Select(g => g.First()).OrderBy(x => x.Nome).ToList();
 
-            using (var dbGerManual = DBFactory.OpenDbConnection())
+            using (var db = DBFactory.OpenDbConnection())
             {
                 foreach (var item in tratados)
                 {
                     // Attendance is read per enrolment with the period window and the enrolment's
                     // own dates; a null result keeps the activity off the report.
                     var registoPDA = PDAsService.GetByAluno(
-                            dbGerManual,
+                            db,
                             anoLetivo,
                             periodo,
                             inicioPeriodo,
@@ -1513,7 +1513,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                 return;
             }
 
-            using (var dbGerManual = DBFactory.OpenDbConnection())
+            using (var db = DBFactory.OpenDbConnection())
             {
                 // Passing periodo as the moment keeps only enrolments with an evaluation for it;
                 // fimPeriodo keeps those active at the end of the period.
@@ -1528,7 +1528,7 @@ namespace galnevex.Services.AtividadesExtra.Services
                     registo[nomeColunaAvalQualitativa] = "--";
 
                     var registoPDA = PDAsService.GetByAluno(
-                            dbGerManual,
+                            db,
                             anoLetivo,
                             periodo,
                             inicioPeriodo,
