@@ -477,10 +477,10 @@ namespace galnevex.Services.AtividadesExtra.Services
                     {
                         continue;
                     }
-                    var inic = inicio > inicioSemana ? inicio : inicioSemana;
-                    var fi = fim < fimSemana ? fim : fimSemana;
+                    var inicioConsulta = inicio > inicioSemana ? inicio : inicioSemana;
+                    var fimConsulta = fim < fimSemana ? fim : fimSemana;
                     // The checks below skip the activity when no list comes back.
-                    var hor = GetHorarioAtividade(anoLetivo, ativ.IdAtividade, inic, fi).Value;
+                    var hor = GetHorarioAtividade(anoLetivo, ativ.IdAtividade, inicioConsulta, fimConsulta).Value;
                     InovarDal.IdentOrmModel.AtividadeExtraConfigHorario escolhido = null;
                     if (hor != null && ativ.IdHorario.HasValue)
                     { 
